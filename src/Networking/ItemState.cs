@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+namespace ULTRAKILL.Bloodlink.Networking
+{
+    public sealed class ItemState
+    {
+        public uint Sequence, Revision, OwnerId, ActorId;
+        public string Scene, Path, ParentPath, SourcePath;
+        public byte ComponentIndex;
+        public ItemAction Action;
+        public Vector3 Position, Velocity;
+        public Quaternion Rotation = Quaternion.identity;
+    }
+    public static class ItemStateCodec
+    {
+        /// <summary>
+        /// Layout: four uint32, action byte, component byte, four strings with a ushort length
+        /// prefix, position, velocity, then quaternion x y z w. That is 66 fixed bytes plus the
+        /// string bytes.
+        /// </summary>
+        public static byte[] Encode(ItemState state)
+        {
+            Validate(state);
+            using var stream = new MemoryStream(); using var writer = new BinaryWriter(stream);
+            writer.Write(state.Sequence); writer.Write(state.Revision); writer.Write(state.OwnerId); writer.Write(state.ActorId);
+            writer.Write((byte)state.Action); writer.Write(state.ComponentIndex);
+            WriteString(writer, state.Scene); WriteString(writer, state.Path); WriteString(writer, state.ParentPath); WriteString(writer, state.SourcePath);
+            Vector(writer, state.Position); Vector(writer, state.Velocity);
+            writer.Write(state.Rotation.x); writer.Write(state.Rotation.y); writer.Write(state.Rotation.z); writer.Write(state.Rotation.w);
+            return stream.ToArray();
+        }
+        public static ItemState Decode(byte[] payload)
+        {
+            // Size is capped before parsing. Short input fails with EndOfStreamException from the
+            // reader.
+            if (payload == null || payload.Length > 16384) throw new InvalidDataException("Invalid item state size.");
+            using var stream = new MemoryStream(payload, false); using var reader = new BinaryReader(stream);
+            var state = new ItemState
+            {
+                Sequence = reader.ReadUInt32(), Revision = reader.ReadUInt32(), OwnerId = reader.ReadUInt32(), ActorId = reader.ReadUInt32(),
+                Action = (ItemAction)reader.ReadByte(), ComponentIndex = reader.ReadByte(), Scene = ReadString(reader), Path = ReadString(reader),
+                ParentPath = ReadString(reader), SourcePath = ReadString(reader), Position = Vector(reader), Velocity = Vector(reader),
+                Rotation = new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle())
+            };
+            // Trailing bytes are rejected, so each payload decodes one way only.
+            if (stream.Position != stream.Length) throw new InvalidDataException("Trailing item bytes.");
+            Validate(state); return state;
+        }
+        private static void Validate(ItemState state)
+        {
+            // Scene and Path must be non-empty; ParentPath and SourcePath may be empty. Position
+            // length is at most 1e5 and speed at most 1e4. A rotation with length under 0.1 cannot
+            // be normalized reliably.
+            if (state == null || string.IsNullOrEmpty(state.Scene) || string.IsNullOrEmpty(state.Path) || state.Action < ItemAction.Pickup || state.Action > ItemAction.Drop ||
+                !Finite(state.Position.sqrMagnitude) || !Finite(state.Velocity.sqrMagnitude) || state.Position.sqrMagnitude > 1e10f || state.Velocity.sqrMagnitude > 1e8f ||
+                !Finite(state.Rotation.x) || !Finite(state.Rotation.y) || !Finite(state.Rotation.z) || !Finite(state.Rotation.w) ||
+                (state.Rotation.x * state.Rotation.x + state.Rotation.y * state.Rotation.y + state.Rotation.z * state.Rotation.z + state.Rotation.w * state.Rotation.w) < 0.01f)
+                throw new InvalidDataException("Invalid item state values.");
+        }
+        private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
+        /// <summary>
+        /// Null is written as an empty string, so it decodes as "" rather than null.
+        /// </summary>
+        private static void WriteString(BinaryWriter writer, string value)
+        { byte[] bytes = Encoding.UTF8.GetBytes(value ?? ""); if (bytes.Length > 3072) throw new InvalidDataException("Item identity too long."); writer.Write((ushort)bytes.Length); writer.Write(bytes); }
+        /// <summary>
+        /// The strict decoder throws on invalid UTF-8. A short read throws instead of returning a
+        /// truncated string.
+        /// </summary>
+        private static string ReadString(BinaryReader reader)
+        { ushort length = reader.ReadUInt16(); if (length > 3072) throw new InvalidDataException("Item identity too long."); byte[] bytes = reader.ReadBytes(length); if (bytes.Length != length) throw new EndOfStreamException(); return new UTF8Encoding(false, true).GetString(bytes); }
+        private static void Vector(BinaryWriter writer, Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
+        private static Vector3 Vector(BinaryReader reader) => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+    }
+}
