@@ -193,6 +193,8 @@ namespace ULTRAKILL.Bloodlink.Core
         }
 
         /// <summary>
+        /// The byte values are the wire format. Both receive checks in ReceiveSlash accept only 1
+        /// to 6.
         /// There is no member for zero, so default(SlashCheat) names no command.
         /// </summary>
         private enum SlashCheat : byte

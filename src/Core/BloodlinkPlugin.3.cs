@@ -17,8 +17,6 @@ using ULTRAKILL.Bloodlink.Networking;
 
 namespace ULTRAKILL.Bloodlink.Core
 {
-    [DefaultExecutionOrder(10000)]
-    [BepInPlugin("org.bloodlink.ultrakill.coop", "ULTRAKILL CO-OP: BLOODLINK", "0.153.25")]
     public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     {
         /// <summary>

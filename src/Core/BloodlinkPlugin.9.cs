@@ -25,12 +25,6 @@ namespace ULTRAKILL.Bloodlink.Core
     public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The byte values are the wire format. Both receive checks in ReceiveSlash accept only 1
-        /// to 6.
-        /// </summary>
-        enum SlashCheat : byte { Doors=1, God=2, Noclip=3, Fly=4, Heal=5, Kill=6 }
-
-        /// <summary>
         /// Returns false only when the text does not start with "/". Every slash text is consumed,
         /// even when it is malformed or unknown.
         /// </summary>

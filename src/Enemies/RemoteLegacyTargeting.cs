@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using HarmonyLib;
 using ULTRAKILL.Bloodlink.Core;
 using UnityEngine;
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using HarmonyLib;
 using ULTRAKILL.Bloodlink.Networking;
 using UnityEngine;
 using UnityEngine.EventSystems;
