@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ULTRAKILL.Bloodlink.Networking;
+using UnityEngine;
 using Xunit;
 
 namespace Bloodlink.Tests
@@ -77,6 +78,17 @@ namespace Bloodlink.Tests
             Assert.Throws<ArgumentException>(() => SecretMissionCodec.EncodeUnlock(new SecretMissionLocation("Level 0-2", "Secret//Mission", 1, 12, 0)));
             Assert.Throws<ArgumentException>(() => SecretMissionCodec.EncodeUnlock(new SecretMissionLocation("Level 0-2", "0:Secret", 1, 12, 4)));
             Assert.Throws<ArgumentOutOfRangeException>(() => SecretMissionCodec.EncodeRequest(0, location));
+        }
+
+        [Fact]
+        public void TeamMarkerRelayKeepsOwnerAndRefusesFarOrNonFinitePositions()
+        {
+            TeamMarker marker = TeamMarkerCodec.DecodeRelay(TeamMarkerCodec.EncodeRelay(3, 8, new Vector3(1f, 2f, 3f), 1));
+            Assert.Equal((3u, 8u, new Vector3(1f, 2f, 3f), (byte)1), (marker.OwnerPlayerId, marker.Sequence, marker.Position, marker.Kind));
+            Assert.Throws<InvalidDataException>(() => TeamMarkerCodec.DecodeRequest(TeamMarkerCodec.EncodeRelay(3, 8, Vector3.zero, 0)));
+            Assert.Throws<InvalidDataException>(() => TeamMarkerCodec.EncodeRequest(1, new Vector3(float.NaN, 0f, 0f), 0));
+            Assert.Throws<InvalidDataException>(() => TeamMarkerCodec.EncodeRequest(1, new Vector3(200000f, 0f, 0f), 0));
+            Assert.Throws<InvalidDataException>(() => TeamMarkerCodec.EncodeRequest(1, Vector3.zero, 2));
         }
     }
 }
