@@ -15,11 +15,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using ULTRAKILL.Bloodlink.Networking;
-using ULTRAKILL.Bloodlink.Patching;
 using ULTRAKILL.Bloodlink.UI;
-using ULTRAKILL.Bloodlink.Util;
-using ULTRAKILL.Bloodlink.Multiplayer;
-using ULTRAKILL.Bloodlink.CustomEnemies;
 
 namespace ULTRAKILL.Bloodlink.Core;
 

@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using GameConsole;
 using HarmonyLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -16,10 +15,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.InputSystem;
 using ULTRAKILL.Bloodlink.Core;
-using ULTRAKILL.Bloodlink.Input;
-using ULTRAKILL.Bloodlink.Multiplayer;
 using ULTRAKILL.Bloodlink.Networking;
-using ULTRAKILL.Bloodlink.Replication;
 using ULTRAKILL.Bloodlink.Replays;
 using ULTRAKILL.Bloodlink.UI;
 using UnityEngine.AI;

@@ -15,11 +15,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.Audio;
-using ULTRAKILL.Bloodlink.TestLevel;
 using ULTRAKILL.Bloodlink.Core;
-using ULTRAKILL.Bloodlink.Gameplay.NetworkMessageHandlers;
 using ULTRAKILL.Bloodlink.Levels;
-using ULTRAKILL.Bloodlink.Net;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.UI;
 

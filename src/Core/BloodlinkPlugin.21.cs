@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using BepInEx;
 using HarmonyLib;
 using Newtonsoft.Json;
-using ULTRAKILL.Bloodlink.Coop;
 using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.UI;

@@ -12,34 +12,10 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine.EventSystems;
 #pragma warning disable IL2072
-using ULTRAKILL.Bloodlink.Animation;
-using ULTRAKILL.Bloodlink.Audio;
-using ULTRAKILL.Bloodlink.BuildInfo;
-using ULTRAKILL.Bloodlink.Checkpoints;
-using ULTRAKILL.Bloodlink.Chat;
-using ULTRAKILL.Bloodlink.Community;
-using ULTRAKILL.Bloodlink.Configuration;
-using ULTRAKILL.Bloodlink.Drops;
 using ULTRAKILL.Bloodlink.Enemies;
-using ULTRAKILL.Bloodlink.Effects;
-using ULTRAKILL.Bloodlink.Gameplay;
-using ULTRAKILL.Bloodlink.Mapping;
-using ULTRAKILL.Bloodlink.Within;
-using ULTRAKILL.Bloodlink.Multiplayer;
 using ULTRAKILL.Bloodlink.Networking;
-using ULTRAKILL.Bloodlink.PlayerVisuals;
-using ULTRAKILL.Bloodlink.Progression;
 using ULTRAKILL.Bloodlink.Replays;
-using ULTRAKILL.Bloodlink.Security;
-using ULTRAKILL.Bloodlink.Spawning;
-using ULTRAKILL.Bloodlink.Projectiles;
-using ULTRAKILL.Bloodlink.Reconnect;
-using ULTRAKILL.Bloodlink.Social;
-using ULTRAKILL.Bloodlink.Team;
-using ULTRAKILL.Bloodlink.Tutorial;
 using ULTRAKILL.Bloodlink.UI;
-using ULTRAKILL.Bloodlink.Updates;
-using ULTRAKILL.Bloodlink.Visuals;
 
 namespace ULTRAKILL.Bloodlink.Core {
     public sealed partial class BloodlinkPlugin : BepInEx.BaseUnityPlugin {

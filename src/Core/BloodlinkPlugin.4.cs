@@ -1,11 +1,9 @@
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using ULTRAKILL.Bloodlink.Audio;
 using ULTRAKILL.Bloodlink.Combat;
 using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Enemies;
-using ULTRAKILL.Bloodlink.Items;
 using ULTRAKILL.Bloodlink.Levels;
 using ULTRAKILL.Bloodlink.Players;
 using ULTRAKILL.Bloodlink.Networking;

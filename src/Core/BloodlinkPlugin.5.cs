@@ -1,6 +1,5 @@
 using BepInEx;
 using UnityEngine;
-using ULTRAKILL.Bloodlink.Models;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.Enemies;
 using ULTRAKILL.Bloodlink.Levels;

@@ -4,10 +4,8 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using ULTRAKILL.Bloodlink.Combat;
-using ULTRAKILL.Bloodlink.Discord;
 using ULTRAKILL.Bloodlink.Enemies;
 using ULTRAKILL.Bloodlink.Levels;
-using ULTRAKILL.Bloodlink.Menu;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.Players;
 using ULTRAKILL.Bloodlink.Voice;
@@ -86,7 +84,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 {
                     MuseumChessSession.Receive(senderId, payload, this);
                 }
-                else if (type == MessageType.LevelExit)
+                else if (type == MessageType.LevelExit || type == MessageType.LevelContinue)
                 {
                     LevelExitCoordinator.Receive(senderId, payload, this);
                 }
@@ -102,7 +100,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 {
                     WorldMechanismSync.Receive(senderId, payload);
                 }
-                else if (type == MessageType.HookEventRequest)
+                else if (type == MessageType.HookEventRequest || type == MessageType.HookEvent)
                 {
                     SharedHookEvents.Receive(senderId, payload);
                 }
@@ -140,7 +138,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 {
                     PhysicalShockwaveSync.Receive(senderId, payload);
                 }
-                else if (type == MessageType.PuzzleRequest)
+                else if (type == MessageType.PuzzleRequest || type == MessageType.PuzzleCommand)
                 {
                     SharedPuzzleSync.Receive(senderId, payload, true);
                 }
@@ -167,6 +165,10 @@ namespace ULTRAKILL.Bloodlink.Core
                 else if (type == MessageType.EncounterRecovery && !network.IsHost && senderId == 1)
                 {
                     EncounterRecovery.Receive(payload, this);
+                }
+                else if (type == MessageType.CheckpointRecovery && !network.IsHost && senderId == 1)
+                {
+                    EncounterRecovery.ReceiveCheckpoint(payload, this);
                 }
                 else if (type == MessageType.DamageRequest && network.IsHost)
                 {

@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using ULTRAKILL.Bloodlink.Combat;
 using ULTRAKILL.Bloodlink.Levels;
 using ULTRAKILL.Bloodlink.Networking;
-using ULTRAKILL.Bloodlink.Websites;
 using Newtonsoft.Json.Linq;
 using Steamworks;
 using Steamworks.Data;
@@ -207,7 +206,7 @@ namespace ULTRAKILL.Bloodlink.Core
         void SteamInviteRequested(Lobby lobby, SteamId friend) { steamInvites.Enqueue(lobby); }
 
         async System.Threading.Tasks.Task EnsureSteam() {
-            if(steamRuntime == null) { steamRuntime = new SteamRuntime(); steamLobbies = new SteamLobbyService(steamRuntime); }
+            if(steamRuntime == null) { steamRuntime = new SteamRuntime(); steamLobbies = new SteamLobbyService(steamRuntime); steamLobbies.ChatReceived += OnChatReceived; chatSource = steamLobbies; }
             await steamRuntime.SignInAsync(playerName);
         }
 
@@ -354,7 +353,7 @@ namespace ULTRAKILL.Bloodlink.Core
         void DisposeSteam() {
             SteamFriends.OnGameLobbyJoinRequested -= SteamInviteRequested;
             // The generation bump makes any pending search discard its results.
-            steamSearchGeneration++; steamLobbies?.Dispose(); steamLobbies=null; steamRuntime?.Dispose(); steamRuntime=null;
+            steamSearchGeneration++; if(steamLobbies != null) steamLobbies.ChatReceived -= OnChatReceived; chatSource = null; steamLobbies?.Dispose(); steamLobbies=null; steamRuntime?.Dispose(); steamRuntime=null;
         }
 
         string ReplayFolder => Path.Combine(Paths.ConfigPath, "BloodlinkReplays");

@@ -92,7 +92,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 replaySeeking = true;
                 return false;
             }
-            int index = ReplayTimeline.Locate(
+            int index = Replays.ReplayTimeline.Locate(
                 replaySegments.Select(s => s.Info.duration).ToArray(), global, out float local);
             // The method returns true only when a different segment had to be loaded.
             if (index != replaySegmentIndex) { ChangeReplaySegment(index, local); return true; }

@@ -13,15 +13,11 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.EventSystems;
-using ULTRAKILL.Bloodlink.Authentication;
 using ULTRAKILL.Bloodlink.Enemies;
-using ULTRAKILL.Bloodlink.Items;
 using ULTRAKILL.Bloodlink.Levels;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.Players;
-using ULTRAKILL.Bloodlink.Security;
 using ULTRAKILL.Bloodlink.UI;
-using ULTRAKILL.Bloodlink.WorldTransfer;
 
 namespace ULTRAKILL.Bloodlink.Core
 {

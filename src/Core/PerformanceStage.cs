@@ -1,4 +1,3 @@
-using ULTRAKILL.Bloodlink.Diagnostics;
 using UnityEngine;
 
 namespace ULTRAKILL.Bloodlink.Core

@@ -10,7 +10,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
-using ULTRAKILL.Bloodlink.Audio;
 using ULTRAKILL.Bloodlink.Levels;
 using ULTRAKILL.Bloodlink.Networking;
 

@@ -1,7 +1,7 @@
 using UnityEngine;
-using UI = UnityEngine.UI;
 
 namespace ULTRAKILL.Bloodlink.Core;
+using UI = UnityEngine.UI;
 
 internal sealed class VoiceMicIndicator
 {

@@ -6,10 +6,7 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 using ULTRAKILL.Bloodlink.Core;
-using ULTRAKILL.Bloodlink.Events;
-using ULTRAKILL.Bloodlink.Network;
 using ULTRAKILL.Bloodlink.Patches;
-using ULTRAKILL.Bloodlink.Sanitizer;
 
 namespace ULTRAKILL.Bloodlink.Enemies
 {
@@ -103,7 +100,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             IEnumerable<CodeInstruction> instructions,
             Type nativeObjectType,
             MethodInfo factory,
-            FieldInfo coroutineOwner)
+            FieldInfo coroutineOwner = null)
         {
             ParameterInfo[] parameters = factory?.GetParameters();
             // The factory must be static, take four parameters, and return its first parameter's

@@ -1,10 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 using ULTRAKILL.Bloodlink.Core;
-using ULTRAKILL.Bloodlink.Events;
-using ULTRAKILL.Bloodlink.Network;
 using ULTRAKILL.Bloodlink.Patches;
-using ULTRAKILL.Bloodlink.Sanitizer;
 
 namespace ULTRAKILL.Bloodlink.Enemies
 {

@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Patches;
-using ULTRAKILL.Bloodlink.Sanitizer;
 
 namespace ULTRAKILL.Bloodlink.Enemies
 {

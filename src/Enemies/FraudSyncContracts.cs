@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using ULTRAKILL.Bloodlink.Network;
 
 namespace ULTRAKILL.Bloodlink.Enemies
 {

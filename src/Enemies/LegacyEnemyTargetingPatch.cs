@@ -183,6 +183,9 @@ internal sealed class RemotePlayerTargetProxy : MonoBehaviour, ITarget
     /// Bit 8 of the networked movement flags marks grounding.
     /// </summary>
     public bool IsGrounded => (movementFlags & 8) != 0;
+    internal bool IsSliding => (movementFlags & 2) != 0;
+    internal uint PlayerId => playerId;
+    internal bool ValidForLegacyTarget => isActiveAndEnabled && hasSnapshot && snapshotIsFresh && !isDead;
 
     private void Awake()
     {

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using Sandbox.Arm;
 using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Enemies;
 using ULTRAKILL.Bloodlink.Networking;

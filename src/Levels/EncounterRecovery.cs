@@ -418,6 +418,22 @@ internal static class EncounterRecovery
                 "Combate iniciado. Players presos do lado de fora serao trazidos para dentro.", 10);
     }
 
+    /// <summary>
+    /// The answer to a manual request when no encounter spawn exists: only the teleport is taken,
+    /// the encounter anchor and doors are left as they are.
+    /// </summary>
+    internal static void ReceiveCheckpoint(byte[] payload, BloodlinkPlugin plugin)
+    {
+        EncounterRecoveryState state = EncounterRecoveryCodec.Decode(payload);
+        if (plugin.IsHost || !state.Teleport || !SceneObjectIdentity.IsCurrentScene(state.Scene) || LevelExitCoordinator.IsExiting)
+            return;
+        pendingTeleport = state.Position;
+        hasPendingTeleport = true;
+        pendingTeleportUntil = Time.unscaledTime + 2f;
+        nextTeleportAttempt = 0;
+        TryPendingTeleport(plugin);
+    }
+
     private static void TryPendingTeleport(BloodlinkPlugin plugin)
     {
         // Slash traversal cancels any pending teleport, even one that would otherwise still be

@@ -348,7 +348,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         /// <summary>
         /// Clamped at zero; the error is returned so callers can pass it through.
         /// </summary>
-        internal static Exception EndScenario(Exception error) { scenarioDepth = Math.Max(0, scenarioDepth - 1); return error; }
+        internal static Exception EndScenario(Exception error = null) { scenarioDepth = Math.Max(0, scenarioDepth - 1); return error; }
         private static ItemState Copy(ItemState s,bool initial)
         {
             // A copy is always a Pose, whatever the source action was.

@@ -5,8 +5,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Levels;
-using ULTRAKILL.Bloodlink.Progress;
-using ULTRAKILL.Bloodlink.World;
 using UnityEngine;
 
 namespace ULTRAKILL.Bloodlink.Levels

@@ -526,7 +526,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             return hash == 0u ? 1u : hash;
         }
 
-        internal static T Resolve<T>(string sceneName, string path, byte index) where T : Component
+        internal static T Resolve<T>(string sceneName, string path, byte index = 0) where T : Component
         {
             if (string.IsNullOrEmpty(sceneName) || string.IsNullOrEmpty(path)) return null;
             Entry cached;

@@ -1152,7 +1152,7 @@ namespace ULTRAKILL.Bloodlink.Levels {
                 LevelSceneReadinessPolicy.IsMainMenu(sceneName), IsTargetSceneFullyLoaded(sceneName),
                 clientTransitionActive && string.Equals(sceneName, activeSceneName, StringComparison.Ordinal),
                 !string.IsNullOrEmpty(SceneHelper.PendingScene));
-            if (action == JoinSceneAction.Nothing) return;
+            if (action == JoinSceneAction.Ignore) return;
             if (action == JoinSceneAction.CompleteBarrier) {
                 // If this client has already reported READY and the scene is loaded,
                 // consume the START now.

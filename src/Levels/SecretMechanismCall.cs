@@ -5,7 +5,6 @@ using ULTRAKILL.Bloodlink.Core;
 using ULTRAKILL.Bloodlink.Networking;
 using ULTRAKILL.Bloodlink.Players;
 using UnityEngine;
-using ULTRAKILL.Bloodlink.Authorization;
 
 [assembly: IgnoresAccessChecksTo("Assembly-CSharp")]
 

@@ -93,17 +93,17 @@ namespace ULTRAKILL.Bloodlink.Networking
                         s.Progress = r.ReadSingle(); s.AudioPitch = r.ReadSingle();
                         // 0x0F equals the 15 used in ValidateState. Point must fit a ushort, speed
                         // and progress must be within ±10000, and pitch within ±100.
-                        if (s.Flags > 0x0F || s.Action != MechanismAction.None || s.Point < 0 || s.Point > ushort.MaxValue ||
+                        if (s.Flags > 0x0F || s.Action != MechanismAction.Snapshot || s.Point < 0 || s.Point > ushort.MaxValue ||
                             !Finite(s.Speed) || Math.Abs(s.Speed) > 10000f || !Finite(s.Progress) ||
                             Math.Abs(s.Progress) > 10000f || !Finite(s.AudioPitch) || Math.Abs(s.AudioPitch) > 100f)
                             throw new InvalidDataException("Invalid elevator state.");
                         break;
                     case MechanismKind.Activator:
-                        if (s.Flags > 7 || (s.Action != MechanismAction.None && s.Action != MechanismAction.Activate &&
+                        if (s.Flags > 7 || (s.Action != MechanismAction.Snapshot && s.Action != MechanismAction.Activate &&
                             s.Action != MechanismAction.Deactivate)) throw new InvalidDataException("Invalid activator state.");
                         break;
                     case MechanismKind.CampaignSwitch:
-                        if (s.Flags > 1 || s.Action != MechanismAction.None) throw new InvalidDataException("Invalid campaign switch state.");
+                        if (s.Flags > 1 || s.Action != MechanismAction.Snapshot) throw new InvalidDataException("Invalid campaign switch state.");
                         break;
                     case MechanismKind.CampaignGate:
                         s.Point = r.ReadInt32();
@@ -112,18 +112,18 @@ namespace ULTRAKILL.Bloodlink.Networking
                         s.Point = r.ReadInt32(); s.BeforePoint = r.ReadInt32(); s.Argument = r.ReadInt32();
                         if (s.Flags > 1 || s.Point < 0 || s.Point > ushort.MaxValue || s.BeforePoint < 0 ||
                             s.BeforePoint > ushort.MaxValue || s.Argument < 0 || s.Argument > ushort.MaxValue ||
-                            (s.Action != MechanismAction.None && s.Action != MechanismAction.Input && s.Action != MechanismAction.Reset))
+                            (s.Action != MechanismAction.Snapshot && s.Action != MechanismAction.Input && s.Action != MechanismAction.Reset))
                             throw new InvalidDataException("Invalid code state.");
                         break;
                     case MechanismKind.Bookshelf:
                         s.Position = Vector(r); s.Rotation = Rotation(r); s.TargetRotation = Rotation(r);
-                        if (s.Flags > 31 || s.Action != MechanismAction.None) throw new InvalidDataException("Invalid bookshelf state.");
+                        if (s.Flags > 31 || s.Action != MechanismAction.Snapshot) throw new InvalidDataException("Invalid bookshelf state.");
                         break;
                     case MechanismKind.Platform:
                         s.Position = Vector(r); s.Rotation = Rotation(r); s.Original = Vector(r);
                         s.From = Vector(r); s.Target = Vector(r); s.Point = r.ReadInt32();
                         s.Speed = r.ReadSingle(); s.AudioPitch = r.ReadSingle();
-                        if (s.Flags > 63 || s.Action != MechanismAction.None || s.Point < -1 || s.Point > ushort.MaxValue ||
+                        if (s.Flags > 63 || s.Action != MechanismAction.Snapshot || s.Point < -1 || s.Point > ushort.MaxValue ||
                             !Finite(s.Speed) || Math.Abs(s.Speed) > 10000f || !Finite(s.AudioPitch) || Math.Abs(s.AudioPitch) > 100f)
                             throw new InvalidDataException("Invalid platform state.");
                         break;
@@ -191,31 +191,31 @@ namespace ULTRAKILL.Bloodlink.Networking
             switch (s.Kind)
             {
                 case MechanismKind.Activator:
-                    if (s.Flags > 7 || (s.Action != MechanismAction.None && s.Action != MechanismAction.Activate && s.Action != MechanismAction.Deactivate))
+                    if (s.Flags > 7 || (s.Action != MechanismAction.Snapshot && s.Action != MechanismAction.Activate && s.Action != MechanismAction.Deactivate))
                         throw new InvalidDataException("Invalid activator state.");
                     break;
                 case MechanismKind.CampaignSwitch:
-                    if (s.Flags > 1 || s.Action != MechanismAction.None) throw new InvalidDataException("Invalid campaign switch state.");
+                    if (s.Flags > 1 || s.Action != MechanismAction.Snapshot) throw new InvalidDataException("Invalid campaign switch state.");
                     break;
                 case MechanismKind.CampaignGate:
-                    if (s.Flags > 1 || s.Point < 0 || s.Action != MechanismAction.None) throw new InvalidDataException("Invalid campaign gate mask.");
+                    if (s.Flags > 1 || s.Point < 0 || s.Action != MechanismAction.Snapshot) throw new InvalidDataException("Invalid campaign gate mask.");
                     break;
                 case MechanismKind.SecretCode:
                     if (s.Flags > 1 || s.Point < 0 || s.Point > ushort.MaxValue ||
                         s.BeforePoint < 0 || s.BeforePoint > ushort.MaxValue || s.Argument < 0 || s.Argument > ushort.MaxValue ||
-                        (s.Action != MechanismAction.None && s.Action != MechanismAction.Input && s.Action != MechanismAction.Reset))
+                        (s.Action != MechanismAction.Snapshot && s.Action != MechanismAction.Input && s.Action != MechanismAction.Reset))
                         throw new InvalidDataException("Invalid code state.");
                     break;
                 case MechanismKind.Bookshelf:
-                    if (s.Flags > 31 || s.Action != MechanismAction.None) throw new InvalidDataException("Invalid bookshelf state.");
+                    if (s.Flags > 31 || s.Action != MechanismAction.Snapshot) throw new InvalidDataException("Invalid bookshelf state.");
                     break;
                 case MechanismKind.Platform:
-                    if (s.Flags > 63 || s.Action != MechanismAction.None || s.Point < -1 ||
+                    if (s.Flags > 63 || s.Action != MechanismAction.Snapshot || s.Point < -1 ||
                         s.Point > ushort.MaxValue || !Finite(s.Speed) || Math.Abs(s.Speed) > 10000f || !Finite(s.AudioPitch) || Math.Abs(s.AudioPitch) > 100f)
                         throw new InvalidDataException("Invalid platform state.");
                     break;
                 case MechanismKind.Elevator:
-                    if (s.Flags > 15 || s.Action != MechanismAction.None || s.Point < 0 || s.Point > ushort.MaxValue ||
+                    if (s.Flags > 15 || s.Action != MechanismAction.Snapshot || s.Point < 0 || s.Point > ushort.MaxValue ||
                         !Finite(s.Speed) || Math.Abs(s.Speed) > 10000f || !Finite(s.Progress) || Math.Abs(s.Progress) > 10000f ||
                         !Finite(s.AudioPitch) || Math.Abs(s.AudioPitch) > 100f)
                         throw new InvalidDataException("Invalid elevator state.");

@@ -28,7 +28,7 @@ namespace ULTRAKILL.Bloodlink.Networking
     /// <summary>
     /// Byte codes start at 1; 0 is no event.
     /// </summary>
-    public enum CheckpointEventKind : byte { Request = 1, Commit = 2 }
+    public enum CheckpointEventKind : byte { Request = 1, Commit = 2, Current = Commit }
 
     /// <summary>
     /// Byte codes start at 1; 0 is no action.
@@ -234,7 +234,11 @@ namespace ULTRAKILL.Bloodlink.Networking
         PlayerSawMotion = 89,
         EnemyContactImpact = 90,
         WeaponPickupAvailability = 91,
-        CyberGrindState = 92
+        CyberGrindState = 92,
+        LevelContinue = 93,
+        CheckpointRecovery = 94,
+        HookEvent = 95,
+        PuzzleCommand = 96
     }
 
     internal enum PartyRestartStage : byte { Prepare = 1, Ready = 2, Start = 3, Abort = 4 }

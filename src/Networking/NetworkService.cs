@@ -185,7 +185,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         public event Action<PlayerSnapshot, Vector3> LocalPositionReconciled;
         public IReadOnlyDictionary<uint, PlayerSnapshot> Players => players;
         public uint LocalSnapshotTick => snapshotTick;
-        public bool HasFreshPlayerSnapshot(uint playerId, float maximumAgeSeconds) =>
+        public bool HasFreshPlayerSnapshot(uint playerId, float maximumAgeSeconds = 1f) =>
             snapshotFreshness.IsFresh(playerId, networkTimeSeconds, maximumAgeSeconds);
         public void AuthorizeWeaponUnlock(uint playerId, byte slot, byte variation)
         {

@@ -77,8 +77,8 @@ namespace ULTRAKILL.Bloodlink.Networking
 
         private static void ValidateIdentity(uint epoch, PartyRestartStage stage)
         {
-            // Every byte value from Request to Ready inclusive is accepted as a stage.
-            if (epoch == 0 || (byte)stage < (byte)PartyRestartStage.Request || (byte)stage > (byte)PartyRestartStage.Ready)
+            // Every byte value from Prepare to Abort inclusive is accepted as a stage.
+            if (epoch == 0 || (byte)stage < (byte)PartyRestartStage.Prepare || (byte)stage > (byte)PartyRestartStage.Abort)
                 throw new InvalidDataException("Invalid party restart epoch or stage.");
         }
 

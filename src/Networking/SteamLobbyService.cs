@@ -9,7 +9,7 @@ namespace ULTRAKILL.Bloodlink.Networking;
 public sealed class SteamLobbyService : IDisposable
 {
   internal const string Product="BLOODLINK-STEAM";
-  internal static string Build=>Plugin.PluginVersion;
+  internal static string Build=>Core.BloodlinkPlugin.PluginVersion;
   private Lobby? current;
   private readonly HashSet<ulong>banned=[];
   private int generation;

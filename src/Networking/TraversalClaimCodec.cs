@@ -137,10 +137,10 @@ namespace ULTRAKILL.Bloodlink.Networking
 
         private static void Validate(TraversalClaim claim, bool fromWire)
         {
-            // Sequence 0 is invalid. Kind must lie between CucoProgress and Portal in enum order,
+            // Sequence 0 is invalid. Kind must lie between Portal and Pit in enum order,
             // so new kinds have to be declared inside that range.
             if (claim == null || claim.Sequence == 0 || string.IsNullOrEmpty(claim.Scene) || claim.Scene.Length > MaximumSceneBytes ||
-                (claim.Path != null && claim.Path.Length > MaximumPathBytes) || claim.Kind < TraversalClaimKind.CucoProgress || claim.Kind > TraversalClaimKind.Portal)
+                (claim.Path != null && claim.Path.Length > MaximumPathBytes) || claim.Kind < TraversalClaimKind.Portal || claim.Kind > TraversalClaimKind.Pit)
             {
                 throw new InvalidDataException("Invalid traversal claim values.");
             }

@@ -290,8 +290,9 @@ internal sealed class SpectatorController
             DetachCamera(localPlayer.cc);
         }
 
+        Vector3 runtimeLook = default;
         bool runtimeModelAvailable = BloodlinkPlugin.Instance != null &&
-            BloodlinkPlugin.Instance.TryGetSpectatorPose(target.PlayerId, out Vector3 runtimeLook);
+            BloodlinkPlugin.Instance.TryGetSpectatorPose(target.PlayerId, out runtimeLook);
         Vector3 lookOrigin = runtimeModelAvailable ? runtimeLook : target.Position;
 
         // 1 - exp(-rate * dt): frame-rate independent smoothing.

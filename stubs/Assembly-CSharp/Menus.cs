@@ -288,7 +288,7 @@ public class StockMapInfo : MonoBehaviour
 
 public static class UKShaderProperties
 {
-    public static int EmissiveColor;
+    public static string EmissiveColor;
     public static string EmissiveIntensity;
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for Addressables (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): no catalogue, so every load completes without a result.
+// Stand-in for the game engine (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): no catalogue, so every load completes without a result.
 using System;
 using System.Collections.Generic;
 using UnityEngine.AddressableAssets.ResourceLocators;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System (UnityEngine.InputSystem): keyboard and mouse devices that read the legacy input state.
+// Stand-in for the game engine (UnityEngine.InputSystem): keyboard and mouse devices that read the legacy input state.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;

@@ -1,4 +1,6 @@
-// Stand-in for the game engine (UnityEngine particle module): particle systems holding their module settings and play state; no particles exist.
+// Stand-in for the game engine (UnityEngine particle module): particle systems holding their module settings, play state and the particles set on them (no simulation).
+using System;
+
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace
@@ -39,6 +41,9 @@ namespace UnityEngine
         private bool playOnAwake = true;
         private ParticleSystemSimulationSpace space;
         private ParticleSystemStopAction stopAction;
+        private bool loop = true;
+        private int maxParticles = 1000;
+        private Particle[] particles = Array.Empty<Particle>();
 
         public struct Particle
         {
@@ -48,6 +53,11 @@ namespace UnityEngine
             public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public uint randomSeed { get; set; }
+            public Vector3 startSize3D { get; set; }
+            public Color32 startColor { get; set; }
+
+            public Vector3 GetCurrentSize3D(ParticleSystem system) => startSize3D;
+            public Color32 GetCurrentColor(ParticleSystem system) => startColor;
         }
 
         public struct EmissionModule
@@ -69,6 +79,8 @@ namespace UnityEngine
             public bool playOnAwake { get => system.playOnAwake; set => system.playOnAwake = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => system.space; set => system.space = value; }
             public ParticleSystemStopAction stopAction { get => system.stopAction; set => system.stopAction = value; }
+            public bool loop { get => system.loop; set => system.loop = value; }
+            public int maxParticles { get => system.maxParticles; set => system.maxParticles = value; }
         }
 
         public MainModule main => new MainModule(this);
@@ -92,10 +104,31 @@ namespace UnityEngine
         {
             isPlaying = false;
             isPaused = false;
+            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
+            {
+                Clear(withChildren);
+            }
         }
 
-        public bool IsAlive() => isPlaying;
-        public int GetParticles(Particle[] particles) => 0;
+        public bool IsAlive() => isPlaying || particles.Length > 0;
+
+        public void Clear(bool withChildren = true)
+        {
+            particles = Array.Empty<Particle>();
+        }
+
+        public void SetParticles(Particle[] source, int size)
+        {
+            particles = new Particle[Math.Max(0, Math.Min(Math.Min(size, source.Length), maxParticles))];
+            Array.Copy(source, particles, particles.Length);
+        }
+
+        public int GetParticles(Particle[] result)
+        {
+            int count = Math.Min(result.Length, particles.Length);
+            Array.Copy(particles, result, count);
+            return count;
+        }
     }
 
     public class ParticleSystemRenderer : Renderer

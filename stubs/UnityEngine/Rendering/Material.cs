@@ -27,6 +27,11 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+        }
+
         public Shader shader { get; set; }
 
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));

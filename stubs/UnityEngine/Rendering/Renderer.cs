@@ -123,6 +123,7 @@ namespace UnityEngine
 
         public Vector3 GetPosition(int index) => positions[index];
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
+        public void SetPositions(Vector3[] source) => Array.Copy(source, positions, Math.Min(source.Length, positions.Length));
 
         public int GetPositions(Vector3[] result)
         {

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro (TMPro): text components holding their settings and an input field with real events.
+// Stand-in for the game engine (TMPro): text components holding their settings and an input field with real events.
 using System;
 using UnityEngine;
 using UnityEngine.Events;

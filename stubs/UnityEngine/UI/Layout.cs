@@ -3,6 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType
@@ -45,18 +46,22 @@ namespace UnityEngine.UI
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
     }
