@@ -308,12 +308,12 @@ public class PlayerAnimations : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Land()
+    public void Punch(float p0)
     {
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Punch()
+    public void Land(float p0)
     {
     }
 }

@@ -16,6 +16,7 @@ namespace Steamworks
         private static readonly Random random = new Random();
         private static readonly object polling = new object();
         private static Timer poll;
+        private static SynchronizationContext callbackContext;
 
         // Raised on a background timer thread for chat lines other members wrote.
         public static event Action<Lobby, Friend, string> OnChatMessage;
@@ -84,6 +85,7 @@ namespace Steamworks
                     watched.Remove(id);
                     return;
                 }
+                callbackContext = SynchronizationContext.Current ?? callbackContext;
                 FileInfo chat = new FileInfo(LobbyRecord.ChatOf(id));
                 watched[id] = chat.Exists ? chat.Length : 0;
                 if (poll == null)
@@ -130,14 +132,20 @@ namespace Steamworks
                 }
                 foreach (var line in lines)
                 {
-                    try
+                    // Callbacks reach the game's main thread when the caller had one, as the SDK's do.
+                    SendOrPostCallback raise = _ =>
                     {
-                        OnChatMessage?.Invoke(new Lobby { Id = line.Lobby }, new Friend(line.Sender), line.Text);
-                    }
-                    catch (Exception error)
-                    {
-                        Console.Error.WriteLine(error);
-                    }
+                        try
+                        {
+                            OnChatMessage?.Invoke(new Lobby { Id = line.Lobby }, new Friend(line.Sender), line.Text);
+                        }
+                        catch (Exception error)
+                        {
+                            Console.Error.WriteLine(error);
+                        }
+                    };
+                    if (callbackContext != null) callbackContext.Post(raise, null);
+                    else raise(null);
                 }
             }
             finally

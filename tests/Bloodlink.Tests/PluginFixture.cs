@@ -48,9 +48,10 @@ namespace Bloodlink.Tests
 
         public bool Click(string text)
         {
-            Button button = UnityEngine.Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Trim(), text, StringComparison.OrdinalIgnoreCase)));
-            if (button == null) return false;
-            button.onClick.Invoke();
+            Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Trim(), text, StringComparison.OrdinalIgnoreCase)));
+            if (target == null) return false;
+            if (target is Button button) button.onClick.Invoke();
+            else target.Select();
             Frames(2);
             return true;
         }

@@ -38,6 +38,7 @@ namespace UnityEngine
 
         public static void RunFrame()
         {
+            if (System.Threading.SynchronizationContext.Current != FrameContext.Main) System.Threading.SynchronizationContext.SetSynchronizationContext(FrameContext.Main);
             inFrame = true;
             keysUp.Clear();
             keysUp.UnionWith(keys);
@@ -76,6 +77,7 @@ namespace UnityEngine
                 Time.inFixedStep = false;
             }
             CallAll("Update");
+            FrameContext.Main.Pump();
             ResumeCoroutines(Ready);
             RunInvokes();
             CallAll("LateUpdate");
@@ -420,6 +422,24 @@ namespace UnityEngine
             unscaledTimeValue += delta;
             timeValue += delta * scale;
             frameCount++;
+        }
+    }
+
+    /// <summary>Like the engine's own context: work posted from other threads runs on the frame loop, after Update.</summary>
+    internal sealed class FrameContext : System.Threading.SynchronizationContext
+    {
+        internal static readonly FrameContext Main = new FrameContext();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> posted = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
+
+        public override void Post(System.Threading.SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+
+        internal void Pump()
+        {
+            for (int count = posted.Count; count > 0 && posted.TryDequeue(out var work); count--)
+            {
+                try { work.Item1(work.Item2); }
+                catch (Exception error) { Debug.LogException(error); }
+            }
         }
     }
 }
