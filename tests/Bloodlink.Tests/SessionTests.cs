@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Bloodlink.Tests
+{
+    /// <summary>
+    /// The jobs run through the started plug-in: its panel, its room, and a second plug-in in the
+    /// example host process joining that room by code through the Steam stand-in.
+    /// </summary>
+    [Collection("Plugin")]
+    public class SessionTests
+    {
+        private readonly PluginFixture fixture;
+
+        public SessionTests(PluginFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void AwakeWritesTheDefaultBackOverABadStoredColour()
+        {
+            Assert.Contains("PrimaryColor = #CC2F3D", File.ReadAllText(PluginFixture.ConfigFile));
+        }
+
+        [Fact]
+        public void MenuKeyOpensThePanelAndEscapeClosesIt()
+        {
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Plugin.IsMultiplayerPanelOpen);
+            Assert.Contains("REPLAYS", fixture.Screen());
+            fixture.Press(KeyCode.Escape);
+            Assert.False(fixture.Plugin.IsMultiplayerPanelOpen);
+        }
+
+        [Fact]
+        public void AGuestJoinsTheRoomByCodeAndAWrongPasswordIsRefused()
+        {
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("HOST"));
+            Assert.True(fixture.Click("PASSWORD"));
+            EngineLoop.TypeText("secret");
+            fixture.Frames(2);
+            Assert.True(fixture.Click("HOST"));
+            fixture.Frames(30);
+            Assert.True(fixture.Plugin.Network.IsHost);
+            var screen = fixture.Screen();
+            string code = screen[screen.IndexOf("ROOM CODE") + 1];
+            Assert.True(ulong.TryParse(code, out _), code);
+
+            RunGuest("Intruder", code, "wrong", out var refused);
+            Assert.DoesNotContain("Intruder", refused);
+            string joined = RunGuest("Guest", code, "secret", out var seen);
+            Assert.Contains("Guest", seen);
+            Assert.Contains("[Host] " + fixture.Plugin.Network.Players[1].PlayerName, joined);
+
+            Assert.True(fixture.Click("CLOSE ROOM"));
+            Assert.False(fixture.Plugin.Network.IsRunning);
+            fixture.Press(KeyCode.Escape);
+        }
+
+        /// <summary>
+        /// Runs the example host as another user that joins by code, while this plug-in keeps
+        /// running frames; returns what the guest printed and the player names this room listed.
+        /// </summary>
+        private string RunGuest(string name, string code, string password, out System.Collections.Generic.HashSet<string> seen)
+        {
+            seen = new System.Collections.Generic.HashSet<string>();
+            string host = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Bloodlink.Tests"), Path.Combine("stubs", "Host"));
+            var start = new ProcessStartInfo("dotnet", Path.Combine(host, "Host.dll"))
+            {
+                WorkingDirectory = host,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.Environment["BLOODLINK_STEAM_NAME"] = name;
+            start.Environment["BLOODLINK_STEAM_ID"] = (76561199000000000UL + (ulong)name.Length).ToString();
+            using (Process guest = Process.Start(start))
+            {
+                var output = new System.Text.StringBuilder();
+                guest.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+                guest.BeginOutputReadLine();
+                guest.StandardInput.Write("wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code +
+                    "\nclick PASSWORD\ntype " + password + "\nwait 0.3\nclick JOIN\nwait 5\nscreen\nquit\n");
+                guest.StandardInput.Flush();
+                var clock = Stopwatch.StartNew();
+                while (!guest.HasExited && clock.Elapsed < TimeSpan.FromSeconds(40))
+                {
+                    fixture.Frames(1);
+                    seen.UnionWith(fixture.Plugin.Network.Players.Values.Select(p => p.PlayerName));
+                    Thread.Sleep(16);
+                }
+                if (!guest.HasExited) guest.Kill();
+                guest.WaitForExit();
+                fixture.Frames(10);
+                lock (output) return output.ToString();
+            }
+        }
+    }
+}
