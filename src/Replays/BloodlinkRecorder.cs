@@ -484,6 +484,7 @@ namespace ULTRAKILL.Bloodlink.Replays
             }
             catch (IOException) { }
             catch (JsonException) { }
+            catch (InvalidDataException) { }
             catch (ArgumentException) { }
             return false;
         }
