@@ -10,7 +10,7 @@ namespace Steamworks
     public static class SteamClient
     {
         public static bool IsValid => true;
-        public static SteamId SteamId { get; } = Environment.GetEnvironmentVariable("BLOODLINK_STEAM_ID") is string id && ulong.TryParse(id, out ulong value) && value != 0 ? value : 76561190000000000UL + (ulong)Shared.Pid;
+        public static SteamId SteamId { get; } = Environment.GetEnvironmentVariable("BLOODLINK_STEAM_ID") is string id && ulong.TryParse(id, out ulong value) && value != 0 ? value : 76561197960265728UL + (ulong)Shared.Pid;
         public static string Name { get; } = Environment.GetEnvironmentVariable("BLOODLINK_STEAM_NAME") is string name && name.Length > 0 ? name : "Player" + Shared.Pid;
 
         static SteamClient()

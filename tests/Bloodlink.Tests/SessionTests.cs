@@ -64,6 +64,30 @@ namespace Bloodlink.Tests
             fixture.Press(KeyCode.Escape);
         }
 
+        [Fact]
+        public void ChatSendsALineRunsSlashCommandsLocallyAndDropsABlankLine()
+        {
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("HOST"));
+            Assert.True(fixture.Click("HOST"));
+            fixture.Frames(30);
+            fixture.Press(KeyCode.Escape);
+            foreach (string line in new[] { "hello room", "/help", "   " })
+            {
+                fixture.Press(KeyCode.T);
+                EngineLoop.TypeText(line);
+                fixture.Frames(2);
+                fixture.Press(KeyCode.Return);
+            }
+            string chat = fixture.Screen().Single(text => text.Contains("hello room"));
+            Assert.Contains("/heal | /killall", chat);
+            Assert.Equal(2, chat.Split('\n').Length);
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("HOST"));
+            Assert.True(fixture.Click("CLOSE ROOM"));
+            fixture.Press(KeyCode.Escape);
+        }
+
         /// <summary>
         /// Runs the example host as another user that joins by code, while this plug-in keeps
         /// running frames; returns what the guest printed and the player names this room listed.
