@@ -88,6 +88,25 @@ namespace Bloodlink.Tests
             fixture.Press(KeyCode.Escape);
         }
 
+        [Fact]
+        public void PaletteWritesTheColourOnConfirmAndPutsItBackOnCancel()
+        {
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("OPTIONS"));
+            Assert.True(fixture.Click("COLOR PALETTE"));
+            Assert.True(fixture.Click("#236B9B"));
+            Assert.True(fixture.Click("CONFIRM"));
+            Assert.Contains("PrimaryColor = #236B9B", File.ReadAllText(PluginFixture.ConfigFile));
+
+            Assert.True(fixture.Click("COLOR PALETTE"));
+            Assert.True(fixture.Click("#C99A32"));
+            Assert.True(fixture.Click("CANCEL"));
+            Assert.True(fixture.Click("COLOR PALETTE"));
+            Assert.True(fixture.Click("CONFIRM"));
+            Assert.Contains("PrimaryColor = #236B9B", File.ReadAllText(PluginFixture.ConfigFile));
+            fixture.Press(KeyCode.Escape);
+        }
+
         /// <summary>
         /// Runs the example host as another user that joins by code, while this plug-in keeps
         /// running frames; returns what the guest printed and the player names this room listed.
