@@ -31,7 +31,10 @@ namespace Bloodlink.Tests
             Plugin = manager.AddComponent<BloodlinkPlugin>();
             SceneManager.LoadScene("Main Menu");
             Frames(10);
+            ConfigAfterStart = File.ReadAllText(ConfigFile);
         }
+
+        public string ConfigAfterStart { get; }
 
         public BloodlinkPlugin Plugin { get; }
 

@@ -25,7 +25,7 @@ namespace Bloodlink.Tests
         [Fact]
         public void AwakeWritesTheDefaultBackOverABadStoredColour()
         {
-            Assert.Contains("PrimaryColor = #CC2F3D", File.ReadAllText(PluginFixture.ConfigFile));
+            Assert.Contains("PrimaryColor = #CC2F3D", fixture.ConfigAfterStart);
         }
 
         [Fact]
