@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button.
+// Stand-in for the game (Assembly-CSharp): the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, and a level scene's player, camera and screen target.
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -20,10 +20,36 @@ public static class StandInGame
 
     private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
+        SceneHelper.CurrentScene = scene.name;
         if (scene.name == "Main Menu")
         {
             BuildMainMenu();
         }
+        else if (scene.name.StartsWith("Level "))
+        {
+            BuildLevel();
+        }
+    }
+
+    private static void BuildLevel()
+    {
+        GameObject player = new GameObject("Player");
+        GameObject view = new GameObject("Main Camera");
+        view.transform.SetParent(player.transform, false);
+        view.tag = "MainCamera";
+        CameraController controller = view.AddComponent<CameraController>();
+        controller.cam = view.AddComponent<Camera>();
+        NewMovement movement = player.AddComponent<NewMovement>();
+        movement.cc = controller;
+        movement.hp = 100;
+        GameObject model = new GameObject("Model");
+        model.transform.SetParent(player.transform, false);
+        model.AddComponent<PlayerAnimations>();
+        RenderTexture target = new RenderTexture(1920, 1080, 24, RenderTextureFormat.ARGB32);
+        target.Create();
+        PostProcessV2_Handler post = new GameObject("PostProcessV2_Handler").AddComponent<PostProcessV2_Handler>();
+        post.mainTex = target;
+        post.mainCam = controller.cam;
     }
 
     private static void BuildMainMenu()

@@ -265,6 +265,7 @@ public class SceneHelper : MonoSingleton<SceneHelper>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Coroutine LoadSceneAsync(string sceneName, bool noBlocker)
     {
+        UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(sceneName);
         return default;
     }
 
@@ -276,7 +277,7 @@ public class SceneHelper : MonoSingleton<SceneHelper>
 
     public static string SanitizeLevelPath(string p0)
     {
-        return default;
+        return p0;
     }
 }
 
