@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;

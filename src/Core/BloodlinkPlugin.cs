@@ -13,8 +13,6 @@ using UnityEngine.Rendering;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityEngine.InputSystem.LowLevel;
-using UnityEngine.InputSystem.Users;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using Newtonsoft.Json.Linq;
 using ULTRAKILL.Bloodlink.Levels;

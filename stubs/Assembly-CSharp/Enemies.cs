@@ -272,11 +272,6 @@ public class EnemyTarget
         get { return default; }
     }
 
-    public bool isValid
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return default; }
-    }
 }
 
 public enum EnemyType

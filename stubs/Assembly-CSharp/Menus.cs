@@ -235,11 +235,6 @@ public class PrefsManager : MonoSingleton<PrefsManager>
         return default;
     }
 
-    public string PrefsPath
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return default; }
-    }
 }
 
 public class PreviousMissionSaver : MonoSingleton<PreviousMissionSaver>

@@ -53,7 +53,6 @@ namespace UnityEngine
         internal float time;
 
         public int fullPathHash => hash;
-        public int shortNameHash => hash;
         public float normalizedTime => time;
         public float length => 1f;
         public bool loop => false;

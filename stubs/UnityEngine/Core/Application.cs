@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Game_Data");
         public static string persistentDataPath => Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "persistent")).FullName;
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static string version => "1.0";
         public static bool isFocused => true;
         public static bool isPlaying => true;
@@ -49,12 +48,7 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        public static void SetInt(string key, int value) => Values[key] = value;
         public static void SetFloat(string key, float value) => Values[key] = value;
-        public static void SetString(string key, string value) => Values[key] = value ?? "";
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static void Save()
         {
@@ -76,7 +70,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
     }
 

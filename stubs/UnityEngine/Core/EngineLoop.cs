@@ -72,7 +72,6 @@ namespace UnityEngine
                 }
                 Time.fixedTimeValue += Time.fixedDeltaTime;
                 Time.inFixedStep = true;
-                ResumeCoroutines(c => c.wait is WaitForFixedUpdate);
                 CallAll("FixedUpdate");
                 Time.inFixedStep = false;
             }
@@ -82,7 +81,6 @@ namespace UnityEngine
             RunInvokes();
             CallAll("LateUpdate");
             RunGui();
-            ResumeCoroutines(c => c.wait is WaitForEndOfFrame);
             coroutines.RemoveAll(c => c.done);
             foreach (KeyValuePair<Object, double> pair in destroyQueue.ToArray())
             {
@@ -311,8 +309,6 @@ namespace UnityEngine
                 case WaitForSeconds _: return Time.timeValue >= co.resumeAt;
                 case Coroutine other: return other.done;
                 case AsyncOperation operation: return operation.isDone;
-                case WaitForEndOfFrame _: return false;
-                case WaitForFixedUpdate _: return false;
                 default: return true;
             }
         }
@@ -404,7 +400,6 @@ namespace UnityEngine
         public static float time => (float)timeValue;
         public static float unscaledTime => (float)unscaledTimeValue;
         public static float realtimeSinceStartup => (float)unscaledTimeValue;
-        public static float fixedTime => (float)fixedTimeValue;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static int frameCount { get; private set; }

@@ -26,8 +26,6 @@ namespace UnityEngine
         public int button { get; set; }
         public bool shift { get; set; }
         public bool control { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public void Use() => type = EventType.Used;
     }
 
@@ -39,7 +37,6 @@ namespace UnityEngine
         public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
     }
 
     public class GUIStyleState
@@ -101,12 +98,6 @@ namespace UnityEngine
             return new Vector2((content?.text?.Length ?? 0) * size * 0.55f, size * 1.3f);
         }
 
-        public float CalcHeight(GUIContent content, float width)
-        {
-            Vector2 size = CalcSize(content);
-            return wordWrap && width > 0f ? size.y * Mathf.Max(1, Mathf.CeilToInt(size.x / width)) : size.y;
-        }
-
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => GUIState.Record(content?.text);
         public void Draw(Rect position, GUIContent content, int controlID, bool on) => GUIState.Record(content?.text);
 
@@ -119,7 +110,6 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb", fixedWidth = 12f };
     }
@@ -134,18 +124,12 @@ namespace UnityEngine
     internal static class GUIState
     {
         private static List<string> recording;
-        private static List<string> fieldNames = new List<string>();
-        private static List<string> lastFieldNames = new List<string>();
-        internal static string nextControlName;
-        internal static string focusedName;
         internal static int controlId;
-        internal static Rect lastRect;
 
         internal static void BeginPass(List<string> recorded)
         {
             recording = recorded;
             controlId = 0;
-            fieldNames = new List<string>();
         }
 
         internal static void BeginBehaviour()
@@ -158,7 +142,6 @@ namespace UnityEngine
         internal static void EndPass()
         {
             recording = null;
-            lastFieldNames = fieldNames;
         }
 
         internal static void Record(string text)
@@ -175,42 +158,14 @@ namespace UnityEngine
             return true;
         }
 
-        internal static string Field(string text, int maxLength, char mask)
-        {
-            text = text ?? "";
-            string controlName = nextControlName;
-            nextControlName = null;
-            int index = fieldNames.Count;
-            fieldNames.Add(controlName);
-            bool focused = focusedName != null && lastFieldNames.Contains(focusedName) ? controlName == focusedName : index == lastFieldNames.Count - 1;
-            Event e = Event.current;
-            if (focused && GUI.enabled && e != null && e.type == EventType.KeyDown)
-            {
-                if (e.keyCode == KeyCode.Backspace && text.Length > 0)
-                {
-                    text = text.Substring(0, text.Length - 1);
-                    e.Use();
-                }
-                else if (e.character != '\0' && !char.IsControl(e.character) && (maxLength <= 0 || text.Length < maxLength))
-                {
-                    text += e.character;
-                    e.Use();
-                }
-            }
-            Record(mask == '\0' ? text : new string(mask, text.Length));
-            return text;
-        }
-
         internal static Rect Layout(float width, float height, GUILayoutOption[] options)
         {
             foreach (GUILayoutOption option in options ?? new GUILayoutOption[0])
             {
                 if (option.kind == "width") width = option.value;
                 else if (option.kind == "height") height = option.value;
-                else if (option.kind == "minheight") height = Mathf.Max(height, option.value);
             }
-            lastRect = new Rect(0f, 0f, width, height);
-            return lastRect;
+            return new Rect(0f, 0f, width, height);
         }
     }
 
@@ -235,16 +190,12 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-        public static void SetNextControlName(string name) => GUIState.nextControlName = name;
-        public static void FocusControl(string name) => GUIState.focusedName = name;
-        public static string GetNameOfFocusedControl() => GUIState.focusedName ?? "";
     }
 
     public class GUILayout
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minheight", minHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandwidth", expand ? 1f : 0f);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandheight", expand ? 1f : 0f);
         public static void BeginArea(Rect screenRect) { }
@@ -254,9 +205,6 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static void EndScrollView() { }
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] options) => GUIState.Record(text);
@@ -264,20 +212,8 @@ namespace UnityEngine
         public static void Label(Texture image, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => GUIState.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUIState.Clicked(text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIState.Clicked(text) ? !value : value;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUIState.Field(text, maxLength, '\0');
-        public static string PasswordField(string password, char maskChar, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUIState.Field(password, maxLength, maskChar);
 
-        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options)
-        {
-            int clicked = selected;
-            for (int i = 0; i < texts.Length; i++)
-            {
-                if (GUIState.Clicked(texts[i])) clicked = i;
-            }
-            return clicked;
-        }
     }
 
     public class GUILayoutUtility
@@ -289,14 +225,11 @@ namespace UnityEngine
         }
 
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUIState.Layout(width, height, options);
-        public static Rect GetLastRect() => GUIState.lastRect;
     }
 
     public class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = "";
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
         public static int GetControlID(FocusType focus) => ++GUIState.controlId;
         public static int GetControlID(FocusType focus, Rect position) => ++GUIState.controlId;
     }

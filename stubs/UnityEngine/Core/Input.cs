@@ -13,7 +13,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => EngineLoop.keysUp.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => 0f;
         public static float GetAxisRaw(string axisName) => 0f;
         public static string inputString => EngineLoop.typed;
         public static bool anyKey => EngineLoop.keys.Count > 0 || EngineLoop.typed.Length > 0;

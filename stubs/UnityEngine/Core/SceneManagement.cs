@@ -18,7 +18,6 @@ namespace UnityEngine.SceneManagement
         public string name { get => SceneManager.Data(sceneHandle)?.Name; set { SceneManager.SceneData data = SceneManager.Data(sceneHandle); if (data != null) data.Name = value; } }
         public bool isLoaded => SceneManager.Data(sceneHandle)?.Loaded ?? false;
         public int buildIndex => SceneManager.Data(sceneHandle)?.BuildIndex ?? -1;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => SceneManager.Data(sceneHandle)?.Valid ?? false;
 
         public GameObject[] GetRootGameObjects()

@@ -18,7 +18,6 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => 0;
         public string GetPersistentMethodName(int index) => null;
         public Object GetPersistentTarget(int index) => null;
-        public void RemoveAllListeners() => listeners.Clear();
     }
 
     [Serializable]

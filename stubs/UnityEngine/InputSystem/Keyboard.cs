@@ -84,7 +84,6 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
-        public ButtonControl rightButton { get; } = new ButtonControl();
         public Vector2Control scroll { get; } = new Vector2Control();
     }
 }

@@ -68,18 +68,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => layerName != null && layers.TryGetValue(layerName, out int layer) ? layer : -1;
 
-        public static string LayerToName(int layer)
-        {
-            foreach (KeyValuePair<string, int> entry in layers)
-            {
-                if (entry.Value == layer)
-                {
-                    return entry.Key;
-                }
-            }
-            return string.Empty;
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

@@ -16,10 +16,6 @@ namespace UnityEngine.UI
         {
         }
 
-        public virtual void SetVerticesDirty()
-        {
-        }
-
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
@@ -71,9 +67,6 @@ namespace UnityEngine.UI
         private readonly List<Color32> colors = new List<Color32>();
         private readonly List<Vector2> uvs = new List<Vector2>();
         private readonly List<int> indices = new List<int>();
-
-        public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear()
         {
