@@ -485,7 +485,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // to an object.
             if (!network.IsHost || !CheckpointCoordinator.TryGetCurrentCheckpoint(sceneName, out string path)) return;
             network.SendToPlayer(playerId, MessageType.CheckpointEvent,
-                CheckpointEventCodec.Encode(CheckpointEventKind.Current, path,
+                CheckpointEventCodec.Encode(CheckpointEventKind.Commit, path,
                     CheckpointCoordinator.FindByStablePath(path)?.transform.position));
         }
 

@@ -28,7 +28,7 @@ namespace ULTRAKILL.Bloodlink.Networking
     /// <summary>
     /// Byte codes start at 1; 0 is no event.
     /// </summary>
-    public enum CheckpointEventKind : byte { Request = 1, Commit = 2, Current = Commit }
+    public enum CheckpointEventKind : byte { Request = 1, Commit = 2 }
 
     /// <summary>
     /// Byte codes start at 1; 0 is no action.
