@@ -235,6 +235,11 @@ public class PrefsManager : MonoSingleton<PrefsManager>
         return default;
     }
 
+    public string PrefsPath
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get { return default; }
+    }
 }
 
 public class PreviousMissionSaver : MonoSingleton<PreviousMissionSaver>

@@ -26,14 +26,26 @@ namespace Bloodlink.Tests
         {
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(ConfigFile, "[Appearance]\nPrimaryColor = not-a-colour\n");
-            StandInGame.Install();
-            var manager = new GameObject("BepInEx_Manager");
-            Plugin = manager.AddComponent<BloodlinkPlugin>();
-            SceneManager.LoadScene("Main Menu");
-            Frames(10);
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                StandInGame.Install();
+                var manager = new GameObject("BepInEx_Manager");
+                Plugin = manager.AddComponent<BloodlinkPlugin>();
+                SceneManager.LoadScene("Main Menu");
+                Frames(10);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            StartupLog = log.ToString();
             ConfigAfterStart = File.ReadAllText(ConfigFile);
         }
 
+        public string StartupLog { get; }
         public string ConfigAfterStart { get; }
 
         public BloodlinkPlugin Plugin { get; }

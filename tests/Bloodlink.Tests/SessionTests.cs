@@ -23,6 +23,14 @@ namespace Bloodlink.Tests
         }
 
         [Fact]
+        public void StartAppliesEveryPatchAndInstallsTheMenuButton()
+        {
+            Assert.Contains("Bloodlink startup: Harmony patches applied.", fixture.StartupLog);
+            Assert.Contains("Native BLOODLINK button installed", fixture.StartupLog);
+            Assert.DoesNotContain("Exception", fixture.StartupLog);
+        }
+
+        [Fact]
         public void AwakeWritesTheDefaultBackOverABadStoredColour()
         {
             Assert.Contains("PrimaryColor = #CC2F3D", fixture.ConfigAfterStart);
