@@ -221,7 +221,7 @@ public class NewMovement : MonoSingleton<NewMovement>
     public float safeExplosionLaunchCooldown;
     public int sameCheckpointRestarts;
     public bool sliding;
-    public List<Water> touchingWaters;
+    public List<Water> touchingWaters = new List<Water>();
     public float walkSpeed;
 
     public void ActivatePlayer()
