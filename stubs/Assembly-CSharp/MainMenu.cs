@@ -41,6 +41,7 @@ public static class StandInGame
         controller.cam = view.AddComponent<Camera>();
         NewMovement movement = player.AddComponent<NewMovement>();
         movement.cc = controller;
+        movement.rb = player.AddComponent<Rigidbody>();
         movement.hp = 100;
         GameObject model = new GameObject("Model");
         model.transform.SetParent(player.transform, false);
