@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Bloodlink.Tests
@@ -70,6 +71,29 @@ namespace Bloodlink.Tests
             Assert.True(fixture.Click("CLOSE ROOM"));
             Assert.False(fixture.Plugin.Network.IsRunning);
             fixture.Press(KeyCode.Escape);
+        }
+
+        [Fact]
+        public void StartLoadsTheLevelBehindTheReadinessBarrierAndReadyReleasesIt()
+        {
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("HOST"));
+            Assert.True(fixture.Click("HOST"));
+            fixture.Frames(30);
+            Assert.True(fixture.Click("START"));
+            fixture.Frames(120);
+            Assert.Equal("Level 0-S", SceneManager.GetActiveScene().name);
+            Assert.Contains(fixture.Screen(), text => text.Contains("PLAYERS READY  0 / 1"));
+            Assert.True(fixture.Click("READY"));
+            fixture.Frames(60);
+            Assert.DoesNotContain(fixture.Screen(), text => text.Contains("PLAYERS READY"));
+
+            fixture.Press(KeyCode.F7);
+            Assert.True(fixture.Click("HOST"));
+            Assert.True(fixture.Click("CLOSE ROOM"));
+            fixture.Press(KeyCode.Escape);
+            SceneManager.LoadScene("Main Menu");
+            fixture.Frames(10);
         }
 
         [Fact]
