@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using BepInEx;
 using TMPro;
 using ULTRAKILL.Bloodlink.Core;
@@ -26,29 +29,21 @@ namespace Bloodlink.Tests
         {
             Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllText(ConfigFile, "[Appearance]\nPrimaryColor = not-a-colour\n");
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
+            StartupLog = Logged(() =>
             {
                 StandInGame.Install();
                 var manager = new GameObject("BepInEx_Manager");
                 Plugin = manager.AddComponent<BloodlinkPlugin>();
                 SceneManager.LoadScene("Main Menu");
                 Frames(10);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            StartupLog = log.ToString();
+            });
             ConfigAfterStart = File.ReadAllText(ConfigFile);
         }
 
         public string StartupLog { get; }
         public string ConfigAfterStart { get; }
 
-        public BloodlinkPlugin Plugin { get; }
+        public BloodlinkPlugin Plugin { get; private set; }
 
         public void Frames(int count)
         {
@@ -69,6 +64,81 @@ namespace Bloodlink.Tests
             else target.Select();
             Frames(2);
             return true;
+        }
+
+        /// <summary>Hosts a room without a password from the panel; returns its code. The panel stays on the HOST page.</summary>
+        public string HostRoom()
+        {
+            Press(KeyCode.F7);
+            Assert.True(Click("HOST"));
+            // The password field keeps what an earlier room used; this room has none.
+            Assert.True(Click("PASSWORD") || Click(Screen().First(text => text.Length > 0 && text.Trim('*').Length == 0)));
+            EngineLoop.TypeText(new string('\b', 32));
+            Frames(2);
+            Assert.True(Click("HOST"));
+            Frames(30);
+            Assert.True(Plugin.Network.IsHost);
+            var screen = Screen();
+            return screen[screen.IndexOf("ROOM CODE") + 1];
+        }
+
+        /// <summary>Closes the room from the HOST page and the panel.</summary>
+        public void CloseRoom()
+        {
+            Assert.True(Click("CLOSE ROOM"));
+            Assert.False(Plugin.Network.IsRunning);
+            Press(KeyCode.Escape);
+        }
+
+        /// <summary>Runs frames in real time until the condition holds or the seconds pass.</summary>
+        public bool Until(Func<bool> condition, int seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed > TimeSpan.FromSeconds(seconds)) return false;
+                Frames(1);
+                Thread.Sleep(16);
+            }
+            return true;
+        }
+
+        /// <summary>What the plug-in and the engine print while the action runs.</summary>
+        public static string Logged(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
+        /// <summary>Starts the example host as another Steam user reading the given commands.</summary>
+        public static Process StartOtherUser(string name, string commands, StringBuilder output)
+        {
+            string host = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Bloodlink.Tests"), Path.Combine("stubs", "Host"));
+            var start = new ProcessStartInfo("dotnet", Path.Combine(host, "Host.dll"))
+            {
+                WorkingDirectory = host,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            start.Environment["BLOODLINK_STEAM_NAME"] = name;
+            start.Environment["BLOODLINK_STEAM_ID"] = (76561199100000000UL + (ulong)name.Length).ToString();
+            Process process = Process.Start(start);
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.StandardInput.Write(commands);
+            process.StandardInput.Flush();
+            return process;
         }
 
         public List<string> Screen()

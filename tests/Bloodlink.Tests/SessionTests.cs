@@ -1,8 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -76,10 +77,7 @@ namespace Bloodlink.Tests
         [Fact]
         public void StartLoadsTheLevelBehindTheReadinessBarrierAndReadyReleasesIt()
         {
-            fixture.Press(KeyCode.F7);
-            Assert.True(fixture.Click("HOST"));
-            Assert.True(fixture.Click("HOST"));
-            fixture.Frames(30);
+            fixture.HostRoom();
             Assert.True(fixture.Click("START"));
             fixture.Frames(120);
             Assert.Equal("Level 0-S", SceneManager.GetActiveScene().name);
@@ -99,10 +97,7 @@ namespace Bloodlink.Tests
         [Fact]
         public void ChatSendsALineRunsSlashCommandsLocallyAndDropsABlankLine()
         {
-            fixture.Press(KeyCode.F7);
-            Assert.True(fixture.Click("HOST"));
-            Assert.True(fixture.Click("HOST"));
-            fixture.Frames(30);
+            fixture.HostRoom();
             fixture.Press(KeyCode.Escape);
             foreach (string line in new[] { "hello room", "/help", "   " })
             {
@@ -143,39 +138,19 @@ namespace Bloodlink.Tests
         /// Runs the example host as another user that joins by code, while this plug-in keeps
         /// running frames; returns what the guest printed and the player names this room listed.
         /// </summary>
-        private string RunGuest(string name, string code, string password, out System.Collections.Generic.HashSet<string> seen)
+        private string RunGuest(string name, string code, string password, out HashSet<string> seen)
         {
-            seen = new System.Collections.Generic.HashSet<string>();
-            string host = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Bloodlink.Tests"), Path.Combine("stubs", "Host"));
-            var start = new ProcessStartInfo("dotnet", Path.Combine(host, "Host.dll"))
+            var output = new StringBuilder();
+            var names = new HashSet<string>();
+            using (Process guest = PluginFixture.StartOtherUser(name, "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code +
+                "\nclick PASSWORD\ntype " + password + "\nwait 0.3\nclick JOIN\nwait 5\nscreen\nquit\n", output))
             {
-                WorkingDirectory = host,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false
-            };
-            start.Environment["BLOODLINK_STEAM_NAME"] = name;
-            start.Environment["BLOODLINK_STEAM_ID"] = (76561199000000000UL + (ulong)name.Length).ToString();
-            using (Process guest = Process.Start(start))
-            {
-                var output = new System.Text.StringBuilder();
-                guest.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-                guest.BeginOutputReadLine();
-                guest.StandardInput.Write("wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code +
-                    "\nclick PASSWORD\ntype " + password + "\nwait 0.3\nclick JOIN\nwait 5\nscreen\nquit\n");
-                guest.StandardInput.Flush();
-                var clock = Stopwatch.StartNew();
-                while (!guest.HasExited && clock.Elapsed < TimeSpan.FromSeconds(40))
-                {
-                    fixture.Frames(1);
-                    seen.UnionWith(fixture.Plugin.Network.Players.Values.Select(p => p.PlayerName));
-                    Thread.Sleep(16);
-                }
-                if (!guest.HasExited) guest.Kill();
+                if (!fixture.Until(() => { names.UnionWith(fixture.Plugin.Network.Players.Values.Select(p => p.PlayerName)); return guest.HasExited; }, 40)) guest.Kill();
                 guest.WaitForExit();
-                fixture.Frames(10);
-                lock (output) return output.ToString();
             }
+            fixture.Frames(10);
+            seen = names;
+            lock (output) return output.ToString();
         }
     }
 }
