@@ -1,6 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ULTRAKILL.Bloodlink.UI;
 
 namespace ULTRAKILL.Bloodlink.Core
 {
@@ -28,7 +29,7 @@ namespace ULTRAKILL.Bloodlink.Core
             paletteLightBackup = lightColorText;
             appearancePaletteEditing = true;
             TMP_Text editing = TerminalLabel(panel, "", 24f, 396f, 472f, 26f, 18f);
-            void ShowPart() => editing.text = "EDITANDO: " + AppearancePaletteParts[Mathf.Clamp(appearanceColorPart, 0, 2)];
+            void ShowPart() => editing.text = BloodlinkLocalization.Text("EDITING: ") + AppearancePaletteParts[Mathf.Clamp(appearanceColorPart, 0, 2)];
             ShowPart();
             for (int index = 0; index < AppearancePaletteParts.Length; index++)
             {

@@ -55,7 +55,7 @@ namespace ULTRAKILL.Bloodlink.Core
                         !string.IsNullOrEmpty(current.session) && info.session == current.session)
                         result.Add(new ReplaySegment { Directory = candidate, Info = info });
                 }
-                catch (IOException) { } catch (ArgumentException) { }
+                catch (IOException) { } catch (ArgumentException) { } catch (Newtonsoft.Json.JsonException) { }
             }
             // Dates are ordered as raw strings. Start offsets are then accumulated in that order,
             // so each segment's Start is the sum of the earlier durations.

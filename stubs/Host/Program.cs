@@ -80,7 +80,7 @@ public static class Program
 
     private static void Click(string text)
     {
-        Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Replace("\n", " | ").Trim(), text, StringComparison.OrdinalIgnoreCase)));
+        Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l?.Replace("\n", " | ").Trim(), text, StringComparison.OrdinalIgnoreCase)));
         if (target is Button button) button.onClick.Invoke();
         else if (target != null) target.Select();
         else EngineLoop.ClickGui(text);

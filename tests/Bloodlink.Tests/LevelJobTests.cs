@@ -103,9 +103,13 @@ namespace Bloodlink.Tests
             Assert.Contains("BLOODLINK // RECORDING REPLAY // F8: STOP", fixture.Screen());
             fixture.Press(KeyCode.F8);
             string[] made = Directory.GetDirectories(folder).Except(before).ToArray();
+            string damaged = Path.Combine(folder, "damaged");
             try
             {
                 Assert.True(fixture.Until(() => File.Exists(Path.Combine(made.Single(), "frames.blr.ready")), 10));
+                // A recording whose info.json is cut in half is skipped; the good one is still listed.
+                string json = File.ReadAllText(Path.Combine(made.Single(), "info.json"));
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(damaged).FullName, "info.json"), json.Substring(0, json.Length / 2));
                 LeaveLevel();
                 fixture.Press(KeyCode.F7);
                 Assert.True(fixture.Click("REPLAYS"));
@@ -119,6 +123,7 @@ namespace Bloodlink.Tests
                 fixture.Until(() => !fixture.Screen().Contains("BLOODLINK // REPLAY"), 10);
                 fixture.Frames(10);
                 foreach (string replay in made) Directory.Delete(replay, true);
+                if (Directory.Exists(damaged)) Directory.Delete(damaged, true);
             }
         }
 

@@ -58,7 +58,7 @@ namespace Bloodlink.Tests
 
         public bool Click(string text)
         {
-            Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Trim(), text, StringComparison.OrdinalIgnoreCase)));
+            Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l?.Trim(), text, StringComparison.OrdinalIgnoreCase)));
             if (target == null) return false;
             if (target is Button button) button.onClick.Invoke();
             else target.Select();
