@@ -209,7 +209,7 @@ namespace Steamworks
         internal long Received;
         internal Action Accepted;
         internal bool IsAccepted;
-        private bool closed;
+        private bool closed, closedHere;
         private readonly TcpClient client;
         private readonly Action<Link, byte, byte[]> frame;
         private readonly Action<Link> end;
@@ -250,10 +250,11 @@ namespace Steamworks
             return count;
         }
 
-        // Hands the message to the callback in unmanaged memory that is freed after the call.
+        // Hands the message to the callback in unmanaged memory that is freed after the call. Messages that arrived
+        // before the other side closed are still delivered; none are after this side closed.
         internal static void Deliver(Link link, byte[] payload, Action<IntPtr, int> call)
         {
-            if (link.closed)
+            if (link.closedHere)
             {
                 return;
             }
@@ -311,7 +312,7 @@ namespace Steamworks
             Send(Bye, Array.Empty<byte>());
             lock (this)
             {
-                closed = true;
+                closed = closedHere = true;
             }
             open.TryRemove(Id, out _);
             try

@@ -1,11 +1,58 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
 using ULTRAKILL.Bloodlink.Voice;
 using Xunit;
 
 namespace Bloodlink.Tests
 {
+    [Collection("Plugin")]
     public class VoiceTests
     {
+        private readonly PluginFixture fixture;
+
+        public VoiceTests(PluginFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        [Fact]
+        public void AGuestHoldingPushToTalkIsHeardInTheRoom()
+        {
+            string code = fixture.HostRoom();
+            // One second of a 440 Hz tone, 16-bit mono at 16000 Hz, as the guest's microphone.
+            string wav = Path.Combine(Path.GetTempPath(), "bloodlink-voice-test.wav");
+            var writer = new BinaryWriter(File.Create(wav));
+            writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+            writer.Write(36 + 32000);
+            writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(16000); writer.Write(32000); writer.Write((short)2); writer.Write((short)16);
+            writer.Write(Encoding.ASCII.GetBytes("data"));
+            writer.Write(32000);
+            for (int i = 0; i < 16000; i++) writer.Write((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 16000)));
+            writer.Dispose();
+
+            var output = new StringBuilder();
+            bool speaking = false;
+            string log = PluginFixture.Logged(() =>
+            {
+                Environment.SetEnvironmentVariable("BLOODLINK_STEAM_MICROPHONE", wav);
+                using (Process guest = PluginFixture.StartOtherUser("Speaker", "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code +
+                    "\nwait 0.3\nclick JOIN\nwait 4\nkey V\nwait 1\nquit\n", output))
+                {
+                    Environment.SetEnvironmentVariable("BLOODLINK_STEAM_MICROPHONE", null);
+                    if (!fixture.Until(() => { speaking |= fixture.Plugin.Network.Players.Keys.Any(id => id != 1 && fixture.Plugin.IsVoicePlayerSpeaking(id)); return guest.HasExited; }, 40)) guest.Kill();
+                    guest.WaitForExit();
+                }
+            });
+            lock (output) Assert.Contains("Voice: first outgoing frame sent", output.ToString());
+            Assert.Contains("Voice: receiving player 2", log);
+            Assert.True(speaking);
+            fixture.CloseRoom();
+        }
+
         private static short[] Decode(params byte[] block)
         {
             var output = new MemoryStream();

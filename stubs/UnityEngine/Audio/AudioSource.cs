@@ -1,5 +1,7 @@
-// Stand-in for the game engine (UnityEngine audio module): sources and filters holding their settings (nothing is heard), clips, and no microphone.
+// Stand-in for the game engine (UnityEngine audio module): sources and filters holding their settings, clips, and no microphone.
+// A playing source pulls its streamed clip's reader as the engine's audio thread does (nothing is heard).
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine.Audio;
 
@@ -24,7 +26,7 @@ namespace UnityEngine
     {
         public delegate void PCMReaderCallback(float[] data);
 
-        private PCMReaderCallback reader;
+        internal PCMReaderCallback reader;
 
         public int samples { get; private set; }
         public int channels { get; private set; }
@@ -40,6 +42,9 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
+        private static readonly List<AudioSource> streaming = new List<AudioSource>();
+        private double due;
+
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -60,12 +65,35 @@ namespace UnityEngine
         public void Play()
         {
             isPlaying = clip != null;
+            Stream();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Play(ulong delay)
         {
             isPlaying = clip != null;
+            Stream();
+        }
+
+        private void Stream()
+        {
+            if (clip?.reader != null && !streaming.Contains(this)) streaming.Add(this);
+        }
+
+        // Called by the frame loop: each playing streamed clip's reader gives the frame's samples at the clip's rate,
+        // scaled by the source's volume.
+        internal static void Pull(float seconds)
+        {
+            streaming.RemoveAll(source => source.destroyed);
+            foreach (AudioSource source in streaming.ToArray())
+            {
+                if (!source.isPlaying || !source.isActiveAndEnabled || source.clip?.reader == null) continue;
+                source.due += seconds * source.clip.frequency;
+                float[] data = new float[(int)source.due * source.clip.channels];
+                source.due -= (int)source.due;
+                source.clip.reader(data);
+                for (int i = 0; i < data.Length; i++) data[i] *= source.volume;
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -77,6 +77,7 @@ namespace UnityEngine
             }
             CallAll("Update");
             FrameContext.Main.Pump();
+            AudioSource.Pull(Time.unscaledDeltaTime);
             ResumeCoroutines(Ready);
             RunInvokes();
             CallAll("LateUpdate");
@@ -99,6 +100,8 @@ namespace UnityEngine
 
         internal static Component CreateComponent(GameObject owner, Type type)
         {
+            // Components are made on the main thread, which has the engine's context before the first frame too.
+            if (System.Threading.SynchronizationContext.Current != FrameContext.Main) System.Threading.SynchronizationContext.SetSynchronizationContext(FrameContext.Main);
             Component.pendingOwner = owner;
             Component component;
             try
