@@ -220,7 +220,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 if(network.IsRunning || steamStartPending || steamSearchPending) { status="Leave the current room before accepting another invitation."; continue; }
                 var invite = new DiscoveredLobby { SteamLobbyId = lobby.Id.ToString(), RequiresPassword = lobby.GetData("password") == "1" };
                 SetPanelVisible(true);
-                if (invite.RequiresPassword) ShowPasswordModal(invite); else { password = ""; JoinSteamRoom(invite); }
+                if (invite.RequiresPassword) { ShowTerminalScreen(1); ShowPasswordModal(invite); } else { password = ""; JoinSteamRoom(invite); }
             }
             if (pendingHostScreenAfterJoin && network.IsConnected && !network.IsHost) { pendingHostScreenAfterJoin=false; if(showPanel) ShowTerminalScreen(0); }
             if(steamRuntime == null) return;
