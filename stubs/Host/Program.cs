@@ -83,7 +83,13 @@ public static class Program
         Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Replace("\n", " | ").Trim(), text, StringComparison.OrdinalIgnoreCase)));
         if (target is Button button) button.onClick.Invoke();
         else if (target != null) target.Select();
-        else EngineLoop.ClickGui(text);
+        else
+        {
+            EngineLoop.ClickGui(text);
+            // A control drawn with that text is also clicked by the mouse: pointer on its centre (the mouse counts y up from the bottom), pressed, released the frame after.
+            (string Text, Rect Rect) drawn = EngineLoop.GuiControls.LastOrDefault(c => string.Equals(c.Text.Replace("\n", " | ").Trim(), text, StringComparison.OrdinalIgnoreCase));
+            if (drawn.Text != null) EngineLoop.PressMouse(new Vector2(drawn.Rect.center.x, UnityEngine.Screen.height - drawn.Rect.center.y));
+        }
     }
 
     private static void Type(string text)
@@ -102,6 +108,7 @@ public static class Program
         shown.AddRange(EngineLoop.GuiText);
         Console.WriteLine("[Host] --- screen ---");
         foreach (string text in shown.Where(t => !string.IsNullOrWhiteSpace(t))) Console.WriteLine("[Host] " + text.Replace("\n", " | "));
+        if (!string.IsNullOrEmpty(GUIUtility.systemCopyBuffer)) Console.WriteLine("[Host] clipboard: " + GUIUtility.systemCopyBuffer);
         Console.WriteLine("[Host] --------------");
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine): the frame loop the host drives (messages, coroutines, Destroy, one-frame input, IMGUI passes) and Time.
+// Stand-in for the game engine (UnityEngine): the frame loop the host drives (messages, coroutines, Destroy, one-frame input, the mouse pointer, IMGUI passes) and Time.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,8 +18,10 @@ namespace UnityEngine
         internal static readonly List<DelayedCall> invokes = new List<DelayedCall>();
         internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> keysUp = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> keysLastFrame = new HashSet<KeyCode>();
         internal static string typed = "";
         internal static string clickText;
+        internal static Vector2 pointer;
         internal static bool inFrame;
         private static readonly object inputLock = new object();
         private static readonly HashSet<KeyCode> pendingKeys = new HashSet<KeyCode>();
@@ -27,12 +29,16 @@ namespace UnityEngine
         private static string pendingClick;
         private static readonly List<KeyValuePair<Object, double>> destroyQueue = new List<KeyValuePair<Object, double>>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        private static IReadOnlyList<string> guiText = new List<string>();
+        private static List<(string Text, Rect Rect)> guiControls = new List<(string Text, Rect Rect)>();
         private static long lastSequence;
 
-        public static IReadOnlyList<string> GuiText => guiText;
+        public static IReadOnlyList<string> GuiText => guiControls.Select(c => c.Text).ToList();
+        /// <summary>The text of each control the last OnGUI pass drew, with its rect on screen (GUI coordinates: y down from the top left).</summary>
+        public static IReadOnlyList<(string Text, Rect Rect)> GuiControls => guiControls;
 
         public static void PressKey(KeyCode key) { lock (inputLock) pendingKeys.Add(key); }
+        /// <summary>Moves the mouse pointer to the screen position (y up from the bottom left) and presses the left button for one frame; it is released the frame after.</summary>
+        public static void PressMouse(Vector2 position) { lock (inputLock) { pointer = position; pendingKeys.Add(KeyCode.Mouse0); } }
         public static void TypeText(string text) { lock (inputLock) pendingTyped += text; }
         public static void ClickGui(string text) { lock (inputLock) pendingClick = text; }
 
@@ -41,7 +47,7 @@ namespace UnityEngine
             if (System.Threading.SynchronizationContext.Current != FrameContext.Main) System.Threading.SynchronizationContext.SetSynchronizationContext(FrameContext.Main);
             inFrame = true;
             keysUp.Clear();
-            keysUp.UnionWith(keys);
+            keysUp.UnionWith(keysLastFrame);
             keys.Clear();
             lock (inputLock)
             {
@@ -89,6 +95,8 @@ namespace UnityEngine
                 DestroyNow(pair.Key);
             }
             SceneManager.RunQueued(false);
+            keysLastFrame.Clear();
+            keysLastFrame.UnionWith(keys);
             keys.Clear();
             typed = "";
             clickText = null;
@@ -343,26 +351,28 @@ namespace UnityEngine
 
         private static void RunGui()
         {
-            var recorded = new List<string>();
+            var recorded = new List<(string Text, Rect Rect)>();
             if (behaviours.Exists(b => b.started && b.live && FindMethod(b.GetType(), "OnGUI") != null))
             {
+                var mouse = new Vector2(pointer.x, Screen.height - pointer.y);
                 GuiPass(new Event { type = EventType.Layout }, null);
-                foreach (KeyCode key in keys) GuiPass(new Event { type = EventType.KeyDown, keyCode = key }, null);
+                foreach (KeyCode key in keys) GuiPass(key == KeyCode.Mouse0 ? new Event { type = EventType.MouseDown, mousePosition = mouse } : new Event { type = EventType.KeyDown, keyCode = key }, null);
+                if (keysUp.Contains(KeyCode.Mouse0)) GuiPass(new Event { type = EventType.MouseUp, mousePosition = mouse }, null);
                 foreach (char c in typed) GuiPass(new Event { type = EventType.KeyDown, character = c }, null);
                 if (clickText != null) GuiPass(new Event { type = EventType.MouseUp, mousePosition = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f) }, null);
                 GuiPass(new Event { type = EventType.Repaint }, recorded);
             }
-            guiText = recorded;
+            guiControls = recorded;
         }
 
-        private static void GuiPass(Event e, List<string> recorded)
+        private static void GuiPass(Event e, List<(string, Rect)> recorded)
         {
-            GUIState.BeginPass(recorded);
+            GUIState.BeginPass(recorded, e.type == EventType.Layout);
             Event.current = e;
             foreach (MonoBehaviour b in behaviours.ToArray())
             {
                 if (!b.started || !b.live || b.destroyed) continue;
-                GUIState.BeginBehaviour();
+                GUIState.BeginBehaviour(b);
                 Send(b, "OnGUI");
             }
             Event.current = null;

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine.InputSystem): keyboard and mouse devices that read the legacy input state.
+// Stand-in for the game engine (UnityEngine.InputSystem): keyboard and mouse devices that read the legacy input state and the frame loop's pointer.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -76,14 +76,14 @@ namespace UnityEngine.InputSystem
 
     public class Pointer : InputDevice
     {
-        public Vector2Control position { get; } = new Vector2Control();
+        public Vector2Control position { get; } = new Vector2Control(() => EngineLoop.pointer);
         public Vector2Control delta { get; } = new Vector2Control();
     }
 
     public class Mouse : Pointer
     {
         public static Mouse current { get; } = new Mouse();
-        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl leftButton { get; } = new KeyControl(Key.None, KeyCode.Mouse0);
         public Vector2Control scroll { get; } = new Vector2Control();
     }
 }
@@ -127,7 +127,11 @@ namespace UnityEngine.InputSystem.Controls
 
     public class Vector2Control : InputControl<Vector2>
     {
-        public override Vector2 ReadValue() => Vector2.zero;
+        private readonly Func<Vector2> read;
+
+        internal Vector2Control(Func<Vector2> read = null) { this.read = read; }
+
+        public override Vector2 ReadValue() => read != null ? read() : Vector2.zero;
     }
 }
 
