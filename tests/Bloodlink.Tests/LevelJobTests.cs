@@ -112,11 +112,15 @@ namespace Bloodlink.Tests
                 Assert.True(fixture.Click(fixture.Screen().Single(text => text.StartsWith("Level 0-1\n" + name + "\n"))));
                 Assert.True(fixture.Until(() => fixture.Screen().Contains("POV: " + name + " [ACTIVE]"), 10));
                 Assert.Equal("Level 0-1", SceneManager.GetActiveScene().name);
+                string log = PluginFixture.Logged(() =>
+                {
+                    Assert.True(fixture.Click("EXIT"));
+                    Assert.True(fixture.Until(() => SceneManager.GetActiveScene().name == "Main Menu", 10));
+                });
+                Assert.DoesNotContain("Exception", log);
             }
             finally
             {
-                SceneManager.LoadScene("Main Menu");
-                fixture.Until(() => !fixture.Screen().Contains("BLOODLINK // REPLAY"), 10);
                 fixture.Frames(10);
                 foreach (string replay in made) Directory.Delete(replay, true);
             }

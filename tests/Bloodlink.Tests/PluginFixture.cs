@@ -59,8 +59,14 @@ namespace Bloodlink.Tests
         public bool Click(string text)
         {
             Selectable target = UnityEngine.Object.FindObjectsOfType<Selectable>().LastOrDefault(b => (b is Button || b is TMP_InputField) && b.isActiveAndEnabled && b.interactable && Labels(b.gameObject).Any(l => string.Equals(l.Trim(), text, StringComparison.OrdinalIgnoreCase)));
-            if (target == null) return false;
-            if (target is Button button) button.onClick.Invoke();
+            if (target == null)
+            {
+                // An IMGUI control is clicked with the mouse on its centre; the mouse counts y up from the bottom.
+                (string Text, Rect Rect) drawn = EngineLoop.GuiControls.LastOrDefault(c => string.Equals(c.Text.Trim(), text, StringComparison.OrdinalIgnoreCase));
+                if (drawn.Text == null) return false;
+                EngineLoop.PressMouse(new Vector2(drawn.Rect.center.x, UnityEngine.Screen.height - drawn.Rect.center.y));
+            }
+            else if (target is Button button) button.onClick.Invoke();
             else target.Select();
             Frames(2);
             return true;

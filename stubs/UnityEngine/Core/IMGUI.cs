@@ -258,12 +258,8 @@ namespace UnityEngine
         /// <summary>Places a group's entries: a row shares its spare width among the entries that expand; a column gives them its width.</summary>
         private static void Arrange(LayoutEntry group, Rect rect)
         {
-            if (group.children == null)
-            {
-                group.rect = rect;
-                return;
-            }
             group.rect = rect;
+            if (group.children == null) return;
             float spare = rect.width;
             int expanding = 0;
             foreach (LayoutEntry child in group.children)
