@@ -1,6 +1,7 @@
-// Stand-in for the game (Assembly-CSharp): the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, and a level scene's player, camera and screen target.
+// Stand-in for the game (Assembly-CSharp): the preferences manager and the player prefab placed at start, the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, and a level scene's player, camera and screen target.
 using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -16,6 +17,19 @@ public static class StandInGame
         }
         installed = true;
         SceneManager.sceneLoaded += OnSceneLoaded;
+        Object.DontDestroyOnLoad(new GameObject("PrefsManager").AddComponent<PrefsManager>());
+        RegisterPlayerPrefab();
+    }
+
+    private static void RegisterPlayerPrefab()
+    {
+        GameObject player = new GameObject("Player");
+        player.SetActive(false);
+        Object.DontDestroyOnLoad(player);
+        GameObject model = new GameObject("Model");
+        model.transform.SetParent(player.transform, false);
+        model.AddComponent<PlayerAnimations>();
+        Addressables.Register("Assets/Prefabs/Player/Player.prefab", player);
     }
 
     private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)

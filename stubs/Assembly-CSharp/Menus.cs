@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Train;
@@ -52,14 +53,18 @@ public class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager>
 
 public enum GameDifficulty
 {
-    GetDifficultyName = 0,
+    Harmless = 0,
+    Lenient = 1,
+    Standard = 2,
+    Violent = 3,
+    Brutal = 4,
 }
 
 public static class GameDifficultyExtensions
 {
     public static string GetDifficultyName(GameDifficulty p0)
     {
-        return default;
+        return p0.ToString().ToUpperInvariant();
     }
 }
 
@@ -224,6 +229,14 @@ public class PlayOnAwakeTracker : MonoBehaviour
 
 public class PrefsManager : MonoSingleton<PrefsManager>
 {
+    private FileStream prefsFile;
+
+    private void Start()
+    {
+        Directory.CreateDirectory(PrefsPath);
+        prefsFile = new FileStream(Path.Combine(PrefsPath, "Prefs.json"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+    }
+
     public bool GetBoolLocal(string p0, bool p1)
     {
         return default;
@@ -238,7 +251,7 @@ public class PrefsManager : MonoSingleton<PrefsManager>
     public string PrefsPath
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get { return default; }
+        get { return Path.Combine(Directory.GetParent(Application.dataPath).FullName, "Preferences"); }
     }
 }
 

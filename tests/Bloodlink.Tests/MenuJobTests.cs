@@ -116,21 +116,21 @@ namespace Bloodlink.Tests
         [Fact]
         public void ASecondInstanceFindingThePreferencesLockedGetsItsOwnProfile()
         {
-            string folder = Path.Combine(Directory.GetParent(Application.dataPath).FullName, "Preferences");
-            Directory.CreateDirectory(folder);
-            string shared = Path.Combine(folder, "Prefs.json");
-            File.WriteAllText(shared, "{}");
-            var prefs = new GameObject("Prefs").AddComponent<PrefsManager>();
-            string path;
-            using (new FileStream(shared, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                path = prefs.PrefsPath;
-            UnityEngine.Object.Destroy(prefs.gameObject);
+            var first = new StringBuilder();
+            var second = new StringBuilder();
+            using (Process running = PluginFixture.StartOtherUser("PrefsFirst", "wait 1\nscreen\nwait 30\nquit\n", first))
+            {
+                Assert.True(fixture.Until(() => { lock (first) return first.ToString().Contains("--- screen ---"); }, 30));
+                using (Process other = PluginFixture.StartOtherUser("PrefsSecond", "wait 1\nquit\n", second))
+                    other.WaitForExit();
+                running.Kill();
+                running.WaitForExit();
+            }
+            Assert.DoesNotContain("isolated preferences profile", first.ToString());
+            string path = Regex.Match(second.ToString(), "isolated preferences profile at '(.*)'").Groups[1].Value;
             Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path);
             Assert.Matches(@"BloodlinkInstances.[0-9A-Fa-f]+.Instance-[234]$", path);
-            Assert.True(Directory.Exists(path));
-            Directory.Delete(path);
-            File.Delete(shared);
-            Directory.Delete(folder);
+            Directory.Delete(path, true);
         }
 
         private static string JoinCommands(string code)

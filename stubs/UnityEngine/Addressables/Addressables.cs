@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): no catalogue, so every load completes without a result.
+// Stand-in for the game engine (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): the catalogue holds what the game stand-in registers; a load completes at once with that asset, or fails for any other key.
 using System;
 using System.Collections.Generic;
 using UnityEngine.AddressableAssets.ResourceLocators;
@@ -9,11 +9,16 @@ namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
     {
+        private static readonly Dictionary<object, Object> Catalogue = new Dictionary<object, Object>();
+
         public static IEnumerable<IResourceLocator> ResourceLocators => Array.Empty<IResourceLocator>();
+
+        public static void Register(object key, Object asset) => Catalogue[key] = asset;
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            return new AsyncOperationHandle<TObject>(new InvalidKeyException(key));
+            if (Catalogue.TryGetValue(key, out Object asset) && asset is TObject result) return new AsyncOperationHandle<TObject>(result, null);
+            return new AsyncOperationHandle<TObject>(default, new InvalidKeyException(key));
         }
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
@@ -65,15 +70,16 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         private readonly bool valid;
 
-        internal AsyncOperationHandle(Exception error)
+        internal AsyncOperationHandle(TObject result, Exception error)
         {
             valid = true;
+            Result = result;
             OperationException = error;
         }
 
         public bool IsDone => valid;
-        public TObject Result => default;
-        public AsyncOperationStatus Status => valid ? AsyncOperationStatus.Failed : AsyncOperationStatus.None;
+        public TObject Result { get; }
+        public AsyncOperationStatus Status => !valid ? AsyncOperationStatus.None : OperationException == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public Exception OperationException { get; }
 
         public bool IsValid() => valid;
