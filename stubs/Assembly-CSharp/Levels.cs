@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): level objects: doors, checkpoints, arenas, mechanisms and secrets; plain members the plug-in uses.
+// Stand-in for the game (Assembly-CSharp): level objects: doors, checkpoints, arenas, mechanisms, secrets and the museum's chess board (its own plain move rule: any square not held by a piece of the mover's colour); plain members the plug-in uses.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -215,15 +215,19 @@ public class CheckPoint : MonoBehaviour
 
 public class ChessManager : MonoSingleton<ChessManager>
 {
-    public Dictionary<ChessPieceData, ChessPiece> allPieces;
+    public Dictionary<ChessPieceData, ChessPiece> allPieces = new Dictionary<ChessPieceData, ChessPiece>();
     public Bounds colBounds;
     public bool gameLocked;
     public bool isWhiteTurn;
-    public List<ChessManager.MoveData> legalMoves;
+    public List<ChessManager.MoveData> legalMoves = new List<ChessManager.MoveData>();
+    private readonly ChessPieceData[] board = new ChessPieceData[64];
+    private bool whiteBot;
+    private bool blackBot;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BlackIsBot(bool isBot)
     {
+        blackBot = isBot;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -233,22 +237,54 @@ public class ChessManager : MonoSingleton<ChessManager>
 
     public ChessPieceData GetPieceAt(int2 p0)
     {
-        return default;
+        return board[p0.x + p0.y * 8];
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MakeMove(ChessManager.MoveData moveData, bool updateVisuals)
     {
+        ChessPieceData taken = GetPieceAt(moveData.EndPosition);
+        if (taken != null)
+        {
+            Destroy(allPieces[taken].gameObject);
+            allPieces.Remove(taken);
+        }
+        board[moveData.StartPosition.x + moveData.StartPosition.y * 8] = null;
+        board[moveData.EndPosition.x + moveData.EndPosition.y * 8] = moveData.PieceToMove;
+        isWhiteTurn = !isWhiteTurn;
+        allPieces[moveData.PieceToMove].UpdatePosition(moveData.EndPosition);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetBoard()
     {
+        foreach (ChessPiece piece in allPieces.Values)
+        {
+            Destroy(piece.gameObject);
+        }
+        allPieces.Clear();
+        Array.Clear(board, 0, board.Length);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupNewGame()
     {
+        ResetBoard();
+        foreach (int y in new[] { 0, 1, 6, 7 })
+        {
+            for (int x = 0; x < 8; x++)
+            {
+                ChessPieceData data = new ChessPieceData { isWhite = y < 2 };
+                ChessPiece piece = new GameObject("ChessPiece").AddComponent<ChessPiece>();
+                piece.transform.SetParent(transform, false);
+                piece.isWhite = data.isWhite;
+                piece.UpdatePosition(new int2(x, y));
+                board[x + y * 8] = data;
+                allPieces[data] = piece;
+            }
+        }
+        isWhiteTurn = true;
+        gameLocked = false;
     }
 
     public void StopEngine()
@@ -258,16 +294,19 @@ public class ChessManager : MonoSingleton<ChessManager>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleBlackBot(bool isBot)
     {
+        blackBot = isBot;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleWhiteBot(bool isBot)
     {
+        whiteBot = isBot;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WhiteIsBot(bool isBot)
     {
+        whiteBot = isBot;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -277,19 +316,29 @@ public class ChessManager : MonoSingleton<ChessManager>
 
     public void GetLegalMoves(int2 p0)
     {
+        legalMoves.Clear();
+        ChessPieceData piece = GetPieceAt(p0);
+        for (int square = 0; piece != null && square < 64; square++)
+        {
+            if (board[square] == null || board[square].isWhite != piece.isWhite)
+            {
+                legalMoves.Add(new MoveData { PieceToMove = piece, StartPosition = p0, EndPosition = new int2(square % 8, square / 8) });
+            }
+        }
     }
 
     public int2 GetPiecePos(ChessPieceData p0)
     {
-        return default;
+        int square = Array.IndexOf(board, p0);
+        return new int2(square % 8, square / 8);
     }
 
     public class MoveData
     {
-        public Vector3 EndPosition;
+        public int2 EndPosition;
         public ChessPieceData PieceToMove;
         public ChessPieceData.PieceType PromotionType;
-        public Vector3 StartPosition;
+        public int2 StartPosition;
     }
 }
 
@@ -305,6 +354,7 @@ public class ChessPiece : MonoBehaviour
 
     public void UpdatePosition(int2 p0)
     {
+        transform.localPosition = new Vector3(p0.x - 3.5f, 0f, p0.y - 3.5f);
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): the preferences manager and the player prefab placed at start, the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, and a level scene's player, camera and screen target.
+// Stand-in for the game (Assembly-CSharp): the preferences manager and the player prefab placed at start, the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, a level scene's player, camera and screen target, and the chess board of "CreditsMuseum2".
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -43,6 +43,16 @@ public static class StandInGame
         {
             BuildLevel();
         }
+        else if (scene.name == "CreditsMuseum2")
+        {
+            BuildMuseum();
+        }
+    }
+
+    private static void BuildMuseum()
+    {
+        ChessManager chess = new GameObject("ChessManager").AddComponent<ChessManager>();
+        chess.colBounds = new Bounds(Vector3.zero, new Vector3(8f, 1f, 8f));
     }
 
     private static void BuildLevel()

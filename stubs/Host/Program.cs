@@ -55,6 +55,7 @@ public static class Program
                 case "type": Type(argument); break;
                 case "screen": Screen(); break;
                 case "scene": SceneManager.LoadScene(argument); break;
+                case "game": GameActions.Run(argument); break;
                 case "wait": Wait(float.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
                 case "quit": return 0;
                 case "": break;

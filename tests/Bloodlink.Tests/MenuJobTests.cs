@@ -29,12 +29,12 @@ namespace Bloodlink.Tests
         {
             string code = fixture.HostRoom();
             var output = new StringBuilder();
-            using (Process guest = PluginFixture.StartOtherUser("RulesGuest", JoinCommands(code), output))
+            using (Process guest = PluginFixture.StartOtherUser("RulesGuest", PluginFixture.JoinCommands(code), output))
             {
                 Assert.True(fixture.Until(() => fixture.Plugin.Network.Players.Count == 2, 40));
                 Assert.True(fixture.Click("DISABLED"));
                 Assert.Contains("FriendlyFire = True", File.ReadAllText(PluginFixture.ConfigFile));
-                string[] shown = Finish(guest, output, "wait 1\nscreen\nquit\n");
+                string[] shown = fixture.Finish(guest, output, "wait 1\nscreen\nquit\n");
                 Assert.Equal("[Host] ENABLED", shown[Array.LastIndexOf(shown, "[Host] FRIENDLY FIRE") + 1]);
             }
             Assert.True(fixture.Click("ENABLED"));
@@ -71,7 +71,7 @@ namespace Bloodlink.Tests
             Assert.True(fixture.Click("COPY CODE"));
             Assert.Equal(code, GUIUtility.systemCopyBuffer);
             var output = new StringBuilder();
-            using (Process guest = PluginFixture.StartOtherUser("KickedGuest", JoinCommands(code) + "wait 30\nquit\n", output))
+            using (Process guest = PluginFixture.StartOtherUser("KickedGuest", PluginFixture.JoinCommands(code) + "wait 30\nquit\n", output))
             {
                 Assert.True(fixture.Until(() => fixture.Screen().Contains("KickedGuest"), 40));
                 Assert.True(fixture.Click("KICK"));
@@ -131,22 +131,6 @@ namespace Bloodlink.Tests
             Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path);
             Assert.Matches(@"BloodlinkInstances.[0-9A-Fa-f]+.Instance-[234]$", path);
             Directory.Delete(path, true);
-        }
-
-        private static string JoinCommands(string code)
-        {
-            return "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code + "\nwait 0.3\nclick JOIN\n";
-        }
-
-        /// <summary>Sends the last commands, runs frames until the user quits and returns its lines.</summary>
-        private string[] Finish(Process process, StringBuilder output, string commands)
-        {
-            process.StandardInput.Write(commands);
-            process.StandardInput.Flush();
-            if (!fixture.Until(() => process.HasExited, 30)) process.Kill();
-            process.WaitForExit();
-            fixture.Frames(10);
-            lock (output) return output.ToString().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
         }
     }
 }

@@ -141,6 +141,30 @@ namespace Bloodlink.Tests
             return process;
         }
 
+        /// <summary>Commands for another user to join the room by its code.</summary>
+        public static string JoinCommands(string code)
+        {
+            return "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code + "\nwait 0.3\nclick JOIN\n";
+        }
+
+        /// <summary>Sends the last commands, runs frames until the user quits and returns its lines.</summary>
+        public string[] Finish(Process process, StringBuilder output, string commands)
+        {
+            process.StandardInput.Write(commands);
+            process.StandardInput.Flush();
+            if (!Until(() => process.HasExited, 30)) process.Kill();
+            process.WaitForExit();
+            Frames(10);
+            lock (output) return output.ToString().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+        }
+
+        /// <summary>Presses the IMGUI button showing the text, as the example host's click does.</summary>
+        public void ClickGui(string text)
+        {
+            EngineLoop.ClickGui(text);
+            Frames(2);
+        }
+
         public List<string> Screen()
         {
             var shown = new List<string>();
