@@ -29,12 +29,12 @@ namespace Bloodlink.Tests
         {
             string code = fixture.HostRoom();
             var output = new StringBuilder();
-            using (Process guest = PluginFixture.StartOtherUser("RulesGuest", JoinCommands(code), output))
+            using (Process guest = PluginFixture.StartOtherUser("RulesGuest", PluginFixture.JoinCommands(code), output))
             {
                 Assert.True(fixture.Until(() => fixture.Plugin.Network.Players.Count == 2, 40));
                 Assert.True(fixture.Click("DISABLED"));
                 Assert.Contains("FriendlyFire = True", File.ReadAllText(PluginFixture.ConfigFile));
-                string[] shown = Finish(guest, output, "wait 1\nscreen\nquit\n");
+                string[] shown = fixture.Finish(guest, output, "wait 1\nscreen\nquit\n");
                 Assert.Equal("[Host] ENABLED", shown[Array.LastIndexOf(shown, "[Host] FRIENDLY FIRE") + 1]);
             }
             Assert.True(fixture.Click("ENABLED"));
@@ -71,7 +71,7 @@ namespace Bloodlink.Tests
             Assert.True(fixture.Click("COPY CODE"));
             Assert.Equal(code, GUIUtility.systemCopyBuffer);
             var output = new StringBuilder();
-            using (Process guest = PluginFixture.StartOtherUser("KickedGuest", JoinCommands(code) + "wait 30\nquit\n", output))
+            using (Process guest = PluginFixture.StartOtherUser("KickedGuest", PluginFixture.JoinCommands(code) + "wait 30\nquit\n", output))
             {
                 Assert.True(fixture.Until(() => fixture.Screen().Contains("KickedGuest"), 40));
                 Assert.True(fixture.Click("KICK"));
@@ -116,37 +116,21 @@ namespace Bloodlink.Tests
         [Fact]
         public void ASecondInstanceFindingThePreferencesLockedGetsItsOwnProfile()
         {
-            string folder = Path.Combine(Directory.GetParent(Application.dataPath).FullName, "Preferences");
-            Directory.CreateDirectory(folder);
-            string shared = Path.Combine(folder, "Prefs.json");
-            File.WriteAllText(shared, "{}");
-            var prefs = new GameObject("Prefs").AddComponent<PrefsManager>();
-            string path;
-            using (new FileStream(shared, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                path = prefs.PrefsPath;
-            UnityEngine.Object.Destroy(prefs.gameObject);
+            var first = new StringBuilder();
+            var second = new StringBuilder();
+            using (Process running = PluginFixture.StartOtherUser("PrefsFirst", "wait 1\nscreen\nwait 30\nquit\n", first))
+            {
+                Assert.True(fixture.Until(() => { lock (first) return first.ToString().Contains("--- screen ---"); }, 30));
+                using (Process other = PluginFixture.StartOtherUser("PrefsSecond", "wait 1\nquit\n", second))
+                    other.WaitForExit();
+                running.Kill();
+                running.WaitForExit();
+            }
+            Assert.DoesNotContain("isolated preferences profile", first.ToString());
+            string path = Regex.Match(second.ToString(), "isolated preferences profile at '(.*)'").Groups[1].Value;
             Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path);
             Assert.Matches(@"BloodlinkInstances.[0-9A-Fa-f]+.Instance-[234]$", path);
-            Assert.True(Directory.Exists(path));
-            Directory.Delete(path);
-            File.Delete(shared);
-            Directory.Delete(folder);
-        }
-
-        private static string JoinCommands(string code)
-        {
-            return "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code + "\nwait 0.3\nclick JOIN\n";
-        }
-
-        /// <summary>Sends the last commands, runs frames until the user quits and returns its lines.</summary>
-        private string[] Finish(Process process, StringBuilder output, string commands)
-        {
-            process.StandardInput.Write(commands);
-            process.StandardInput.Flush();
-            if (!fixture.Until(() => process.HasExited, 30)) process.Kill();
-            process.WaitForExit();
-            fixture.Frames(10);
-            lock (output) return output.ToString().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+            Directory.Delete(path, true);
         }
     }
 }
