@@ -39,8 +39,7 @@ namespace Bloodlink.Tests
             string log = PluginFixture.Logged(() =>
             {
                 Environment.SetEnvironmentVariable("BLOODLINK_STEAM_MICROPHONE", wav);
-                using (Process guest = PluginFixture.StartOtherUser("Speaker", "wait 1\nkey F7\nwait 0.3\nclick JOIN\nwait 0.3\nclick JOIN VIA CODE\nwait 0.3\nclick ROOM CODE\ntype " + code +
-                    "\nwait 0.3\nclick JOIN\nwait 4\nkey V\nwait 1\nquit\n", output))
+                using (Process guest = PluginFixture.StartOtherUser("Speaker", PluginFixture.JoinCommands(code) + "wait 4\nkey V\nwait 1\nquit\n", output))
                 {
                     Environment.SetEnvironmentVariable("BLOODLINK_STEAM_MICROPHONE", null);
                     if (!fixture.Until(() => { speaking |= fixture.Plugin.Network.Players.Keys.Any(id => id != 1 && fixture.Plugin.IsVoicePlayerSpeaking(id)); return guest.HasExited; }, 40)) guest.Kill();
