@@ -184,6 +184,11 @@ public class EnemyIdentifier : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DeliverDamage(GameObject target, Vector3 force, Vector3 hitPoint, float multiplier, bool tryForExplode, float critMultiplier, GameObject sourceWeapon, bool ignoreTotalDamageTakenMultiplier, bool fromExplosion)
     {
+        health -= multiplier;
+        if (health <= 0f)
+        {
+            InstaKill();
+        }
     }
 
     public void ForceGetHealth()
@@ -197,6 +202,8 @@ public class EnemyIdentifier : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InstaKill()
     {
+        health = 0f;
+        dead = true;
     }
 
     public void SimpleDamage(float p0)
@@ -469,6 +476,14 @@ public class HealthBar : MonoBehaviour
     public TMP_Text hpText;
     public Color normalTextColor;
     public bool yellowColor;
+
+    private void Update()
+    {
+        if (hpText != null && NewMovement.Instance != null)
+        {
+            hpText.text = NewMovement.Instance.hp.ToString();
+        }
+    }
 }
 
 public class HurtZone : MonoBehaviour

@@ -361,6 +361,8 @@ public class Door : MonoBehaviour
 
     public void ForceStartOpen(bool p0)
     {
+        startOpen = p0;
+        open = open || p0;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -381,11 +383,13 @@ public class Door : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(bool enemy, bool skull)
     {
+        open = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Unlock()
     {
+        locked = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -46,11 +46,45 @@ public static class StandInGame
         GameObject model = new GameObject("Model");
         model.transform.SetParent(player.transform, false);
         model.AddComponent<PlayerAnimations>();
+        model.AddComponent<Animator>();
+        GameObject body = new GameObject("Body");
+        body.transform.SetParent(model.transform, false);
+        body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh();
         RenderTexture target = new RenderTexture(1920, 1080, 24, RenderTextureFormat.ARGB32);
         target.Create();
         PostProcessV2_Handler post = new GameObject("PostProcessV2_Handler").AddComponent<PostProcessV2_Handler>();
         post.mainTex = target;
         post.mainCam = controller.cam;
+        post.hudCam = BuildHud();
+        new GameObject("CheatsManager").AddComponent<CheatsManager>();
+        GameObject enemy = new GameObject("Filth");
+        enemy.transform.position = new Vector3(0f, 0f, 10f);
+        EnemyIdentifier identifier = enemy.AddComponent<EnemyIdentifier>();
+        identifier.enemyType = EnemyType.Filth;
+        identifier.health = 5f;
+        GameObject door = new GameObject("Door");
+        door.transform.position = new Vector3(0f, 0f, 15f);
+        door.AddComponent<Door>().locks = new System.Collections.Generic.List<object>();
+    }
+
+    // The HUD: its camera, and the gun canvas holding the player's health bar.
+    private static Camera BuildHud()
+    {
+        GameObject hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+        Camera camera = new GameObject("HUD Camera").AddComponent<Camera>();
+        camera.transform.SetParent(hud.transform, false);
+        GameObject guns = NewRect("GunCanvas", hud.transform, Vector2.zero, new Vector2(1920f, 1080f));
+        guns.AddComponent<Canvas>();
+        hud.AddComponent<HudController>().gunCanvas = guns;
+        GameObject panel = NewRect("StatsPanel", guns.transform, new Vector2(-700f, -400f), new Vector2(400f, 120f));
+        panel.AddComponent<Image>();
+        Slider slider = NewRect("Slider", panel.transform, Vector2.zero, new Vector2(400f, 40f)).AddComponent<Slider>();
+        slider.direction = Slider.Direction.RightToLeft;
+        GameObject text = NewRect("HP", slider.transform, Vector2.zero, new Vector2(100f, 40f));
+        HealthBar health = text.AddComponent<HealthBar>();
+        health.hpSliders = new[] { slider };
+        health.hpText = text.AddComponent<TextMeshProUGUI>();
+        return camera;
     }
 
     private static void BuildMainMenu()

@@ -60,7 +60,7 @@ namespace Train
 
 namespace ULTRAKILL.Cheats
 {
-    public class Flight
+    public class Flight : ICheat
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
@@ -73,11 +73,11 @@ namespace ULTRAKILL.Cheats
         public static bool Active;
     }
 
-    public class Invincibility
+    public class Invincibility : ICheat
     {
     }
 
-    public class Noclip
+    public class Noclip : ICheat
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Vector3 UpdateTick()

@@ -64,13 +64,24 @@ public class CameraController : MonoSingleton<CameraController>
 
 public class CheatsManager : MonoSingleton<CheatsManager>
 {
+    private readonly ICheat[] cheats = { new ULTRAKILL.Cheats.Invincibility(), new ULTRAKILL.Cheats.Noclip(), new ULTRAKILL.Cheats.Flight() };
+    private readonly HashSet<ICheat> active = new HashSet<ICheat>();
+
     public ICheat GetCheatInstance<T>()
     {
-        return default;
+        return Array.Find(cheats, cheat => cheat is T);
     }
 
     public void SetCheatActive(ICheat p0, bool p1, bool p2)
     {
+        if (p1)
+        {
+            active.Add(p0);
+        }
+        else
+        {
+            active.Remove(p0);
+        }
     }
 }
 
@@ -155,6 +166,11 @@ public class HudController : MonoBehaviour
     public Image[] hudBackgrounds;
     public Speedometer speedometer;
     public GameObject weaponIcon;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
 }
 
 public class HudOpenEffect : MonoBehaviour

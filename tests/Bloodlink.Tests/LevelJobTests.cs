@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -8,7 +10,7 @@ using Xunit;
 namespace Bloodlink.Tests
 {
     /// <summary>
-    /// The jobs a hosting player reaches inside a level: the co-op HUD, the team marker, the free
+    /// The jobs a player reaches inside a level: the co-op HUD, the team marker, the free
     /// camera, the world resync, death and the party restart, and replays.
     /// </summary>
     [Collection("Plugin")]
@@ -22,13 +24,12 @@ namespace Bloodlink.Tests
         }
 
         [Fact]
-        public void TheHudShowsTheRoomWhileHostingInALevel()
+        public void TheHudShowsATeammatesCardWithNameAndHealth()
         {
-            HostInLevel();
-            var screen = fixture.Screen();
-            Assert.Contains("BLOODLINK // HOST", screen);
-            Assert.Contains(screen, text => text.StartsWith("Bloodlink Room  //  1 PLAYERS"));
-            LeaveLevel();
+            var output = new StringBuilder();
+            using Process host = fixture.JoinOtherUsersLevel("Hana", output);
+            Assert.True(fixture.Until(() => { var screen = fixture.Screen(); int name = screen.IndexOf("Hana"); return name > 0 && screen[name - 1] == "100"; }, 10));
+            fixture.LeaveOtherUsersLevel(host);
         }
 
         [Fact]

@@ -141,6 +141,50 @@ namespace Bloodlink.Tests
             return process;
         }
 
+        /// <summary>
+        /// Starts another user who hosts a room, joins it by code from the panel, has that user START
+        /// the level and confirms READY here; returns the other user, still reading commands.
+        /// </summary>
+        public Process JoinOtherUsersLevel(string name, StringBuilder output)
+        {
+            Process host = StartOtherUser(name, "wait 1\nkey F7\nwait 0.3\nclick HOST\nwait 0.3\nclick HOST\nwait 2\nscreen\n", output);
+            string code = null;
+            Assert.True(Until(() => { lock (output) code = output.ToString().Split('\n').SkipWhile(line => line.Trim() != "[Host] ROOM CODE").Skip(1).FirstOrDefault(); return code != null; }, 30));
+            Press(KeyCode.F7);
+            Assert.True(Click("JOIN"));
+            Assert.True(Click("JOIN VIA CODE"));
+            Assert.True(Click("ROOM CODE"));
+            EngineLoop.TypeText(code.Replace("[Host] ", "").Trim());
+            Frames(2);
+            Assert.True(Click("JOIN"));
+            Assert.True(Until(() => Plugin.Network.IsConnected, 20));
+            Press(KeyCode.Escape);
+            Tell(host, "click HOST\nclick START\nwait 3\nclick READY\n");
+            Assert.True(Until(() => Click("READY"), 30));
+            Assert.True(Until(() => !Screen().Any(text => text.Contains("PLAYERS READY")), 20));
+            return host;
+        }
+
+        /// <summary>Ends the other user's room and this player's stay in it, back to the main menu.</summary>
+        public void LeaveOtherUsersLevel(Process host)
+        {
+            Tell(host, "quit\n");
+            if (!Until(() => host.HasExited, 20)) host.Kill();
+            Press(KeyCode.F7);
+            Assert.True(Click("HOST"));
+            Assert.True(Click("LEAVE ROOM"));
+            Press(KeyCode.Escape);
+            SceneManager.LoadScene("Main Menu");
+            Frames(10);
+        }
+
+        /// <summary>Gives another user's example host more commands.</summary>
+        public static void Tell(Process user, string commands)
+        {
+            user.StandardInput.Write(commands);
+            user.StandardInput.Flush();
+        }
+
         public List<string> Screen()
         {
             var shown = new List<string>();
