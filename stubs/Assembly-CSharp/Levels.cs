@@ -195,6 +195,7 @@ public class CheckPoint : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateCheckPoint()
     {
+        activated = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -42,6 +42,7 @@ public static class StandInGame
         NewMovement movement = player.AddComponent<NewMovement>();
         movement.cc = controller;
         movement.rb = player.AddComponent<Rigidbody>();
+        movement.playerCollider = player.AddComponent<CapsuleCollider>();
         movement.hp = 100;
         GameObject model = new GameObject("Model");
         model.transform.SetParent(player.transform, false);
@@ -65,6 +66,17 @@ public static class StandInGame
         GameObject door = new GameObject("Door");
         door.transform.position = new Vector3(0f, 0f, 15f);
         door.AddComponent<Door>().locks = new System.Collections.Generic.List<object>();
+        new GameObject("CheckPoint").AddComponent<CheckPoint>().transform.position = new Vector3(0f, 0f, 5f);
+        new GameObject("Item").AddComponent<ItemIdentifier>().transform.position = new Vector3(1f, 0f, 1f);
+        FinalPit pit = new GameObject("FinalPit").AddComponent<FinalPit>();
+        pit.transform.position = new Vector3(0f, -5f, 20f);
+        BoxCollider fall = pit.gameObject.AddComponent<BoxCollider>();
+        fall.isTrigger = true;
+        fall.size = new Vector3(10f, 2f, 10f);
+        HurtZone hazard = new GameObject("HurtZone").AddComponent<HurtZone>();
+        hazard.affected = AffectedSubjects.PlayerOnly;
+        hazard.setDamage = 200f;
+        hazard.gameObject.AddComponent<BoxCollider>().isTrigger = true;
     }
 
     // The HUD: its camera, and the gun canvas holding the player's health bar.

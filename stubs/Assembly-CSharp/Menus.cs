@@ -272,8 +272,7 @@ public class SceneHelper : MonoSingleton<SceneHelper>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Coroutine RestartSceneAsync()
     {
-        UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(CurrentScene);
-        return default;
+        return LoadSceneAsync(CurrentScene, false);
     }
 
     public static string SanitizeLevelPath(string p0)

@@ -256,6 +256,12 @@ public class NewMovement : MonoSingleton<NewMovement>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetHurt(int damage, bool invincible, float scoreLossMultiplier, bool explosion, bool instablack, float hardDamageMultiplier, bool ignoreInvincibility)
     {
+        if (dead)
+        {
+            return;
+        }
+        hp = (ushort)Math.Max(0, hp - damage);
+        dead = hp == 0;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

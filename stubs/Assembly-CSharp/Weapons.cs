@@ -254,11 +254,14 @@ public class ItemIdentifier : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickUp()
     {
+        pickedUp = true;
+        beenPickedUp = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PutDown()
     {
+        pickedUp = false;
     }
 }
 

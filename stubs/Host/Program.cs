@@ -56,6 +56,7 @@ public static class Program
                 case "screen": Screen(); break;
                 case "scene": SceneManager.LoadScene(argument); break;
                 case "wait": Wait(float.Parse(argument, System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "game": GameActions.Run(argument); break;
                 case "quit": return 0;
                 case "": break;
                 default: Console.WriteLine("[Host] Unknown command: " + line); break;

@@ -32,5 +32,20 @@ namespace Bloodlink.Tests
             Assert.True(fixture.Until(() => enemy.dead && door.open, 15));
             fixture.LeaveOtherUsersLevel(host);
         }
+
+        [Fact]
+        public void TheHostsDeathReachesThisPlayerAndThisPlayersDeathRestartsTheLevelForBoth()
+        {
+            var output = new StringBuilder();
+            using Process host = fixture.JoinOtherUsersLevel("Hana", output);
+            PluginFixture.Tell(host, "game hurt 200\n");
+            Assert.True(fixture.Until(() => fixture.Screen().Contains("Hana // DEAD"), 10));
+            NewMovement dying = Object.FindObjectOfType<NewMovement>();
+            GameActions.Run("hurt 200");
+            Assert.True(fixture.Until(() => dying == null && Object.FindObjectOfType<NewMovement>() is NewMovement player && !player.dead && fixture.Screen().Contains("Hana"), 30));
+            PluginFixture.Tell(host, "screen\n");
+            Assert.True(fixture.Until(() => { lock (output) return output.ToString().Contains("Party wiped. Restarting the checkpoint and encounter."); }, 10));
+            fixture.LeaveOtherUsersLevel(host);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game engine (UnityEngine physics module): rigidbodies, colliders and joints holding their settings (no simulation).
+// Stand-in for the game engine (UnityEngine physics module): rigidbodies, colliders and joints holding their settings (no simulation; a box collider's bounds follow its box).
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
@@ -81,15 +81,16 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
-        public Vector3 ClosestPoint(Vector3 position) => position;
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
 
     public class SphereCollider : Collider
