@@ -195,6 +195,7 @@ public class CheckPoint : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateCheckPoint()
     {
+        activated = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -411,6 +412,8 @@ public class Door : MonoBehaviour
 
     public void ForceStartOpen(bool p0)
     {
+        startOpen = p0;
+        open = open || p0;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -431,11 +434,13 @@ public class Door : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Open(bool enemy, bool skull)
     {
+        open = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Unlock()
     {
+        locked = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): the preferences manager and the player prefab placed at start, the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, a level scene's player, camera and screen target, and the chess board of "CreditsMuseum2".
+// Stand-in for the game (Assembly-CSharp): the preferences manager and the player prefab placed at start, the "Main Menu" scene, holding only what the plug-in looks up to attach its menu button, a level scene's player, HUD, cheats and the level objects the plug-in looks up or the game's player acts on, and the chess board of "CreditsMuseum2".
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -26,10 +26,20 @@ public static class StandInGame
         GameObject player = new GameObject("Player");
         player.SetActive(false);
         Object.DontDestroyOnLoad(player);
-        GameObject model = new GameObject("Model");
-        model.transform.SetParent(player.transform, false);
-        model.AddComponent<PlayerAnimations>();
+        AddPlayerModel(player.transform);
         Addressables.Register("Assets/Prefabs/Player/Player.prefab", player);
+    }
+
+    // The player's model: an animator and a renderer with a mesh under PlayerAnimations.
+    private static void AddPlayerModel(Transform player)
+    {
+        GameObject model = new GameObject("Model");
+        model.transform.SetParent(player, false);
+        model.AddComponent<PlayerAnimations>();
+        model.AddComponent<Animator>();
+        GameObject body = new GameObject("Body");
+        body.transform.SetParent(model.transform, false);
+        body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh();
     }
 
     private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
@@ -66,21 +76,64 @@ public static class StandInGame
         NewMovement movement = player.AddComponent<NewMovement>();
         movement.cc = controller;
         movement.rb = player.AddComponent<Rigidbody>();
+        movement.playerCollider = player.AddComponent<CapsuleCollider>();
         movement.hp = 100;
-        GameObject model = new GameObject("Model");
-        model.transform.SetParent(player.transform, false);
-        model.AddComponent<PlayerAnimations>();
+        AddPlayerModel(player.transform);
         RenderTexture target = new RenderTexture(1920, 1080, 24, RenderTextureFormat.ARGB32);
         target.Create();
         PostProcessV2_Handler post = new GameObject("PostProcessV2_Handler").AddComponent<PostProcessV2_Handler>();
         post.mainTex = target;
         post.mainCam = controller.cam;
+        post.hudCam = BuildHud();
+        new GameObject("CheatsManager").AddComponent<CheatsManager>();
+        GameObject enemy = new GameObject("Filth");
+        enemy.transform.position = new Vector3(0f, 0f, 10f);
+        EnemyIdentifier identifier = enemy.AddComponent<EnemyIdentifier>();
+        identifier.enemyType = EnemyType.Filth;
+        identifier.health = 5f;
+        GameObject door = new GameObject("Door");
+        door.transform.position = new Vector3(0f, 0f, 15f);
+        door.AddComponent<Door>().locks = new System.Collections.Generic.List<object>();
+        new GameObject("CheckPoint").AddComponent<CheckPoint>().transform.position = new Vector3(0f, 0f, 5f);
+        new GameObject("Item").AddComponent<ItemIdentifier>().transform.position = new Vector3(1f, 0f, 1f);
+        FinalPit pit = new GameObject("FinalPit").AddComponent<FinalPit>();
+        pit.transform.position = new Vector3(0f, -5f, 20f);
+        BoxCollider fall = pit.gameObject.AddComponent<BoxCollider>();
+        fall.isTrigger = true;
+        fall.size = new Vector3(10f, 2f, 10f);
+        HurtZone hazard = new GameObject("HurtZone").AddComponent<HurtZone>();
+        hazard.affected = AffectedSubjects.PlayerOnly;
+        hazard.setDamage = 200f;
+        hazard.gameObject.AddComponent<BoxCollider>().isTrigger = true;
+    }
+
+    // The HUD: its camera, and the gun canvas holding the player's health bar.
+    private static Camera BuildHud()
+    {
+        GameObject hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
+        Camera camera = new GameObject("HUD Camera").AddComponent<Camera>();
+        camera.transform.SetParent(hud.transform, false);
+        GameObject guns = NewRect("GunCanvas", hud.transform, Vector2.zero, new Vector2(1920f, 1080f));
+        guns.AddComponent<Canvas>();
+        hud.AddComponent<HudController>().gunCanvas = guns;
+        GameObject panel = NewRect("StatsPanel", guns.transform, new Vector2(-700f, -400f), new Vector2(400f, 120f));
+        panel.AddComponent<Image>();
+        Slider slider = NewRect("Slider", panel.transform, Vector2.zero, new Vector2(400f, 40f)).AddComponent<Slider>();
+        slider.direction = Slider.Direction.RightToLeft;
+        GameObject text = NewRect("HP", slider.transform, Vector2.zero, new Vector2(100f, 40f));
+        HealthBar health = text.AddComponent<HealthBar>();
+        health.hpSliders = new[] { slider };
+        health.hpText = text.AddComponent<TextMeshProUGUI>();
+        return camera;
     }
 
     private static void BuildMainMenu()
     {
         OptionsManager options = new GameObject("OptionsManager").AddComponent<OptionsManager>();
         options.mainMenu = true;
+        // The menu frees the cursor that a level locked.
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
 
         GameObject canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
         GameObject menu = NewRect("Main Menu (1)", canvas.transform, Vector2.zero, new Vector2(1280f, 720f));
