@@ -109,7 +109,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     GrantSlash(actor, kind, enabled); return;
                 }
                 MarkSlashCheated();
-                if(kind==SlashCheat.Heal) network.SetAuthoritativePlayerVitals(actor, network.MaximumPlayerHealth, false);
+                if(kind==SlashCheat.Heal) { if(actor==network.LocalPlayerId && localPlayer != null) localPlayer.hp = network.MaximumPlayerHealth; network.SetAuthoritativePlayerVitals(actor, network.MaximumPlayerHealth, false); }
                 else if(kind==SlashCheat.Doors) OpenSlashDoors(actor, actor==network.LocalPlayerId && localPlayer != null ? localPlayer.transform.position : target.Position);
                 else if(kind==SlashCheat.Kill) foreach(EnemyIdentifier enemy in FindObjectsOfType<EnemyIdentifier>()) if(enemy != null && !enemy.dead && !enemy.isBoss && enemy.GetComponentInChildren<BossIdentifier>(true)==null && (enemy.transform.position-target.Position).sqrMagnitude<6400f) enemy.InstaKill();
                 ReplySlash(actor, kind, true, (byte)2);

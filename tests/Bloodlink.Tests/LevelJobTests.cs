@@ -78,6 +78,21 @@ namespace Bloodlink.Tests
         }
 
         [Fact]
+        public void TheHostsHealRestoresItsOwnPlayer()
+        {
+            HostInLevel();
+            fixture.Frames(30);
+            GameActions.Run("hurt 40");
+            fixture.Press(KeyCode.T);
+            EngineLoop.TypeText("/heal");
+            fixture.Frames(2);
+            fixture.Press(KeyCode.Return);
+            fixture.Frames(10);
+            Assert.Equal(100, UnityEngine.Object.FindObjectOfType<NewMovement>().hp);
+            LeaveLevel();
+        }
+
+        [Fact]
         public void ALoneHostsDeathWipesThePartyAndRestartsTheLevel()
         {
             HostInLevel();
