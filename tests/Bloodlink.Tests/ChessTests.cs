@@ -33,8 +33,7 @@ namespace Bloodlink.Tests
                 Assert.True(fixture.Click("CHESS"));
                 Assert.True(fixture.Click("START"));
                 Assert.True(fixture.Until(() => SceneManager.GetActiveScene().name == "CreditsMuseum2", 20));
-                guest.StandardInput.Write("wait 3\nclick READY\n");
-                guest.StandardInput.Flush();
+                PluginFixture.Tell(guest, "wait 3\nclick READY\n");
                 Assert.True(fixture.Click("READY"));
                 Assert.True(fixture.Until(() => !fixture.Screen().Exists(text => text.Contains("PLAYERS READY")), 20));
                 fixture.ClickGui("VS PLAYER");

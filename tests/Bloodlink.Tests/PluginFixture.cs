@@ -142,8 +142,7 @@ namespace Bloodlink.Tests
             Process process = Process.Start(start);
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
-            process.StandardInput.Write(commands);
-            process.StandardInput.Flush();
+            Tell(process, commands);
             return process;
         }
 
