@@ -79,9 +79,9 @@ namespace ULTRAKILL.Bloodlink.Combat
         void Remember(WeaponPickUp pickup)
         {
             uint key = GetStableKey(pickup);
-            // Slots outside 0..5 are not recorded, so requests for them fail the descriptor lookup
+            // Slots outside 0..6 are not recorded, so requests for them fail the descriptor lookup
             // on the host.
-            if (key == 0U || pickup.inventorySlot < 0 || pickup.inventorySlot > 5)
+            if (key == 0U || pickup.inventorySlot < 0 || pickup.inventorySlot > 6)
             {
                 return;
             }
