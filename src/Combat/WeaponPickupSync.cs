@@ -285,7 +285,7 @@ namespace ULTRAKILL.Bloodlink.Combat
             uint key = GetStableKey(pickup);
             // A key of 0 cannot be encoded, so such pickups get no descriptor and their requests
             // are refused.
-            if (key == 0 || pickup.inventorySlot < 0 || pickup.inventorySlot > 5) return;
+            if (key == 0 || pickup.inventorySlot < 0 || pickup.inventorySlot > 6) return;
             Remember(key, pickup, pickup.arm ? WeaponPickupKind.Arm : WeaponPickupKind.Weapon, (byte)pickup.inventorySlot);
         }
 
