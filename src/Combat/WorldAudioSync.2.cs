@@ -135,7 +135,7 @@ namespace ULTRAKILL.Bloodlink.Combat
         AudioClip ResolveClip(string name)
         {
             AudioClip cached;
-            if (clipCache.TryGetValue(name, out cached)) return cached;
+            if (clipCache.TryGetValue(name, out cached) && cached != null) return cached;
             AudioClip[] allClips = Resources.FindObjectsOfTypeAll<AudioClip>();
             for (int i = 0; i < allClips.Length; i++)
             {
@@ -145,7 +145,7 @@ namespace ULTRAKILL.Bloodlink.Combat
                     return allClips[i];
                 }
             }
-            // Misses are cached as null so unknown names do not rescan every clip each time.
+            // Misses are recorded as null and rescanned on the next lookup, since the clip may load later.
             clipCache[name] = null;
             if (clipCache.Count > 512) clipCache.Clear();
             return null;
