@@ -41,6 +41,14 @@ namespace ULTRAKILL.Bloodlink.Core {
 				if (bars.Any(bar => bar.direction != Slider.Direction.RightToLeft) || binding.hpText == null || !binding.hpText.transform.IsChildOf(copy.transform)) { UnityEngine.Object.Destroy(copy); return; }
 				foreach (var bar in bars) Anchor(bar.transform);
 				Anchor(binding.hpText.transform);
+				// Each slider and hpText is kept with its descendants and its ancestors up to the copy root.
+				foreach (var kept in bars.Select(bar => bar.transform).Concat(new[] { binding.hpText.transform })) {
+					keep.UnionWith(kept.GetComponentsInChildren<Transform>(true));
+					for (var retained = kept; retained != null; retained = retained.parent) {
+						keep.Add(retained);
+						if (retained == copy.transform) break;
+					}
+				}
 				// This keeps every ancestor of the binding up to the copy root, so the binding is
 				// not destroyed with its parents.
 				for (var retained = binding.transform; retained != null; retained = retained.parent) {
