@@ -301,7 +301,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         if (!IsUsablePlayerVisualTemplate(template))
         {
             playerVisualTemplate=null;
-            nextPlayerVisualTemplateSearchAt=Time.unscaledTime+0.5f;
+            if (template!=null) nextPlayerVisualTemplateSearchAt=Time.unscaledTime+0.5f;
             template=null;
         }
 
