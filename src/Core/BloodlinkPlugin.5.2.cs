@@ -90,6 +90,16 @@ namespace ULTRAKILL.Bloodlink.Core
                 CooperativeMode = Mathf.Clamp(cooperativeModeConfig.Value, 0, 2);
                 SceneLoadPatch.ResetSession();
                 enemyProjectileSync.Reset();
+                activeTeamMarkers.Clear();
+                teamMarkerSequences.Clear();
+                teamMarkerRateLimiter.Clear();
+                nextTeamMarkerSequence = 0;
+                damageRequestSequences.Clear();
+                playerVitalsRequestSequences.Clear();
+                PlayerVitalsRequestAuthority.Reset();
+                damageRequestRateLimiter.Clear();
+                resyncRequestRateLimiter.Clear();
+                nextDamageRequestSequence = 0;
                 enemyExplosionSync.Reset();
                 doorStateSync.Reset();
                 weaponPickupSync.Reset();
