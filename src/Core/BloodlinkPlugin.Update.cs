@@ -433,6 +433,16 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
 			doorStateSync.Reset();
 			weaponPickupSync.Reset();
 			ResetSecretBonusSession();
+			activeTeamMarkers.Clear();
+			teamMarkerSequences.Clear();
+			teamMarkerRateLimiter.Clear();
+			nextTeamMarkerSequence = 0;
+			damageRequestSequences.Clear();
+			playerVitalsRequestSequences.Clear();
+			Combat.PlayerVitalsRequestAuthority.Reset();
+			damageRequestRateLimiter.Clear();
+			resyncRequestRateLimiter.Clear();
+			nextDamageRequestSequence = 0;
 			await network.StartRelayHostAsync(relayProjectIdConfig.Value, maxPlayers, playerName);
 			Levels.SessionDifficultyOverride.Apply(SessionDifficulty);
 			status = "Relay room ready. Share code: " + network.RelayJoinCode;
