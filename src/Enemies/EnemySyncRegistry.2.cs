@@ -419,6 +419,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             if (!latestRemoteStates.TryGetValue(incoming.NetworkId, out EnemyWireState snapshot))
             {
                 incoming.ReceivedAt = Time.unscaledTime;
+                incoming.Active = true;
                 latestRemoteStates[incoming.NetworkId] = incoming;
             }
             // Matching here is by id or identity key only. Guessing by nearest position is left to
@@ -643,7 +644,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 if (enemy == null && age >= 2f)
                 {
                     foreach (EnemyIdentifier candidate in localCandidates)
-                        if (candidate != null && candidate.enemyType == state.Type && !idsByEnemy.ContainsKey(candidate) && (candidate.transform.position - state.Position).sqrMagnitude <= 900f)
+                        if (candidate != null && candidate.gameObject.activeInHierarchy && candidate.enemyType == state.Type && !idsByEnemy.ContainsKey(candidate) && (candidate.transform.position - state.Position).sqrMagnitude <= 900f)
                         { activeUnmatchedTwin = true; break; }
                 }
                 // Replica creation is tried at most once a second per enemy and only after 2 s
