@@ -866,7 +866,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             // A type mismatch means the id now maps to a different enemy, so the stable key is
             // searched instead.
             if(enemy!=null && (int)enemy.enemyType!=wire.EnemyType) enemy=null;
-            if(enemy==null)
+            if(enemy==null && wire.StableKey!=0)
             {
                 foreach(var candidate in SceneQuery.Find<EnemyIdentifier>(false))
                 {
