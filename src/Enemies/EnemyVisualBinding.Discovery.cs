@@ -145,7 +145,7 @@ internal sealed partial class EnemyVisualBinding : IDisposable {
             lastStatus != Status() || lastBlessings != owner.blessings || lastSpecial != CaptureSpecial();
         for (int i = 0; !changed && i < ordered.Count; i++)
             changed = lastCaptured[i].Key != ordered[i].Key || lastCaptured[i].Flags != Flags(ordered[i]) ||
-                      lastCaptured[i].LayerToken != ordered[i].Renderer.gameObject.layer + 1;
+                      lastCaptured[i].LayerToken != (ordered[i].Renderer == null ? 0 : ordered[i].Renderer.gameObject.layer + 1);
         // Both outputs are null when nothing changed.
         if (!changed) { effects = null; return null; }
         // When only meshes changed, the last effect set is sent again. The receiver replaces its
@@ -153,7 +153,7 @@ internal sealed partial class EnemyVisualBinding : IDisposable {
         if (effects == null) effects = lastEffectCapture ?? Array.Empty<EnemyEffectState>();
         EnemyMeshState[] state = new EnemyMeshState[ordered.Count];
         for (int i = 0; i < state.Length; i++) state[i] = new EnemyMeshState { Key = ordered[i].Key, Flags = Flags(ordered[i]),
-            LayerToken = (byte)(ordered[i].Renderer.gameObject.layer + 1) };
+            LayerToken = (byte)(ordered[i].Renderer == null ? 0 : ordered[i].Renderer.gameObject.layer + 1) };
         // A forced capture leaves the comparison baseline alone, so the next regular capture still
         // compares against the last regular one.
         if (!force) { lastCaptured = state; lastStatus = Status(); lastBlessings = owner.blessings; lastSpecial = CaptureSpecial(); }
