@@ -310,7 +310,7 @@ internal sealed partial class EnemyVisualBinding : IDisposable {
         if (!changed) for (int i = 0; i < orderedEffects.Count; i++) {
             if (lastEffectCapture[i].Key != orderedEffects[i].Key ||
                 lastEffectCapture[i].Flags != EffectFlags(orderedEffects[i]) ||
-                lastEffectCapture[i].LayerToken != orderedEffects[i].Component.gameObject.layer + 1) { changed = true; break; }
+                lastEffectCapture[i].LayerToken != EffectLayerToken(orderedEffects[i])) { changed = true; break; }
         }
         if (!changed) return null;
         EnemyEffectState[] result = new EnemyEffectState[orderedEffects.Count];
@@ -318,12 +318,14 @@ internal sealed partial class EnemyVisualBinding : IDisposable {
             // The layer is sent as layer + 1, so 0 means "no layer" and layer 31 is sent as 32.
             result[i] = new EnemyEffectState {
                 Key = orderedEffects[i].Key, Flags = EffectFlags(orderedEffects[i]),
-                LayerToken = (byte)(orderedEffects[i].Component.gameObject.layer + 1)
+                LayerToken = EffectLayerToken(orderedEffects[i])
             };
         }
         lastEffectCapture = result;
         return result;
     }
+    private static byte EffectLayerToken(EffectBinding binding) =>
+        (byte)(binding.Component != null ? binding.Component.gameObject.layer + 1 : 0);
     /// <summary>
     /// Bit 1 means playing, 2 emission on, 4 light enabled and 8 active in hierarchy. Bit 16 is
     /// always set, to say that bit 8 is meaningful.
