@@ -327,9 +327,11 @@ public sealed class DoorStateSync
 
     private void BroadcastState(NetworkService network, Door door, DoorMutation mutation, bool enemy, bool skull, bool force)
     {
+        uint key = GetStableKey(door);
+        if (key == 0) return;
         nextSequence++;
         if (nextSequence == 0) nextSequence = 1;
-        DoorMutationEvent state = CreateState(door, GetStableKey(door), mutation);
+        DoorMutationEvent state = CreateState(door, key, mutation);
         state.Sequence = nextSequence;
         state.Enemy = enemy;
         state.Skull = skull;
