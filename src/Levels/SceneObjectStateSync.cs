@@ -539,6 +539,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         internal void PrimeScene()
         {
             lifecycleByKey.Clear(); lifecycleObjects.Clear(); physicsBodies.Clear(); knownInstanceIds.Clear();
+            lifecycleCursor = -1;
             DiscoverSceneObjects();
         }
 
@@ -700,10 +701,10 @@ namespace ULTRAKILL.Bloodlink.Levels
                 network.SendToPlayer(sender, Networking.MessageType.SceneObjectState, retained);
                 return;
             }
-            if (!requestSequences.TryAccept(sender, request.Sequence)) return;
             // At most one accepted world action per sender per 15 ms.
             float now = Time.unscaledTime;
             if (senderLastAction.TryGetValue(sender, out var last) && now - last < 0.015f) return;
+            if (!requestSequences.TryAccept(sender, request.Sequence)) return;
             senderLastAction[sender] = now;
             var player = network.Players[sender];
             var target = SceneObjectIdentity.Resolve<Transform>(request.Scene, request.Path, 0);
