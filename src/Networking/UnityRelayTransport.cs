@@ -426,7 +426,20 @@ namespace ULTRAKILL.Bloodlink.Networking
             EnsureUnityThread("disconnecting a Relay peer");
             RelayPeer peer = peers.Find(candidate => candidate.Id == peerId);
             if (peer != null && peer.Connection.IsCreated)
+            {
                 driver.Disconnect(peer.Connection);
+                peers.Remove(peer);
+                if (isHost)
+                {
+                    // Cleared here and removed by the sweep in UpdateHost.
+                    for (int index = 0; index < hostConnections.Length; ++index)
+                        if (hostConnections[index] == peer.Connection)
+                            hostConnections[index] = default;
+                }
+                else
+                    clientConnection = default;
+                PeerDisconnected?.Invoke(peer.Id);
+            }
         }
 
         private NetworkPipeline SelectPipeline(LiteNetLib.DeliveryMethod delivery)
@@ -436,6 +449,8 @@ namespace ULTRAKILL.Bloodlink.Networking
             if (delivery == LiteNetLib.DeliveryMethod.ReliableUnordered)
                 return combatReliablePipeline;
             if (delivery == LiteNetLib.DeliveryMethod.ReliableOrdered)
+                return reliablePipeline;
+            if (delivery == LiteNetLib.DeliveryMethod.ReliableSequenced)
                 return reliablePipeline;
             if (delivery == LiteNetLib.DeliveryMethod.Sequenced)
                 return fragmentedSequencedPipeline;
