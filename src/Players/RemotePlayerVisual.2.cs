@@ -175,8 +175,10 @@ public sealed class RemotePlayerVisual : MonoBehaviour
 
         // Remove any PlayerAnimations-referencing/player-local scripts introduced by
         // the cloned hierarchy. Visual scale/bone rigs do not require MonoBehaviours.
+        // Disabled weapon scripts are kept so their prefab and barrel references stay readable.
         foreach (MonoBehaviour component in clone.GetComponentsInChildren<MonoBehaviour>(true))
-            UnityEngine.Object.DestroyImmediate(component);
+            if (!(component is Revolver || component is Shotgun || component is Nailgun || component is Railcannon || component is RocketLauncher))
+                UnityEngine.Object.DestroyImmediate(component);
 
         model.SetActive(true);
         clone.SetActive(true);
