@@ -303,6 +303,7 @@ internal sealed class MainMenuMultiplayerButton : MonoBehaviour
 
         // Then show Bloodlink after one step of the native sequence delay.
         if (bloodlinkObject != null) bloodlinkObject.SetActive(true);
+        UiPresent = isActiveAndEnabled && bloodlinkObject != null && bloodlinkObject.activeInHierarchy;
     }
 
     private void RegisterOpeningSequence(Transform side, GameObject museum)
