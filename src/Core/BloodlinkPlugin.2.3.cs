@@ -380,7 +380,7 @@ namespace ULTRAKILL.Bloodlink.Core
             if (!IsUsablePlayerVisualTemplate(visualTemplate))
             {
                 playerVisualTemplate = null;
-                nextPlayerVisualTemplateSearchAt = Time.unscaledTime + 0.5f;
+                if (visualTemplate != null) nextPlayerVisualTemplateSearchAt = Time.unscaledTime + 0.5f;
                 visualTemplate = null;
             }
 
