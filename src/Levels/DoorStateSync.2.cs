@@ -531,11 +531,13 @@ namespace ULTRAKILL.Bloodlink.Levels
             bool skull,
             bool force)
         {
+            uint key = GetStableKey(door);
+            if (key == 0) return;
             nextSequence++;
             if (nextSequence == 0) nextSequence = 1;
             DoorMutationEvent state = CreateState(
                 door,
-                GetStableKey(door),
+                key,
                 mutation);
             state.Sequence = nextSequence;
             state.Enemy = enemy;
