@@ -60,6 +60,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             // Only discovery-derived tracking is cleared here. Committed states, revisions and
             // deferred entries survive.
             lifecycleByKey.Clear(); lifecycleObjects.Clear(); physicsBodies.Clear(); knownInstanceIds.Clear();
+            lifecycleCursor = -1;
             DiscoverSceneObjects();
         }
 
