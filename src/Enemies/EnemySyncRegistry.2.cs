@@ -569,7 +569,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             EnemyIdentifier enemy = Find(despawn.NetworkId);
             if (enemy != null && ((int)enemy.enemyType != despawn.EnemyType || EnemyIdentityKey.For(enemy.transform) != despawn.StableKey))
                 enemy = null;
-            if (enemy == null)
+            if (enemy == null && despawn.StableKey != 0)
             {
                 foreach (var candidate in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>())
                     if (candidate != null && (int)candidate.enemyType == despawn.EnemyType && EnemyIdentityKey.For(candidate.transform) == despawn.StableKey)
