@@ -107,7 +107,7 @@ public static class StandInGame
         hazard.gameObject.AddComponent<BoxCollider>().isTrigger = true;
     }
 
-    // The HUD: its camera, and the gun canvas holding the player's health bar.
+    // The HUD: its camera, and the gun canvas holding the player's health bar (on its panel, over the slider and the text).
     private static Camera BuildHud()
     {
         GameObject hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas));
@@ -120,8 +120,8 @@ public static class StandInGame
         panel.AddComponent<Image>();
         Slider slider = NewRect("Slider", panel.transform, Vector2.zero, new Vector2(400f, 40f)).AddComponent<Slider>();
         slider.direction = Slider.Direction.RightToLeft;
-        GameObject text = NewRect("HP", slider.transform, Vector2.zero, new Vector2(100f, 40f));
-        HealthBar health = text.AddComponent<HealthBar>();
+        GameObject text = NewRect("HP", panel.transform, Vector2.zero, new Vector2(100f, 40f));
+        HealthBar health = panel.AddComponent<HealthBar>();
         health.hpSliders = new[] { slider };
         health.hpText = text.AddComponent<TextMeshProUGUI>();
         return camera;
