@@ -8,5 +8,5 @@ namespace ULTRAKILL.Bloodlink.Players;
 internal static class LocalMovementFlags
 {
     internal const byte Eliminated = 0x04;
-    internal const byte AnimatorRuntimeActive = 0x08;
+    internal const byte Grounded = 0x08;
 }

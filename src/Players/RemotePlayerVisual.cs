@@ -772,7 +772,7 @@ public sealed class RemotePlayerVisual : MonoBehaviour
         Vector3 relativeVelocity = transform.InverseTransformDirection(planarVelocity) / 15f;
         bool dodging = (state.MovementFlags & 1) != 0;
         bool sliding = (state.MovementFlags & 2) != 0;
-        bool airborne = (state.MovementFlags & 8) != 0;
+        bool grounded = (state.MovementFlags & LocalMovementFlags.Grounded) != 0;
         bool bigWeapon = state.WeaponSlot >= 3;
         bool dead = (state.MovementFlags & 4) != 0 || state.Health == 0;
         // lastDeadState starts at -1, so the first call always applies. Both name variants are set
@@ -805,7 +805,7 @@ public sealed class RemotePlayerVisual : MonoBehaviour
             // Do not send stale movement values through the death transition.
             SetBoolIfPresent(animator, "Dodging", dodging && !sliding);
             SetBoolIfPresent(animator, "Sliding", sliding);
-            SetBoolIfPresent(animator, "InAir", !airborne);
+            SetBoolIfPresent(animator, "InAir", !grounded);
             SetBoolIfPresent(animator, "BigWeapon", bigWeapon);
             SetFloatIfPresent(animator, "VelX", dead ? 0f : relativeVelocity.x);
             SetFloatIfPresent(animator, "VelY", dead ? 0f : relativeVelocity.z);

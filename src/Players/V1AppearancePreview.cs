@@ -168,7 +168,7 @@ internal sealed class V1AppearancePreview : IDisposable
             SecondaryColor = secondary,
             LightColor = lights,
             GlowIntensity = glow,
-            MovementFlags = LocalMovementFlags.AnimatorRuntimeActive,
+            MovementFlags = LocalMovementFlags.Grounded,
             Tick = ++tick,
         });
 
