@@ -26,7 +26,7 @@ internal static class DamageRequestAuthority
             !sequences.TryAccept(senderId, request.RequestSequence))
             return;
 
-        if (shooter == null || (shooter.MovementFlags & 4) != 0) return;
+        if (shooter == null || (shooter.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
 
         EnemyIdentifier enemy = registry.ResolveDamageTarget(
             request.EnemyId, request.StableKey, request.EnemyType, request.EnemyPosition);

@@ -487,7 +487,7 @@ namespace ULTRAKILL.Bloodlink.Combat
             if (!requestRateLimiter.TryAccept(senderId, Time.unscaledTime)) return false;
             PlayerSnapshot player = network.Players[senderId];
             // Requests from a player at 0 health, or with movement flag bit 4 set, are refused.
-            if (player == null || player.Health == 0 || (player.MovementFlags & 4) != 0) return false;
+            if (player == null || player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0) return false;
             Descriptor descriptor;
             // Pickups that are not known yet are looked up in the scene on demand.
             if (!descriptors.TryGetValue(request.PickupKey, out descriptor))

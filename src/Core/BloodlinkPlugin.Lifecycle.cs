@@ -47,7 +47,7 @@ namespace ULTRAKILL.Bloodlink.Core
             bool remoteAlive = network.Players.Values.Any(player =>
                 player.PlayerId != network.LocalPlayerId &&
                 player.Health > 0 &&
-                (player.MovementFlags & 4) == 0 &&
+                (player.MovementFlags & PlayerMovementFlags.Dead) == 0 &&
                 network.HasFreshPlayerSnapshot(player.PlayerId, 3f));
             // With the host down and nobody else standing, there is no one to revive the party
             // from, so nothing is respawned.
@@ -57,7 +57,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // cannot break the enumeration.
             foreach (PlayerSnapshot player in network.Players.Values.ToArray())
             {
-                bool remoteDead = (player.MovementFlags & 4) != 0 || player.Health <= 0;
+                bool remoteDead = (player.MovementFlags & PlayerMovementFlags.Dead) != 0 || player.Health <= 0;
                 if (!remoteDead) continue;
                 if (player.PlayerId == network.LocalPlayerId && localPlayer != null && localPlayer.dead)
                 {
@@ -251,7 +251,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     foreach (PlayerSnapshot player in network.Players.Values)
                     {
                         if (player == null) continue;
-                        bool playerDead = (player.MovementFlags & 4) != 0;
+                        bool playerDead = (player.MovementFlags & PlayerMovementFlags.Dead) != 0;
                         // Local health is clamped to 0..200 before narrowing to ushort. Remote
                         // players flagged dead come back at the session maximum, while living ones
                         // keep their reported health.

@@ -378,7 +378,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // Claims are ignored from unknown, dead or finished players, and from players with no
             // snapshot in the last 1.5 seconds.
             if (senderId == 0 || !network.Players.TryGetValue(senderId, out sender) || sender == null || sender.Health == 0 ||
-                (sender.MovementFlags & 4) != 0 || !network.HasFreshPlayerSnapshot(senderId, 1.5f)) return;
+                (sender.MovementFlags & PlayerMovementFlags.Dead) != 0 || !network.HasFreshPlayerSnapshot(senderId, 1.5f)) return;
             TraversalClaim claim;
             try { claim = TraversalClaimCodec.Decode(payload); } catch (InvalidDataException) { return; }
             // The claim is rate-limited and its sequence consumed before the distance and native
@@ -408,8 +408,8 @@ namespace ULTRAKILL.Bloodlink.Core
             // reported, within a window of 15. Requests too old for that window are dropped.
             if (!network.TryGetPlayerSnapshotAtTick(senderId, request.SnapshotTick, 15, out vantage) ||
                 vantage == null) return;
-            bool currentFinished = (currentSender.MovementFlags & 4) != 0;
-            bool vantageFinished = (vantage.MovementFlags & 4) != 0;
+            bool currentFinished = (currentSender.MovementFlags & PlayerMovementFlags.Dead) != 0;
+            bool vantageFinished = (vantage.MovementFlags & PlayerMovementFlags.Dead) != 0;
             // Respawn needs the finished flag (bit 4) set both now and at the reported tick.
             // Damage and heal need it clear in both.
             if (request.Action == PlayerVitalsAction.Respawn)

@@ -535,7 +535,7 @@ namespace ULTRAKILL.Bloodlink.Core
             foreach (PlayerSnapshot remote in network.Players.Values)
             {
                 // Spectating remote players and stale snapshots get no marker.
-                if (remote == null || remote.PlayerId == network.LocalPlayerId || (remote.MovementFlags & 4) != 0 || !network.HasFreshPlayerSnapshot(remote.PlayerId, 0.75f))
+                if (remote == null || remote.PlayerId == network.LocalPlayerId || (remote.MovementFlags & PlayerMovementFlags.Dead) != 0 || !network.HasFreshPlayerSnapshot(remote.PlayerId, 0.75f))
                 {
                     continue;
                 }
@@ -696,7 +696,7 @@ namespace ULTRAKILL.Bloodlink.Core
 
             PlayerSnapshot sender;
             // Senders with movement flag 4 set cannot place markers.
-            if (!network.Players.TryGetValue(senderId, out sender) || sender == null || (sender.MovementFlags & 4) != 0)
+            if (!network.Players.TryGetValue(senderId, out sender) || sender == null || (sender.MovementFlags & PlayerMovementFlags.Dead) != 0)
             {
                 return;
             }

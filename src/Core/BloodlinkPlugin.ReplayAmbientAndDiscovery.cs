@@ -248,9 +248,9 @@ namespace ULTRAKILL.Bloodlink.Core
             // Bits are 1 boost, 2 sliding, 4 dead and 8 grounded. For example, sliding on the
             // ground gives 10.
             if (localPlayer.boost) local.MovementFlags |= 1;
-            if (localPlayer.sliding) local.MovementFlags |= 2;
-            if (localPlayer.dead) local.MovementFlags |= 4;
-            if (localPlayer.gc != null && localPlayer.gc.onGround) local.MovementFlags |= 8;
+            if (localPlayer.sliding) local.MovementFlags |= PlayerMovementFlags.Sliding;
+            if (localPlayer.dead) local.MovementFlags |= PlayerMovementFlags.Dead;
+            if (localPlayer.gc != null && localPlayer.gc.onGround) local.MovementFlags |= PlayerMovementFlags.Grounded;
             GunControl gun = localGun;
             if (gun != null)
             {

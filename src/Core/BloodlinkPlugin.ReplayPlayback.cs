@@ -278,7 +278,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     // A jump of 50 units or more (2500 is 50 squared), or a change in flag bit 4,
                     // snaps to sample A instead of blending, so teleports are not smeared across
                     // the interval.
-                    if (offset.sqrMagnitude < 2500f && (following.MovementFlags & 4) == (snapshot.MovementFlags & 4))
+                    if (offset.sqrMagnitude < 2500f && (following.MovementFlags & PlayerMovementFlags.Dead) == (snapshot.MovementFlags & PlayerMovementFlags.Dead))
                     {
                         snapshot.Position = Vector3.Lerp(snapshot.Position, following.Position, blend);
                         snapshot.Rotation = Quaternion.Slerp(snapshot.Rotation, following.Rotation, blend);

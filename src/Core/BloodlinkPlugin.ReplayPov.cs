@@ -116,7 +116,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     {
                         // Health 0 or flag value 4 counts as dead, the same test that hides the
                         // viewmodel.
-                        bool dead = player.Health == 0 || (player.MovementFlags & 4) != 0;
+                        bool dead = player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0;
                         // A missing HUD takes priority over DEAD in the text, but the colour still
                         // turns red when dead.
                         replayPovIdentityNotice.text = hud == null ? "HUD DATA UNAVAILABLE" :
@@ -167,7 +167,7 @@ namespace ULTRAKILL.Bloodlink.Core
         {
             // Hidden when there is no point of view or the watched player is dead.
             if (player == null || replayPov < 0 || player.Health <= 0 ||
-                (player.MovementFlags & 4) != 0)
+                (player.MovementFlags & PlayerMovementFlags.Dead) != 0)
             {
                 if (replayPovViewmodel != null) replayPovViewmodel.SetActive(false);
                 return;

@@ -249,7 +249,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // A null snapshot counts as alive, which blocks a wipe. A player with flag bit 4 set
             // counts as not alive even with health left.
             int aliveCount = network.Players.Values.Count(player =>
-                player == null || player.Health > 0 && (player.MovementFlags & 4) == 0);
+                player == null || player.Health > 0 && (player.MovementFlags & PlayerMovementFlags.Dead) == 0);
             // Every remote player must have a snapshot younger than 3 seconds. Stale state from a
             // lagging client cannot end the run.
             bool authoritativeStates = network.Players.Keys.All(id =>
@@ -589,7 +589,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 foreach (PlayerSnapshot remote in network.Players.Values)
                 {
                     if (remote.PlayerId == network.LocalPlayerId ||
-                        (remote.MovementFlags & 4) != 0 ||
+                        (remote.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                         !network.HasFreshPlayerSnapshot(remote.PlayerId, 2.0f))
                     {
                         continue;

@@ -553,7 +553,7 @@ namespace ULTRAKILL.Bloodlink.Core
             if (!SceneObjectIdentity.IsCurrentScene(location.SceneName)) return;
             if (!network.HasFreshPlayerSnapshot(senderId, 1f)) return;
             if (!network.Players.TryGetValue(senderId, out PlayerSnapshot remote) || remote == null ||
-                (remote.MovementFlags & 4) != 0) return;
+                (remote.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             if (!secretBonusRateLimiter.TryAccept(senderId, Time.unscaledTime)) return;
             if (!secretBonusSequences.TryAccept(senderId, request.Sequence)) return;
             var bonus = SceneObjectIdentity.Resolve<Bonus>(location.SceneName, location.ObjectPath, location.ComponentIndex);

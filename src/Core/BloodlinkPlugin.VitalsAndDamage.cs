@@ -205,7 +205,7 @@ namespace ULTRAKILL.Bloodlink.Core
             if (!network.HasFreshPlayerSnapshot(senderId, 0.5f)) return;
             // Players whose movement flags have bit value 4 set are excluded from animations,
             // shots, friendly fire and checkpoint requests.
-            if (!network.Players.TryGetValue(senderId, out var sender) || (sender.MovementFlags & 4) != 0) return;
+            if (!network.Players.TryGetValue(senderId, out var sender) || (sender.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             if (!animationRateLimiter.TryAccept(senderId, Time.unscaledTime)) return;
             var action = PlayerAnimationCodec.Decode(payload);
             // A punch also counts as a slot-0 friendly-fire hit, aimed with the sender's last view
@@ -239,7 +239,7 @@ namespace ULTRAKILL.Bloodlink.Core
         private void HandleWeaponFire(uint senderId, byte[] payload)
         {
             if (!network.HasFreshPlayerSnapshot(senderId, 0.5f)) return;
-            if (!network.Players.TryGetValue(senderId, out var sender) || (sender.MovementFlags & 4) != 0) return;
+            if (!network.Players.TryGetValue(senderId, out var sender) || (sender.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             var fire = WeaponFireCodec.Decode(payload);
             // A shot from a weapon slot or variation the sender's inventory mask lacks is dropped
             // before it is played, applied or relayed.
@@ -270,7 +270,7 @@ namespace ULTRAKILL.Bloodlink.Core
         {
             if (!network.IsHost || !network.SceneSnapshotSyncReady) return;
             if (!network.Players.TryGetValue(shooterId, out var shooter)) return;
-            if ((shooter.MovementFlags & 4) != 0) return;
+            if ((shooter.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             // A local shooter fires from its camera. A remote shooter fires from its snapshot
             // position raised by 0.65.
             Vector3 origin = shooterId == network.LocalPlayerId && localPlayer != null && localPlayer.cc != null && localPlayer.cc.cam != null
@@ -282,7 +282,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // teammate along the aim wins. Slot 2 uses a 1.1 radius and every other slot 0.55.
             foreach (var candidate in network.Players.Values) {
                 if (candidate.PlayerId == shooterId || candidate.Health == 0) continue;
-                if ((candidate.MovementFlags & 4) != 0) continue;
+                if ((candidate.MovementFlags & PlayerMovementFlags.Dead) != 0) continue;
                 // The local player's own snapshot is exempt from the one-second freshness check.
                 // Remote targets with stale snapshots cannot be hit.
                 if (candidate.PlayerId != network.LocalPlayerId &&
@@ -547,7 +547,7 @@ namespace ULTRAKILL.Bloodlink.Core
             var request = CheckpointEventCodec.Decode(payload);
             if (request.Kind != CheckpointEventKind.Request) return;
             if (!network.Players.TryGetValue(senderId, out var sender) ||
-                (sender.MovementFlags & 4) != 0) return;
+                (sender.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             var checkpoint = CheckpointCoordinator.Resolve(request.Path,
                 request.HasPosition ? request.Position : (Vector3?)null);
             // Only a loaded checkpoint in the active scene within 15 units of the sender counts

@@ -71,7 +71,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 // Skips the host itself, players at 0 health, players with movement flag bit 4
                 // set, and players whose snapshot is older than 0.25 s.
                 if (peer == null || peer.PlayerId == network.LocalPlayerId || peer.Health == 0
-                    || (peer.MovementFlags & 4) != 0 || !network.HasFreshPlayerSnapshot(peer.PlayerId, 0.25f))
+                    || (peer.MovementFlags & PlayerMovementFlags.Dead) != 0 || !network.HasFreshPlayerSnapshot(peer.PlayerId, 0.25f))
                     continue;
                 // Distance is measured to a point 0.9 units above the reported position.
                 Vector3 vector = peer.Position + Vector3.up * 0.9f - origin;

@@ -245,14 +245,14 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 EnemyProjectileParryCodec.DecodeRequest(payload);
             if (!network.Players.TryGetValue(senderId,
                     out PlayerSnapshot currentSender) || currentSender == null ||
-                (currentSender.MovementFlags & 4) != 0)
+                (currentSender.MovementFlags & PlayerMovementFlags.Dead) != 0)
                 return false;
             // The check is repeated on the sender as it was at the client's snapshot tick, so
             // range and aim are judged where the client saw itself.
             if (!network.TryGetPlayerSnapshotAtTick(senderId,
                     request.SnapshotTick,
                     15, out PlayerSnapshot sender) ||
-                sender == null || (sender.MovementFlags & 4) != 0) return false;
+                sender == null || (sender.MovementFlags & PlayerMovementFlags.Dead) != 0) return false;
             if (!projectilesById.TryGetValue(request.ProjectileId, out Projectile projectile) ||
                 projectile == null || !projectile.gameObject.activeInHierarchy ||
                 projectile.friendly || projectile.playerBullet || projectile.unparryable ||
@@ -501,7 +501,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     PlayerSnapshot player = remote.Value;
                     if (player == null || player.PlayerId == network.LocalPlayerId ||
                         player.Health == 0 ||
-                        (player.MovementFlags & 4) != 0 ||
+                        (player.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                         !network.HasFreshPlayerSnapshot(player.PlayerId, 0.25f) ||
                         hitPlayers.Contains(player.PlayerId)) continue;
                     // The body centre is 0.9 above the feet and led by half a frame of the

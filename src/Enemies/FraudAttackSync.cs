@@ -491,10 +491,10 @@ namespace ULTRAKILL.Bloodlink.Enemies
             // MovementFlags rejects the request both now and at that tick. Only registered waves
             // of kind 14 that are still active qualify.
             if (!Plugin.Network.Players.TryGetValue(sender, out snapshot) || snapshot == null ||
-                (snapshot.MovementFlags & 4) != 0 ||
+                (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                 !Plugin.Network.TryGetPlayerSnapshotAtTick(
                     sender, request.SnapshotTick, 15, out past) || past == null ||
-                (past.MovementFlags & 4) != 0 ||
+                (past.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                 !hosts.TryGetValue(request.ProjectileId, out marker) || marker == null ||
                 marker.Kind != 14 ||
                 !marker.gameObject.activeInHierarchy) return;

@@ -182,8 +182,8 @@ internal sealed class RemotePlayerTargetProxy : MonoBehaviour, ITarget
     /// <summary>
     /// Bit 8 of the networked movement flags marks grounding.
     /// </summary>
-    public bool IsGrounded => (movementFlags & 8) != 0;
-    internal bool IsSliding => (movementFlags & 2) != 0;
+    public bool IsGrounded => (movementFlags & PlayerMovementFlags.Grounded) != 0;
+    internal bool IsSliding => (movementFlags & PlayerMovementFlags.Sliding) != 0;
     internal uint PlayerId => playerId;
     internal bool ValidForLegacyTarget => isActiveAndEnabled && hasSnapshot && snapshotIsFresh && !isDead;
 
@@ -224,7 +224,7 @@ internal sealed class RemotePlayerTargetProxy : MonoBehaviour, ITarget
         snapshotIsFresh = isFresh;
         // Movement flag bit 4 or zero health both count as dead. Either one removes the proxy from
         // selection and makes Type report Nothing.
-        isDead = (state.MovementFlags & 4) != 0 || state.Health == 0;
+        isDead = (state.MovementFlags & PlayerMovementFlags.Dead) != 0 || state.Health == 0;
         hasSnapshot = true;
         UpdateCachedTransformData();
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ULTRAKILL.Bloodlink.Core;
 using UnityEngine;
+using ULTRAKILL.Bloodlink.Networking;
 
 namespace ULTRAKILL.Bloodlink.Levels;
 
@@ -205,7 +206,7 @@ internal static class LevelProgressionCoordinator
             if (!plugin.Network.HasFreshPlayerSnapshot(senderId, 0.5f)) return;
             if (!hostArenaRequestLimiter.TryAccept(senderId, plugin.Network.NetworkTimeSeconds)) return;
             if (!plugin.Network.Players.TryGetValue(senderId, out var requester) ||
-                (requester.MovementFlags & 4) != 0) return;
+                (requester.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             var host = SceneObjectIdentity.Resolve<ActivateArena>(
                 data.SceneName, data.ObjectPath, data.ComponentIndex);
             if (host == null || host.activated || !IsPlayerInsideArenaTrigger(host, requester.Position))

@@ -80,7 +80,7 @@ internal static class CoinMechanismSync
         if (request)
         {
             if (!Ready || !Plugin.IsHost || sender != e.Owner || !Plugin.Network.HasFreshPlayerSnapshot(sender, 1f)) return;
-            if (!Plugin.Network.Players.TryGetValue(sender, out var requester) || requester.Health == 0 || (requester.MovementFlags & 4) != 0) return;
+            if (!Plugin.Network.Players.TryGetValue(sender, out var requester) || requester.Health == 0 || (requester.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             // A repeated sequence gets the stored commit again, sent only to that sender and
             // before rate limiting, so a retry after a lost reply costs no quota.
             if (receipts.TryGet(sender, e.Sequence, out var saved)) { Plugin.Network.SendToPlayer(sender, MessageType.CoinMechanismCommit, saved); return; }

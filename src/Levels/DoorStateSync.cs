@@ -15,7 +15,7 @@ internal static class DoorPresence
     {
         if (door == null || network == null || !network.IsConnected) return false;
         foreach (PlayerSnapshot player in network.Players.Values)
-            if (player != null && player.Health != 0 && (player.MovementFlags & 4) == 0
+            if (player != null && player.Health != 0 && (player.MovementFlags & PlayerMovementFlags.Dead) == 0
                 && (player.PlayerId == network.LocalPlayerId || network.HasFreshPlayerSnapshot(player.PlayerId, 1f))
                 && Near(door, player.Position, 4.5f)) return true;
         return false;
@@ -255,7 +255,7 @@ public sealed class DoorStateSync
         float now = Time.unscaledTime;
         if (requestTimes.TryGetValue(senderId, out float lastRequest) && now - lastRequest < 0.08f) return false;
         requestTimes[senderId] = now;
-        if (!network.Players.TryGetValue(senderId, out PlayerSnapshot snapshot) || snapshot == null || (snapshot.MovementFlags & 4) != 0) return false;
+        if (!network.Players.TryGetValue(senderId, out PlayerSnapshot snapshot) || snapshot == null || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0) return false;
         door = FindDoor(request.DoorKey);
         if (door == null || door.locked) return false;
         Collider collider = door.GetComponentInChildren<Collider>();

@@ -505,7 +505,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             if (!rate.TryAccept(sender, n.NetworkTimeSeconds) || !requests.TryAccept(sender, s.Sequence)) return;
             // A player with zero or less health, or with movement flag bit 4 set, may only put
             // items down.
-            if (actor.Health <= 0 || (actor.MovementFlags & 4) != 0)
+            if (actor.Health <= 0 || (actor.MovementFlags & PlayerMovementFlags.Dead) != 0)
                 if (s.Action != ItemAction.PutDown) return;
             string key = Key(s);
             ItemState previous; states.TryGetValue(key, out previous);

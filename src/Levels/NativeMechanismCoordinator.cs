@@ -96,7 +96,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         private static bool Living(PlayerSnapshot p)
         {
             // Health alone misses the old held-death phase; movement flags close that gap.
-            return p != null && p.Health > 0 && (p.MovementFlags & 4) == 0;
+            return p != null && p.Health > 0 && (p.MovementFlags & PlayerMovementFlags.Dead) == 0;
         }
         private static bool Fresh(NetworkService n, PlayerSnapshot p)
         {

@@ -96,7 +96,7 @@ namespace ULTRAKILL.Bloodlink.Levels
 
             PlayerSnapshot snapshot;
             if (!network.Players.TryGetValue(sender, out snapshot) ||
-                snapshot == null || snapshot.Health == 0 || (snapshot.MovementFlags & 4) != 0) return;
+                snapshot == null || snapshot.Health == 0 || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             if (!NearAnyTrigger(snapshot.Position)) return;
 
             BloodlinkPlugin instance = Plugin;

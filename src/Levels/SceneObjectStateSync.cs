@@ -245,7 +245,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             // and must not have movement flag bit 4 set.
             if (!n.HasFreshPlayerSnapshot(sender, 0.75f)
                 || !n.Players.TryGetValue(sender, out var player) || player is null
-                || player.Health == 0 || (player.MovementFlags & 4) != 0) return;
+                || player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             var request = Networking.PropForceCodec.Decode(payload);
             // Scene is checked first, then the per-sender rate limiter, then the per-sender
             // sequence tracker.
@@ -708,7 +708,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             senderLastAction[sender] = now;
             var player = network.Players[sender];
             var target = SceneObjectIdentity.Resolve<Transform>(request.Scene, request.Path, 0);
-            if (player == null || target == null || !ShouldTrack(target.gameObject) || (player.MovementFlags & 4) != 0
+            if (player == null || target == null || !ShouldTrack(target.gameObject) || (player.MovementFlags & PlayerMovementFlags.Dead) != 0
                 || (player.Position - target.position).sqrMagnitude > 600f * 600f) return;
             request.OwnerId = sender;
             ApplyNative(target.gameObject, request);
@@ -732,7 +732,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             var target = SceneObjectIdentity.Resolve<Transform>(request.Scene, request.Path, 0);
             // Pose requests need the sender within 35 units of the object, much closer than the
             // 600-unit limit for world actions.
-            if (player is null || target == null || player.Health == 0 || (player.MovementFlags & 4) != 0
+            if (player is null || target == null || player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0
                 || (player.Position - target.position).sqrMagnitude > 35f * 35f) return;
             var body = target.GetComponent<Rigidbody>();
             // Simple props are host-owned: claim them and answer with the host's pose.

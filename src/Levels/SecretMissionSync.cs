@@ -190,7 +190,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             // alive and have movement flag bit 4 clear.
             if (!SceneLoadPatch.CanDriveMechanisms(sender) || !network.HasFreshPlayerSnapshot(sender, 1f) ||
                 !network.Players.TryGetValue(sender, out PlayerSnapshot snapshot) || snapshot == null ||
-                snapshot.Health == 0 || (snapshot.MovementFlags & 4) != 0)
+                snapshot.Health == 0 || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0)
                 return;
             // A rejected request is not lost, because the client resends with a new sequence.
             if (!requestSequences.TryAccept(sender, request.Sequence) || !requestRate.TryAccept(sender, Time.unscaledTime))

@@ -61,7 +61,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             HookEventRequest request = HookEventCodec.Decode(payload);
             if (!SceneObjectIdentity.IsCurrentScene(request.Scene) ||
                 !plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot snapshot) ||
-                snapshot.Health == 0 || (snapshot.MovementFlags & 4) != 0)
+                snapshot.Health == 0 || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0)
                 return;
             if (!rate.TryAccept(sender, Time.unscaledTime))
                 return;

@@ -94,7 +94,7 @@ namespace ULTRAKILL.Bloodlink.Levels
                 // Action 0 marks host state and is never a command. The sender must also be fresh
                 // within one second, under the rate limit, in sequence, alive and without movement
                 // flag 4.
-                if (!Plugin.IsHost || s.Action == 0 || !Plugin.Network.HasFreshPlayerSnapshot(sender, 1.0f) || !rate.TryAccept(sender, Time.unscaledTime) || !requests.TryAccept(sender, s.Revision) || !Plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot player) || player.Health == 0 || (player.MovementFlags & 4) != 0) return;
+                if (!Plugin.IsHost || s.Action == 0 || !Plugin.Network.HasFreshPlayerSnapshot(sender, 1.0f) || !rate.TryAccept(sender, Time.unscaledTime) || !requests.TryAccept(sender, s.Revision) || !Plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot player) || player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
                 PuzzleController c = SceneObjectIdentity.Resolve<PuzzleController>(s.Scene, s.Path, s.Index);
                 PuzzlePanel panel = string.IsNullOrEmpty(s.Panel) ? null : SceneObjectIdentity.Resolve<PuzzlePanel>(s.Scene, s.Panel, 0);
                 // 400 is 20 units squared. Click and hover need a panel under this same

@@ -109,7 +109,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         internal static void ReceiveCommand(uint sender, byte[] payload)
         {
             if (!Ready || !Plugin.IsHost) return; TramCommandData command = TramCommandCodec.Decode(payload); string scene = command.Scene, path = command.Path; byte index = command.Index; int direction = command.Direction, amount = command.Amount; if (!SceneObjectIdentity.IsCurrentScene(scene) || !SceneLoadPatch.CanDriveMechanisms(sender) || !Plugin.Network.HasFreshPlayerSnapshot(sender, 1) || !rate.TryAccept(sender, Time.unscaledTime) || !requests.TryAccept(sender, command.Sequence)) return;
-            if (!Plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot player) || player.Health == 0 || (player.MovementFlags & 4) != 0) return;
+            if (!Plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot player) || player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
             // 900 is 30 units squared. Making this control the tram's controller lets Capture
             // report its speed step.
             TramControl control = SceneObjectIdentity.Resolve<TramControl>(scene, path, index); if (control == null || !control.isActiveAndEnabled || control.targetTram == null || (control.transform.position - player.Position).sqrMagnitude > 900) return; control.targetTram.controller = control;
@@ -123,7 +123,7 @@ namespace ULTRAKILL.Bloodlink.Levels
             // 4, local or fresh within one second, is within maxPlayerDistance. A distance of zero
             // or less disables the check.
             if (!Connected) return true; if (!Plugin.IsHost) return false; if (c.maxPlayerDistance <= 0) return false;
-            foreach (var player in Plugin.Network.Players.Values) if (player != null && player.Health > 0 && (player.MovementFlags & 4) == 0 && (player.PlayerId == Plugin.Network.LocalPlayerId || Plugin.Network.HasFreshPlayerSnapshot(player.PlayerId, 1)) && (player.Position - c.transform.position).sqrMagnitude <= c.maxPlayerDistance * c.maxPlayerDistance) return false;
+            foreach (var player in Plugin.Network.Players.Values) if (player != null && player.Health > 0 && (player.MovementFlags & PlayerMovementFlags.Dead) == 0 && (player.PlayerId == Plugin.Network.LocalPlayerId || Plugin.Network.HasFreshPlayerSnapshot(player.PlayerId, 1)) && (player.Position - c.transform.position).sqrMagnitude <= c.maxPlayerDistance * c.maxPlayerDistance) return false;
             c.currentSpeedStep = 0; return false;
         }
     }

@@ -108,7 +108,7 @@ internal sealed class WorldObjectSync
         var snapshot = network.Players[senderId];
         // Rejects a sender whose movement flags include bit value 4, or who is farther than 600
         // units from the target (squared distance 360000).
-        if (snapshot == null || (snapshot.MovementFlags & 4) != 0 || (snapshot.Position - target.transform.position).sqrMagnitude > 600f * 600f) return;
+        if (snapshot == null || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0 || (snapshot.Position - target.transform.position).sqrMagnitude > 600f * 600f) return;
         request.Target = target;
         // Raised so the host's own break hooks do not commit. Commit below runs exactly once.
         applyDepth++;

@@ -103,7 +103,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         /// </summary>
         public static bool IsAuthorizedLaunch(PlayerSnapshot player, CoinProjectileEvent launch)
         {
-            if (player == null || launch == null || (player.MovementFlags & 4) != 0 || player.WeaponSlot != 1 || player.WeaponVariation != launch.WeaponVariation ||
+            if (player == null || launch == null || (player.MovementFlags & PlayerMovementFlags.Dead) != 0 || player.WeaponSlot != 1 || player.WeaponVariation != launch.WeaponVariation ||
                 !WeaponInventoryPolicy.IsUnlocked(player.WeaponInventoryMask, 1, player.WeaponVariation) ||
                 !DamageRequestPolicy.IsSelectedWeapon("Revolver", player.WeaponName) ||
                 !CoinProjectileCodec.IsLaunchNearPlayer(launch, player.Position) ||

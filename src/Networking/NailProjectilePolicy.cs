@@ -9,7 +9,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         /// </summary>
         public static bool IsAuthorizedLaunch(PlayerSnapshot player, NailProjectileEvent launch)
         {
-            if (player == null || launch == null || (player.MovementFlags & 4) != 0 ||
+            if (player == null || launch == null || (player.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                 player.WeaponSlot != 3 || player.WeaponVariation != launch.WeaponVariation ||
                 !WeaponInventoryPolicy.IsUnlocked(player.WeaponInventoryMask, 3, player.WeaponVariation) ||
                 !DamageRequestPolicy.IsSelectedWeapon("Nailgun", player.WeaponName) ||

@@ -461,7 +461,7 @@ namespace ULTRAKILL.Bloodlink.Networking
             else if (!isHost && sceneSnapshotSyncReady && players.TryGetValue(localPlayerId, out PlayerSnapshot authoritativeLocal))
             {
                 local.Health = authoritativeLocal.Health;
-                local.MovementFlags = (byte)((local.MovementFlags & ~4) | (authoritativeLocal.MovementFlags & 4));
+                local.MovementFlags = (byte)((local.MovementFlags & ~PlayerMovementFlags.Dead) | (authoritativeLocal.MovementFlags & PlayerMovementFlags.Dead));
             }
             // Evaluated before players[localPlayerId] is overwritten.
             bool lifecycleChanged = isHost &&
@@ -826,8 +826,8 @@ namespace ULTRAKILL.Bloodlink.Networking
                 if (authoritativeVitalsInitialized.Contains(assignedPlayerId) && hadPrevious)
                 {
                     snapshot.Health = previous.Health;
-                    snapshot.MovementFlags = (byte)((snapshot.MovementFlags & ~4) |
-                        (previous.MovementFlags & 4));
+                    snapshot.MovementFlags = (byte)((snapshot.MovementFlags & ~PlayerMovementFlags.Dead) |
+                        (previous.MovementFlags & PlayerMovementFlags.Dead));
                 }
                 else authoritativeVitalsInitialized.Add(assignedPlayerId);
                 // Read before ApplyWeaponInventoryAuthority, because the set is marked right after
@@ -971,7 +971,7 @@ namespace ULTRAKILL.Bloodlink.Networking
                 {
                     snapshot.Health = update.Health;
                     snapshot.MovementFlags = update.IsDead
-                        ? (byte)(snapshot.MovementFlags | 4) : (byte)(snapshot.MovementFlags & ~4);
+                        ? (byte)(snapshot.MovementFlags | PlayerMovementFlags.Dead) : (byte)(snapshot.MovementFlags & ~PlayerMovementFlags.Dead);
                 }
                 else
                     players[update.PlayerId] = new PlayerSnapshot
@@ -1017,7 +1017,7 @@ namespace ULTRAKILL.Bloodlink.Networking
             lifecycleEventTickByPlayer[snapshot.PlayerId] = eventTick;
             BroadcastReliable(MessageType.PlayerLifecycle,
                 PlayerLifecycleCodec.Encode(snapshot.PlayerId, snapshot.Health,
-                    (snapshot.MovementFlags & 4) != 0, eventTick));
+                    (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0, eventTick));
         }
 
         void ApplyMovementAuthority(PlayerSnapshot snapshot, PlayerSnapshot previous, uint playerId)
@@ -1139,14 +1139,14 @@ namespace ULTRAKILL.Bloodlink.Networking
             // is still allowed.
             if (health < snapshot.Health && Bloodlink.Core.BloodlinkPlugin.Instance != null &&
                 Bloodlink.Core.BloodlinkPlugin.Instance.HasSlashGod(playerId)) return false;
-            bool wasDead = (snapshot.MovementFlags & 4) != 0;
+            bool wasDead = (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0;
             // When nothing changes, nothing is broadcast and the method returns false.
             if (snapshot.Health == health && wasDead == isDead) return false;
             // A revive grants reposition grace so the player can move to the respawn point.
             if (wasDead && !isDead) AllowPlayerReposition(playerId);
             snapshot.Health = health;
             snapshot.MovementFlags = isDead
-                ? (byte)(snapshot.MovementFlags | 4) : (byte)(snapshot.MovementFlags & ~4);
+                ? (byte)(snapshot.MovementFlags | PlayerMovementFlags.Dead) : (byte)(snapshot.MovementFlags & ~PlayerMovementFlags.Dead);
             authoritativeVitalsInitialized.Add(playerId);
             BroadcastPlayerLifecycle(snapshot);
             return true;

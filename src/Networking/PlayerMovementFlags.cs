@@ -8,6 +8,7 @@ namespace ULTRAKILL.Bloodlink.Networking
     {
         internal const byte Sliding = 0x02;
         internal const byte Dead = 0x04;
+        internal const byte Grounded = 0x08;
         internal const byte Victory = 0x10;
     }
 }

@@ -11,6 +11,6 @@ namespace ULTRAKILL.Bloodlink.Networking
         /// unlocked, RocketLauncher selected, launch within 7 units of the player, and aim within
         /// the 155 tolerance.
         /// </summary>
-        public static bool IsAuthorizedLaunch(PlayerSnapshot player,RocketProjectileEvent launch){if(player==null||launch==null||(player.MovementFlags&4)!=0||player.WeaponSlot!=5||player.WeaponVariation!=launch.WeaponVariation||!WeaponInventoryPolicy.IsUnlocked(player.WeaponInventoryMask,5,player.WeaponVariation)||!DamageRequestPolicy.IsSelectedWeapon("RocketLauncher",player.WeaponName)||!RocketProjectileCodec.IsLaunchNearPlayer(launch,player.Position)||!WeaponFireCodec.IsPlausibleAimRotation(launch.Rotation,player.ViewRotation,155f))return false;return true;}
+        public static bool IsAuthorizedLaunch(PlayerSnapshot player,RocketProjectileEvent launch){if(player==null||launch==null||(player.MovementFlags&PlayerMovementFlags.Dead)!=0||player.WeaponSlot!=5||player.WeaponVariation!=launch.WeaponVariation||!WeaponInventoryPolicy.IsUnlocked(player.WeaponInventoryMask,5,player.WeaponVariation)||!DamageRequestPolicy.IsSelectedWeapon("RocketLauncher",player.WeaponName)||!RocketProjectileCodec.IsLaunchNearPlayer(launch,player.Position)||!WeaponFireCodec.IsPlausibleAimRotation(launch.Rotation,player.ViewRotation,155f))return false;return true;}
     }
 }

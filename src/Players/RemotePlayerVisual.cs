@@ -300,7 +300,7 @@ public sealed class RemotePlayerVisual : MonoBehaviour
     public void Push(PlayerSnapshot state)
     {
         if (state == null) return;
-        bool newDeathState = state.Health == 0 || (state.MovementFlags & 4) != 0;
+        bool newDeathState = state.Health == 0 || (state.MovementFlags & PlayerMovementFlags.Dead) != 0;
         // Blood spawns only on a health drop while alive and outside replay, and never on the
         // first snapshot (lastVisualHealth starts at -1). It is also held back for 0.25 s after
         // MarkAuthoritativeBlood, so a reported hit does not bleed twice.
@@ -334,14 +334,14 @@ public sealed class RemotePlayerVisual : MonoBehaviour
         }
         if (nameplate != null)
         {
-            bool dead = (state.MovementFlags & 4) != 0;
+            bool dead = (state.MovementFlags & PlayerMovementFlags.Dead) != 0;
             nameplate.text = dead
                 ? string.Concat(state.PlayerName ?? "Player " + PlayerId, "\n", BloodlinkLocalization.Text("DEAD"))
                 : string.Concat(state.PlayerName ?? "Player " + PlayerId, "  (", state.Health, ")");
             if (nameplateShadow != null) nameplateShadow.text = nameplate.text;
             nameplate.color = dead ? new Color(0.72f, 0.72f, 0.72f, 1f) : new Color(0.25f, 0.95f, 1f, 1f);
         }
-        if ((state.MovementFlags & 4) != 0)
+        if ((state.MovementFlags & PlayerMovementFlags.Dead) != 0)
         {
             // Drop every held weapon while the remote player is dead.
             SetWeapon(0, 0);
@@ -771,10 +771,10 @@ public sealed class RemotePlayerVisual : MonoBehaviour
         // local Rigidbody, but its animator still expects the same normalized movement units.
         Vector3 relativeVelocity = transform.InverseTransformDirection(planarVelocity) / 15f;
         bool dodging = (state.MovementFlags & 1) != 0;
-        bool sliding = (state.MovementFlags & 2) != 0;
-        bool grounded = (state.MovementFlags & LocalMovementFlags.Grounded) != 0;
+        bool sliding = (state.MovementFlags & PlayerMovementFlags.Sliding) != 0;
+        bool grounded = (state.MovementFlags & PlayerMovementFlags.Grounded) != 0;
         bool bigWeapon = state.WeaponSlot >= 3;
-        bool dead = (state.MovementFlags & 4) != 0 || state.Health == 0;
+        bool dead = (state.MovementFlags & PlayerMovementFlags.Dead) != 0 || state.Health == 0;
         // lastDeadState starts at -1, so the first call always applies. Both name variants are set
         // because only parameters present on the controller take effect.
         if (lastDeadState != (dead ? 1 : 0))

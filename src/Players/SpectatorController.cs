@@ -184,7 +184,7 @@ internal sealed class SpectatorController
         livingPlayers.Clear();
         foreach (PlayerSnapshot player in network.Players.Values)
         {
-            if (player.PlayerId != network.LocalPlayerId && (player.MovementFlags & LocalMovementFlags.Eliminated) == 0 && player.Health > 0 &&
+            if (player.PlayerId != network.LocalPlayerId && (player.MovementFlags & PlayerMovementFlags.Dead) == 0 && player.Health > 0 &&
                 network.HasFreshPlayerSnapshot(player.PlayerId, 3f))
             {
                 livingPlayers.Add(player);
@@ -270,7 +270,7 @@ internal sealed class SpectatorController
         foreach (PlayerSnapshot player in network.Players.Values)
         {
             if (player.PlayerId == followedPlayerId &&
-                (player.MovementFlags & LocalMovementFlags.Eliminated) == 0 &&
+                (player.MovementFlags & PlayerMovementFlags.Dead) == 0 &&
                 player.Health > 0 &&
                 network.HasFreshPlayerSnapshot(player.PlayerId, 3f))
             {

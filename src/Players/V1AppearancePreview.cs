@@ -168,7 +168,7 @@ internal sealed class V1AppearancePreview : IDisposable
             SecondaryColor = secondary,
             LightColor = lights,
             GlowIntensity = glow,
-            MovementFlags = LocalMovementFlags.Grounded,
+            MovementFlags = PlayerMovementFlags.Grounded,
             Tick = ++tick,
         });
 

@@ -26,7 +26,7 @@ internal static class CoopNativePausePatch
             // 4 clear and a fresh snapshot within the 1f window. The local player never keeps the
             // world running.
             if (snapshot == null || snapshot.PlayerId == network.LocalPlayerId
-                || snapshot.Health <= 0 || (snapshot.MovementFlags & 4) != 0
+                || snapshot.Health <= 0 || (snapshot.MovementFlags & PlayerMovementFlags.Dead) != 0
                 || !network.HasFreshPlayerSnapshot(snapshot.PlayerId, 1f)) continue;
             return true;
         }
