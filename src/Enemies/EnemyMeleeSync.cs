@@ -132,11 +132,10 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     if (!touched) continue;
                     if (swing.useRaycastCheck)
                     {
-                        Vector3 hand = position;
                         // A swing that needs line of sight is blocked by level geometry between
                         // the enemy, taken at the player's height, and the player.
-                        if (Physics.Linecast(new Vector3(swing.eid.transform.position.x, hand.y,
-                            swing.eid.transform.position.z), hand,
+                        if (Physics.Linecast(new Vector3(swing.eid.transform.position.x, position.y,
+                            swing.eid.transform.position.z), position,
                             LayerMask.GetMask("Environment", "Outdoors", "EnvironmentBaked", "OutdoorsBaked"),
                             QueryTriggerInteraction.Ignore)) continue;
                     }
@@ -305,7 +304,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             };
             // Squared quaternion length must lie in [0.01, 4], so its length is between 0.1 and 2.
             // Position length is limited to 1e5 and velocity length to 1e4.
-            float rotation = result.Rotation.x*result.Rotation.x + result.Rotation.y*result.Rotation.y +
+            float rotationLengthSquared = result.Rotation.x*result.Rotation.x + result.Rotation.y*result.Rotation.y +
                 result.Rotation.z*result.Rotation.z + result.Rotation.w*result.Rotation.w;
             // Only PrefabName must be non-empty; the type names may be empty.
             if (result.Id == 0 || string.IsNullOrEmpty(result.PrefabName) ||
@@ -313,7 +312,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 result.Damage > 10000 || !Finite(result.CollisionRadius) ||
                 result.CollisionRadius < 0f || result.CollisionRadius > 4f ||
                 !Finite(result.Position) || result.Position.sqrMagnitude > 1e10f || !Finite(result.Rotation) ||
-                rotation < 0.01f || rotation > 4f || !Finite(result.Velocity) || result.Velocity.sqrMagnitude > 1e8f)
+                rotationLengthSquared < 0.01f || rotationLengthSquared > 4f || !Finite(result.Velocity) || result.Velocity.sqrMagnitude > 1e8f)
                 throw new System.IO.InvalidDataException("Invalid enemy projectile state values.");
             return result;
         }

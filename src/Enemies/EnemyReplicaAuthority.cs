@@ -308,8 +308,7 @@ internal sealed class EnemyReplicaAuthority : MonoBehaviour
         foreach (var agent in agents)
         {
             if (!BelongsToReplica(agent)) continue;
-            bool enabled = agent.enabled;
-            if (!originalAgents.ContainsKey(agent)) originalAgents.Add(agent, enabled);
+            if (!originalAgents.ContainsKey(agent)) originalAgents.Add(agent, agent.enabled);
             if (agent.enabled) agent.enabled = false;
         }
 

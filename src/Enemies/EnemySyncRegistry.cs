@@ -155,8 +155,8 @@ namespace ULTRAKILL.Bloodlink.Enemies
             // cached choice.
             if(group.PrimaryFrame==Time.frameCount) return group;
             group.PrimaryFrame=Time.frameCount;
-            global::Enemy high=enemy.GetComponent<global::Enemy>();
-            Animator nativePrimary=high!=null?high.anim:null;
+            global::Enemy machine=enemy.GetComponent<global::Enemy>();
+            Animator nativePrimary=machine!=null?machine.anim:null;
             // Empty has a null Animator, so callers test Primary.Animator for null instead of
             // Primary itself.
             group.Primary=group.Empty; int score=-1;
@@ -203,8 +203,8 @@ namespace ULTRAKILL.Bloodlink.Enemies
             }
             // The component index tells apart several Animators on one GameObject, which would
             // otherwise share a path.
-            int index2=Array.IndexOf(animator.GetComponents<Animator>(),animator);
-            return EnemyAnimationSyncPolicy.ComponentKey(path,index2);
+            int componentIndex=Array.IndexOf(animator.GetComponents<Animator>(),animator);
+            return EnemyAnimationSyncPolicy.ComponentKey(path,componentIndex);
         }
         static void RefreshAnimatorController(AnimatorBinding binding)
         {
@@ -743,10 +743,10 @@ namespace ULTRAKILL.Bloodlink.Enemies
             }
             // Until the world snapshot is ready, impacts stay queued and are
             // replayed once the enemy is resolved.
-            var binding=BloodlinkPlugin.Instance;
+            var plugin=BloodlinkPlugin.Instance;
             // Until the world snapshot is ready, or while scene loading blocks simulation, only
             // bookkeeping happens.
-            if(binding==null||!binding.Network.SceneSnapshotSyncReady
+            if(plugin==null||!plugin.Network.SceneSnapshotSyncReady
                   ||SceneLoadPatch.BlocksSharedWorldSimulation) return;
             EnemyIdentifier local=ResolveLocalEnemy(state,false,GetLocalEnemyCandidates());
             if(local==null) return;
@@ -988,14 +988,14 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 {
                     EnemyReplicaAuthority authority=target.GetComponent<EnemyReplicaAuthority>();
                     if(authority!=null) authority.ReleaseBodyForDeath();
-                    global::Enemy high=target.GetComponent<global::Enemy>();
+                    global::Enemy machine=target.GetComponent<global::Enemy>();
                     // Death is finished only when the policy says the local enemy has not yet
                     // reached the host's dead or limp state.
                     if(EnemyStateOrderPolicy.NeedsDeathCompletion(
-                        true,target.dead,high!=null,high!=null&&high.limp))
+                        true,target.dead,machine!=null,machine!=null&&machine.limp))
                         ApplyAuthoritativeHealth(target,damageOverridesSnapshot?damage:state);
-                    if(high!=null&&EnemyAnimationSyncPolicy.SynchronizeDeathAnimator(
-                      state.Dead,high.specialDeath,high.chestExploding))
+                    if(machine!=null&&EnemyAnimationSyncPolicy.SynchronizeDeathAnimator(
+                      state.Dead,machine.specialDeath,machine.chestExploding))
                     {
                         uint previousAnimation;
                         if((!appliedAnimationFrameByEnemy.TryGetValue(
@@ -1145,10 +1145,10 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     if(!enemy.dead)enemy.InstaKill();
                     if(enemy!=null&&enemy.dead)
                     {
-                        global::Enemy high=enemy.GetComponent<global::Enemy>();
+                        global::Enemy machine=enemy.GetComponent<global::Enemy>();
                         if(EnemyStateOrderPolicy.NeedsDeathCompletion(
-                            true,true,high!=null,high!=null&&high.limp))
-                            high.GoLimp();
+                            true,true,machine!=null,machine!=null&&machine.limp))
+                            machine.GoLimp();
                     }
                 }
                 finally

@@ -618,9 +618,9 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     }
                 }
             }
-            uint network = marker.Owner != null ? Plugin.GetEnemyNetworkId(marker.Owner) : marker.NetworkOwner;
-            if (network == 0) return null;
-            marker.NetworkOwner = network;
+            uint ownerNetworkId = marker.Owner != null ? Plugin.GetEnemyNetworkId(marker.Owner) : marker.NetworkOwner;
+            if (ownerNetworkId == 0) return null;
+            marker.NetworkOwner = ownerNetworkId;
             Vector3 position = marker.transform.position;
             Quaternion rotation = marker.transform.rotation;
             // The revision counter is shared by all attacks and skips 0 on wrap. The client's
@@ -628,7 +628,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             if (++revision == 0) revision = 1;
             FraudAttackState state = new FraudAttackState
             {
-                Id = marker.Id, Owner = network, Revision = revision, Kind = marker.Kind,
+                Id = marker.Id, Owner = ownerNetworkId, Revision = revision, Kind = marker.Kind,
                 X = position.x, Y = position.y, Z = position.z,
                 Qx = rotation.x, Qy = rotation.y, Qz = rotation.z, Qw = rotation.w,
                 Nodes = new FraudAttackNode[marker.Nodes.Length]
@@ -810,7 +810,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             }
         }
 
-        private static float SegmentDistance(Vector3 point, Vector3 a, Vector3 b)
+        private static float SegmentDistanceSquared(Vector3 point, Vector3 a, Vector3 b)
         {
             Vector3 span = b - a;
             // Returns the squared distance. A zero-length segment counts as the point a.
@@ -852,7 +852,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                             segmentScratch[segment + 1], segmentScratch[segment + 2]);
                         Vector3 end = new Vector3(segmentScratch[segment + 3],
                             segmentScratch[segment + 4], segmentScratch[segment + 5]);
-                        if (SegmentDistance(center, start, end) <= radiusSquared)
+                        if (SegmentDistanceSquared(center, start, end) <= radiusSquared)
                             maximum = Math.Max(maximum, Mathf.Clamp(Mathf.RoundToInt(beam.damage), 1, 200));
                     }
                     // BeamHistory also grants damage from recently sent beam states, so a client
@@ -1334,7 +1334,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 // Same radius and 1..200 damage clamp as GetAuthorizedBeamDamage on the host. At
                 // most one hit per remote every 0.5 s, shared by all segments.
                 float radius = Mathf.Clamp(state.BeamRadius + 0.72f, 0.75f, 3f);
-                if (SegmentDistance(movement.transform.position + Vector3.up * 0.9f, start, end) > radius * radius) continue;
+                if (SegmentDistanceSquared(movement.transform.position + Vector3.up * 0.9f, start, end) > radius * radius) continue;
                 remote.NextBeamDamage = Time.unscaledTime + 0.5f;
                 movement.GetHurt(Mathf.Clamp(state.BeamDamage, 1, 200), true, 1f, false, false, 0.35f, true);
             }
@@ -1349,7 +1349,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 if (damage != null) damage.Damage = Mathf.RoundToInt(state.Progress * 10000f);
             }
             if (remote.Nodes == null || remote.Nodes.Length != state.Nodes.Length) return;
-            bool revision = initial || remote.AppliedRevision != state.Revision;
+            bool revisionChanged = initial || remote.AppliedRevision != state.Revision;
             FraudAttackState previous = !initial && remote.TransitionFrom != null &&
                 remote.TransitionFrom.Kind == state.Kind &&
                 remote.TransitionFrom.Nodes.Length == state.Nodes.Length
@@ -1359,7 +1359,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     remote.TransitionInterval) : 1f;
             // Enable states change only on a new revision. Pose and light values keep being
             // written every frame until the blend reaches 1.
-            bool applyPose = revision || !remote.PoseSettled;
+            bool applyPose = revisionChanged || !remote.PoseSettled;
             if (applyPose && state.Kind != 8)
             {
                 // Kind 8 uses the live Deathcatcher as its root, so its world pose is never
@@ -1397,8 +1397,8 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 }
                 NodeBinding binding = remote.Bindings[index];
                 Renderer renderer = binding.Renderer;
-                if (renderer != null && revision) renderer.enabled = (value.Flags & 2) != 0;
-                if (revision && renderer is SpriteRenderer sprite &&
+                if (renderer != null && revisionChanged) renderer.enabled = (value.Flags & 2) != 0;
+                if (revisionChanged && renderer is SpriteRenderer sprite &&
                     value.VisualKind == (byte)AttackVisualKind.Sprite)
                 {
                     sprite.color = new Color(value.R, value.G, value.B, value.A);
@@ -1410,7 +1410,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 {
                     if (value.VisualKind == (byte)AttackVisualKind.BeamLine)
                         ApplyLine(remote, index, line, value, old, fraction, applyPose);
-                    else if (revision && remote.Lines.TryGetValue(index, out List<LineRenderer> lines))
+                    else if (revisionChanged && remote.Lines.TryGetValue(index, out List<LineRenderer> lines))
                         foreach (LineRenderer item in lines) if (item != null) item.enabled = false;
                 }
                 if (renderer != null && (value.VisualKind == (byte)AttackVisualKind.Color || value.VisualKind == (byte)AttackVisualKind.Tint) && applyPose && remote.Block != null)
@@ -1426,12 +1426,12 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 Collider collider = binding.Collider;
                 // Colliders and hurt zones are switched on only for bindings marked SafeCollider.
                 // Kinds 8 and 9 are never touched, because their roots are not stripped copies.
-                if (collider != null && state.Kind != 8 && state.Kind != 9 && revision)
+                if (collider != null && state.Kind != 8 && state.Kind != 9 && revisionChanged)
                     collider.enabled = binding.SafeCollider && (value.Flags & 32) != 0;
                 HurtZone hurt = binding.Hurt;
-                if (hurt != null && state.Kind != 8 && state.Kind != 9 && revision)
+                if (hurt != null && state.Kind != 8 && state.Kind != 9 && revisionChanged)
                     hurt.enabled = binding.SafeCollider && (value.Flags & 64) != 0;
-                if (hurt != null && revision && (value.HurtFlags & 1) != 0)
+                if (hurt != null && revisionChanged && (value.HurtFlags & 1) != 0)
                 {
                     hurt.setDamage = value.HurtDamage;
                     hurt.hurtCooldown = value.HurtCooldown;
@@ -1442,7 +1442,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     hurt.trigger = (value.HurtFlags & 8) != 0;
                 }
                 ParticleSystem particles = binding.Particles;
-                if (particles != null && revision)
+                if (particles != null && revisionChanged)
                 {
                     bool play = (value.Flags & 4) != 0;
                     // StopEmitting lets particles already alive fade out instead of vanishing.
@@ -1454,7 +1454,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 Light light = binding.Light;
                 if (light != null && applyPose)
                 {
-                    if (revision) light.enabled = (value.Flags & 16) != 0;
+                    if (revisionChanged) light.enabled = (value.Flags & 16) != 0;
                     light.intensity = old == null ? value.LightIntensity : EffectInterpolation.Component(old.LightIntensity, value.LightIntensity, fraction);
                     light.range = old == null ? value.LightRange : EffectInterpolation.Component(old.LightRange, value.LightRange, fraction);
                 }
@@ -1462,7 +1462,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             remote.AppliedRevision = state.Revision;
             // Once settled, frames without a new revision skip pose writes entirely.
             remote.PoseSettled = fraction >= 1f;
-            if (state.Kind == 8 && revision)
+            if (state.Kind == 8 && revisionChanged)
             {
                 Deathcatcher catcher = remote.Root.GetComponent<Deathcatcher>();
                 if (catcher != null && catcher.chargeSphere != null && remote.Block != null)

@@ -170,7 +170,7 @@ internal sealed class RemotePlayerTargetProxy : MonoBehaviour, ITarget
     /// Sets the sign bit and keeps the low 31 bits of playerId, so every proxy Id is negative. For
     /// example, playerId 5 gives int.MinValue + 5.
     /// </summary>
-    public int Id => unchecked((int)(int.MinValue | ((int)playerId & int.MaxValue)));
+    public int Id => unchecked(int.MinValue | ((int)playerId & int.MaxValue));
     public TargetType Type => hasSnapshot && snapshotIsFresh && !isDead ? TargetType.Player : TargetType.Nothing;
     public EnemyIdentifier? EID => null;
     public GameObject GameObject => gameObject;

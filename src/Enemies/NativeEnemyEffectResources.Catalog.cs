@@ -169,9 +169,9 @@ namespace ULTRAKILL.Bloodlink.Enemies
             // entries.
             return manager == null ? null : kind switch
             {
-                32 => manager.parryableFlash,
-                33 => manager.unparryableFlash,
-                34 => manager.enrageEffect,
+                (byte)NativeEnemyEffectKind.ParryFlash => manager.parryableFlash,
+                (byte)NativeEnemyEffectKind.UnparryFlash => manager.unparryableFlash,
+                (byte)NativeEnemyEffectKind.Enrage => manager.enrageEffect,
                 _ => null,
             };
         }
@@ -189,7 +189,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                     if (!entry.Attached && entry.Read(actor) == prefab) return entry.Kind;
             // These bosses never fall back to the shared default flashes.
             if (actor is MinosPrime || actor is SisyphusPrime || actor is MaliciousFace) return 0;
-            for (byte kind = 32; kind <= 34; kind++)
+            for (byte kind = (byte)NativeEnemyEffectKind.ParryFlash; kind <= (byte)NativeEnemyEffectKind.Enrage; kind++)
                 if (Default(kind) == prefab) return kind;
             return 0;
         }
@@ -197,7 +197,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
         internal static GameObject Resolve(EnemyIdentifier owner, byte kind)
         {
             // Codes 32–34 always go to Default, even if byKind held an entry with that code.
-            GameObject value = kind >= 32 && kind <= 34 ? Default(kind)
+            GameObject value = kind >= (byte)NativeEnemyEffectKind.ParryFlash && kind <= (byte)NativeEnemyEffectKind.Enrage ? Default(kind)
                 : byKind.TryGetValue(kind, out IEntry entry) ? entry.Resolve(owner) : null;
             // Remembers the last non-attached prefab per kind. When no owner is given, that cached
             // prefab is used instead.

@@ -183,7 +183,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
             GameObject parryable = sisyphus != null ? sisyphus.parryableFlash : minos.parryableFlash;
             GameObject warning = sisyphus != null ? sisyphus.warningFlash : minos.warningFlash;
             // The projectile charge follows limb 1 on Sisyphus and limb 0 on Minos.
-            int animalChargeLimb = minos == null ? 1 : 0;
+            int projectileChargeLimb = minos == null ? 1 : 0;
             if (e.Kind == 1 && sisyphus != null)
             {
                 GameObject explosion = Visual(sisyphus.sparkleExplosion, e.Point, Quaternion.identity);
@@ -228,9 +228,9 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 // Only one projectile charge per enemy exists. A new charge replaces the previous
                 // one.
                 if (charges.TryGetValue(e.Enemy, out existing) && existing != null) UnityEngine.Object.Destroy(existing);
-                if (limbs != null && limbs.Length > animalChargeLimb && limbs[animalChargeLimb] != null)
+                if (limbs != null && limbs.Length > projectileChargeLimb && limbs[projectileChargeLimb] != null)
                 {
-                    Transform limb = limbs[animalChargeLimb];
+                    Transform limb = limbs[projectileChargeLimb];
                     GameObject visual = Visual(charge, limb.position, limb.rotation, limb);
                     if (visual != null) { charges[e.Enemy] = visual; UnityEngine.Object.Destroy(visual, 5f); }
                 }
@@ -270,8 +270,7 @@ namespace ULTRAKILL.Bloodlink.Enemies
                 // Only one explosion charge per enemy exists. A new charge replaces the previous
                 // one.
                 if (explosionCharges.TryGetValue(e.Enemy, out existing) && existing != null) UnityEngine.Object.Destroy(existing);
-                Transform bone2 = sisyphus.aimingBone;
-                GameObject visual = Visual(sisyphus.explosionChargeEffect, bone2 != null ? bone2.position : enemy.transform.position, bone2 != null ? bone2.rotation : enemy.transform.rotation);
+                GameObject visual = Visual(sisyphus.explosionChargeEffect, bone != null ? bone.position : enemy.transform.position, bone != null ? bone.rotation : enemy.transform.rotation);
                 if (visual != null) { explosionCharges[e.Enemy] = visual; UnityEngine.Object.Destroy(visual, 5f); }
             }
             else if (e.Kind == 8)

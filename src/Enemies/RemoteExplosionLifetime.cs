@@ -33,7 +33,7 @@ internal sealed class RemoteEnemyExplosionLifetime : MonoBehaviour {
 
     internal void Prepare(Explosion[] effects, float radius) {
         ownedLights = GetComponentsInChildren<Light>(true);
-        float authoredRadius = 0f;
+        float longestLifetime = 0f;
         for (int index = 0; index < effects.Length; index++) {
             Explosion effect = effects[index];
             MeshRenderer renderer = effect.GetComponent<MeshRenderer>();
@@ -45,14 +45,14 @@ internal sealed class RemoteEnemyExplosionLifetime : MonoBehaviour {
             float globalScale = Explosion.globalSizeMulti;
             // For example, speed 1, size multiplier 1, collider radius 1 and a 0.02 s fixed step
             // give 0.05 × 1 × 1 × 1 / 0.02 = 2.5; the 0.001 floor avoids dividing by zero.
-            float initialRadius = 0.05f * speed * globalScale * effectRadius / Mathf.Max(0.001f, Time.fixedDeltaTime);
-            float authoredScale = effectRadius * Mathf.Abs(effect.transform.lossyScale.x);
+            float radialSpeed = 0.05f * speed * globalScale * effectRadius / Mathf.Max(0.001f, Time.fixedDeltaTime);
+            float initialRadius = effectRadius * Mathf.Abs(effect.transform.lossyScale.x);
             // Alpha is 1 when there is no material or no _Color property.
             float alpha = renderer != null && renderer.sharedMaterial != null && renderer.sharedMaterial.HasProperty("_Color") ? renderer.sharedMaterial.GetColor("_Color").a : 1f;
-            authoredRadius = Mathf.Max(authoredRadius, RemoteExplosionLifetimePolicy.Calculate(radius, authoredScale, initialRadius, alpha));
+            longestLifetime = Mathf.Max(longestLifetime, RemoteExplosionLifetimePolicy.Calculate(radius, initialRadius, radialSpeed, alpha));
         }
         // The longest lifetime over all effects wins, but never under 1.5 seconds.
-        remaining = Mathf.Max(1.5f, authoredRadius);
+        remaining = Mathf.Max(1.5f, longestLifetime);
     }
 
     internal void Abort(Exception error) {
