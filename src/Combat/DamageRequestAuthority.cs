@@ -37,18 +37,18 @@ internal static class DamageRequestAuthority
         if ((shooter.Position - request.ShooterPosition).sqrMagnitude > 90000f ||
             (request.HitPoint - enemy.transform.position).sqrMagnitude > 2250000f) return;
 
-        Transform youAimedAt = string.IsNullOrEmpty(request.TargetPath) ? null
+        Transform hitPart = string.IsNullOrEmpty(request.TargetPath) ? null
             : enemy.transform.Find(request.TargetPath);
 
         // Critical animation/effect components need a live host weapon instance. Tie the weapon
         // claim to a real equipped item; never trust a name alone as authority.
         GameObject sourceWeapon = null;
-        GunControl directWeapons = GunControl.Instance;
-        if (directWeapons != null && directWeapons.currentWeapon != null &&
+        GunControl gunControl = GunControl.Instance;
+        if (gunControl != null && gunControl.currentWeapon != null &&
             DamageRequestPolicy.IsSelectedWeapon(
-                request.WeaponName, directWeapons.currentWeapon.name))
+                request.WeaponName, gunControl.currentWeapon.name))
         {
-            sourceWeapon = directWeapons.currentWeapon;
+            sourceWeapon = gunControl.currentWeapon;
         }
 
         enemy.hitter = request.Hitter;
@@ -57,7 +57,7 @@ internal static class DamageRequestAuthority
             if (Enum.IsDefined(typeof(HitterAttribute), attribute))
                 enemy.hitterAttributes.Add((HitterAttribute)attribute);
 
-        enemy.DeliverDamage(youAimedAt != null ? youAimedAt.gameObject : enemy.gameObject,
+        enemy.DeliverDamage(hitPart != null ? hitPart.gameObject : enemy.gameObject,
                             request.Force, request.HitPoint, request.Multiplier,
                             request.TryForExplode, request.CritMultiplier, sourceWeapon,
                             request.IgnoreDamageMultiplier, request.FromExplosion);

@@ -126,7 +126,7 @@ namespace ULTRAKILL.Bloodlink.Combat
     }
 
     /// <summary>
-    /// Phase 8 ownership announcement for Beamacharge's held cannonball.
+    /// Ownership announcement for Beamacharge's held cannonball.
     /// Start is common to the direct Shoot, Hitter Arm, and Saw outputs.
     /// </summary>
     [HarmonyPatch(typeof(Cannonball), nameof(Cannonball.Start))]
@@ -139,7 +139,7 @@ namespace ULTRAKILL.Bloodlink.Combat
     }
 
     /// <summary>
-    /// Phase 8 ownership announcement for the grenade launcher's napalm
+    /// Ownership announcement for the grenade launcher's napalm
     /// secondary. Initialize owns both its sound timing (Explode) and its
     /// persistent flame (Spawn), so Start is the correct creation boundary.
     /// </summary>
@@ -153,7 +153,7 @@ namespace ULTRAKILL.Bloodlink.Combat
     }
 
     /// <summary>
-    /// Phase 8 camera-parent guards. ULTRAKILL's native property and default-
+    /// Camera-parent guards. ULTRAKILL's native property and default-
     /// position expressions both read ccParent.position; a missing parent throws
     /// before the existing mod's legitimate explicit position assignment can run.
     /// Return a neutral Traveller preview position instead. This is source-

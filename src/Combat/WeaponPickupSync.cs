@@ -425,21 +425,21 @@ namespace ULTRAKILL.Bloodlink.Combat
             float now = Time.unscaledTime;
             // Keys are copied first because ReceiveGrant may remove entries from deferredGrants
             // while this loop runs.
-            List<uint> staleGrants = new List<uint>(deferredGrants.Keys);
-            for (int i = 0; i < staleGrants.Count; i++)
+            List<uint> deferredKeys = new List<uint>(deferredGrants.Keys);
+            for (int i = 0; i < deferredKeys.Count; i++)
             {
                 PendingRequest pending;
-                if (!pendingRequests.TryGetValue(staleGrants[i], out pending))
-                    deferredGrants.Remove(staleGrants[i]);
+                if (!pendingRequests.TryGetValue(deferredKeys[i], out pending))
+                    deferredGrants.Remove(deferredKeys[i]);
                 else if (now >= pending.GrantExpiresAt)
                 {
-                    deferredGrants.Remove(staleGrants[i]);
-                    pendingRequests.Remove(staleGrants[i]);
+                    deferredGrants.Remove(deferredKeys[i]);
+                    pendingRequests.Remove(deferredKeys[i]);
                 }
                 else if (now >= pending.RetryAt)
                 {
                     pending.RetryAt = now + 0.25f;
-                    ReceiveGrant(deferredGrants[staleGrants[i]]);
+                    ReceiveGrant(deferredGrants[deferredKeys[i]]);
                 }
             }
             List<uint> stale = new List<uint>();

@@ -324,7 +324,7 @@ public sealed class RemotePlayerVisual : MonoBehaviour
                 if (sampleSeconds > 0.005f && sampleSeconds < 0.5f)
                 {
                     Vector3 sampledVelocity = Vector3.ProjectOnPlane((state.Position - previousSample.State.Position) / sampleSeconds, Vector3.up);
-                    if (sampledVelocity.sqrMagnitude < 260f * 260f) sampledPlanarVelocity = sampledVelocity;
+                    if (sampledVelocity.sqrMagnitude < NetworkService.MaximumPlayerMovementSpeed * NetworkService.MaximumPlayerMovementSpeed) sampledPlanarVelocity = sampledVelocity;
                 }
             }
             buffer.Add(new TimedSnapshot { State = state, ReceivedAt = Time.unscaledTime });
@@ -820,9 +820,9 @@ public sealed class RemotePlayerVisual : MonoBehaviour
                 foreach (Animator animator in animators)
                 {
                     if (animator == null || !animator.isInitialized || animator.runtimeAnimatorController == null || animator.layerCount == 0) continue;
-                    AnimatorStateInfo state_ = animator.GetCurrentAnimatorStateInfo(0);
+                    AnimatorStateInfo stateInfo = animator.GetCurrentAnimatorStateInfo(0);
                     plugin.LogRemoteAnimatorDiagnostics("Remote V1 animation state player " + PlayerId +
-                        ": state=" + state_.fullPathHash + ", time=" + state_.normalizedTime.ToString("F2") +
+                        ": state=" + stateInfo.fullPathHash + ", time=" + stateInfo.normalizedTime.ToString("F2") +
                         ", SnapshotVel=" + state.Velocity.ToString("F2") + ", LocalVel=" + relativeVelocity.ToString("F2") +
                         ", Flags=" + state.MovementFlags + ", Dead=" + dead +
                         ", VelX=" + animator.GetFloat("VelX").ToString("F2") +

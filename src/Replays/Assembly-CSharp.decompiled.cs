@@ -34,12 +34,12 @@ namespace ULTRAKILL.Bloodlink.Replays
 			}
 			foreach (T change in changes)
 			{
-				string text = key(change);
-				if (string.IsNullOrEmpty(text))
+				string id = key(change);
+				if (string.IsNullOrEmpty(id))
 				{
 					throw new ArgumentException("Replay object identity is missing.");
 				}
-				values[text] = change;
+				values[id] = change;
 			}
 		}
 
@@ -100,14 +100,14 @@ namespace ULTRAKILL.Bloodlink.Replays
 		{
 			// The lists are emptied before any restore runs, so a throwing restore is not retried.
 			// Restores run newest first, and one failure does not stop the rest.
-			Action[] array = restorations.ToArray();
+			Action[] pending = restorations.ToArray();
 			restorations.Clear();
 			captured.Clear();
-			for (int num = array.Length - 1; num >= 0; num--)
+			for (int index = pending.Length - 1; index >= 0; index--)
 			{
 				try
 				{
-					array[num]();
+					pending[index]();
 				}
 				catch (Exception obj)
 				{
@@ -136,20 +136,20 @@ namespace ULTRAKILL.Bloodlink.Replays
 			{
 				throw new ArgumentOutOfRangeException("time");
 			}
-			float num = Math.Max(0f, time);
+			float remaining = Math.Max(0f, time);
 			for (int i = 0; i < durations.Count; i++)
 			{
-				float num2 = durations[i];
-				if (float.IsNaN(num2) || float.IsInfinity(num2) || num2 < 0f)
+				float duration = durations[i];
+				if (float.IsNaN(duration) || float.IsInfinity(duration) || duration < 0f)
 				{
 					throw new ArgumentException("Invalid segment duration.");
 				}
-				if (num < num2 || i == durations.Count - 1)
+				if (remaining < duration || i == durations.Count - 1)
 				{
-					local = Math.Min(num, num2);
+					local = Math.Min(remaining, duration);
 					return i;
 				}
-				num -= num2;
+				remaining -= duration;
 			}
 			throw new InvalidOperationException();
 		}
@@ -207,12 +207,12 @@ namespace ULTRAKILL.Bloodlink.Players
 		{
 			// The step is capped at 0.05 s so a frame hitch cannot fling the projectile far.
 			// Position moves before velocity changes.
-			float num = Mathf.Min(Time.deltaTime, 0.05f);
-			base.transform.position += velocity * num;
-			velocity += gravity * num;
+			float step = Mathf.Min(Time.deltaTime, 0.05f);
+			base.transform.position += velocity * step;
+			velocity += gravity * step;
 			// Angular velocity is in radians per second, and Rotate takes degrees.
-			base.transform.Rotate(angularVelocity * 57.29578f * num, Space.World);
-			remaining -= num;
+			base.transform.Rotate(angularVelocity * 57.29578f * step, Space.World);
+			remaining -= step;
 			if (remaining <= 0f)
 			{
 				UnityEngine.Object.Destroy(base.gameObject);
@@ -225,15 +225,15 @@ namespace ULTRAKILL.Bloodlink.Players
 		{
 			// If there is no prefs manager, blood still spawns. It is skipped only when the
 			// setting is present and off.
-			if (MonoSingleton<PrefsManager>.TryGetInstance(out var instance) && !instance.GetBoolLocal("bloodEnabled", false))
+			if (MonoSingleton<PrefsManager>.TryGetInstance(out var prefs) && !prefs.GetBoolLocal("bloodEnabled", false))
 			{
 				return;
 			}
-			if (!MonoSingleton<BloodsplatterManager>.TryGetInstance(out var instance2))
+			if (!MonoSingleton<BloodsplatterManager>.TryGetInstance(out var bloodsplatterManager))
 			{
 				return;
 			}
-			GameObject gore = instance2.GetGore(GoreType.Body, false, false, false, null, true);
+			GameObject gore = bloodsplatterManager.GetGore(GoreType.Body, false, false, false, null, true);
 			if (!(gore == null))
 			{
 				// LookRotation needs a non-zero direction, so a near-zero one falls back to up.
@@ -388,14 +388,14 @@ namespace ULTRAKILL.Bloodlink.Players
 					// The host replaces the claimed owner with the sending connection, so relayed
 					// state always carries the real sender's id.
 					sawMotionState.Owner = sender;
-					if (sender == 0 || !network.Players.TryGetValue(sender, out var value) || !receiveRate.TryAccept(sender, Time.unscaledTime))
+					if (sender == 0 || !network.Players.TryGetValue(sender, out var senderSnapshot) || !receiveRate.TryAccept(sender, Time.unscaledTime))
 					{
 						return;
 					}
 					// A new saw (phase 0) is accepted only from a living player whose snapshot is
 					// under 1 second old and who is within 10 units of it (100 is the squared
 					// distance).
-					if (sawMotionState.Phase == 0 && (!network.HasFreshPlayerSnapshot(sender, 1f) || value.Health == 0 || (sawMotionState.Position - value.Position).sqrMagnitude > 100f))
+					if (sawMotionState.Phase == 0 && (!network.HasFreshPlayerSnapshot(sender, 1f) || senderSnapshot.Health == 0 || (sawMotionState.Position - senderSnapshot.Position).sqrMagnitude > 100f))
 					{
 						return;
 					}
@@ -404,13 +404,13 @@ namespace ULTRAKILL.Bloodlink.Players
 				{
 					return;
 				}
-				if (!ledgers.TryGetValue(sawMotionState.Owner, out var value2))
+				if (!ledgers.TryGetValue(sawMotionState.Owner, out var ledger))
 				{
-					ledgers[sawMotionState.Owner] = value2 = new Networking.SawMotionLedger();
+					ledgers[sawMotionState.Owner] = ledger = new Networking.SawMotionLedger();
 				}
 				// The ledger runs before the host relays, so rejected or stale states are never
 				// forwarded.
-				if (!value2.Accept(sawMotionState))
+				if (!ledger.Accept(sawMotionState))
 				{
 					return;
 				}
@@ -429,23 +429,23 @@ namespace ULTRAKILL.Bloodlink.Players
 				ulong key = Key(sawMotionState);
 				if (sawMotionState.Phase == 2)
 				{
-					if (remotes.TryGetValue(key, out var value3) && value3.Root != null)
+					if (remotes.TryGetValue(key, out var removed) && removed.Root != null)
 					{
-						UnityEngine.Object.Destroy(value3.Root);
+						UnityEngine.Object.Destroy(removed.Root);
 					}
 					remotes.Remove(key);
 					return;
 				}
-				if (!remotes.TryGetValue(key, out var value4))
+				if (!remotes.TryGetValue(key, out var remote))
 				{
-					remotes[key] = value4 = new Remote();
+					remotes[key] = remote = new Remote();
 				}
 				// Interpolation starts from where the visual is now, not from the previous target,
 				// so a late packet does not make it snap back.
-				value4.From = ((value4.Root != null) ? value4.Root.transform.position : sawMotionState.Position);
-				value4.FromRotation = ((value4.Root != null) ? value4.Root.transform.rotation : sawMotionState.Rotation);
-				value4.State = sawMotionState;
-				value4.Received = Time.unscaledTime;
+				remote.From = ((remote.Root != null) ? remote.Root.transform.position : sawMotionState.Position);
+				remote.FromRotation = ((remote.Root != null) ? remote.Root.transform.rotation : sawMotionState.Rotation);
+				remote.State = sawMotionState;
+				remote.Received = Time.unscaledTime;
 			}
 		}
 
@@ -465,10 +465,10 @@ namespace ULTRAKILL.Bloodlink.Players
 			{
 				Local local = locals[num];
 				Networking.SawMotionState state = local.State;
-				bool num2 = local.Source == null || local.Body == null || !local.Source.gameObject.activeInHierarchy;
+				bool sourceGone = local.Source == null || local.Body == null || !local.Source.gameObject.activeInHierarchy;
 				// A saw that is gone sends one phase 2 removal. Otherwise it sends phase 1 every
 				// 0.05 s, about 20 updates a second.
-				if (num2 || !(Time.unscaledTime < local.Next))
+				if (sourceGone || !(Time.unscaledTime < local.Next))
 				{
 					state.Sequence++;
 					// The sequence also skips 0 when it wraps.
@@ -476,8 +476,8 @@ namespace ULTRAKILL.Bloodlink.Players
 					{
 						state.Sequence = 1u;
 					}
-					state.Phase = (byte)((!num2) ? 1 : 2);
-					if (!num2)
+					state.Phase = (byte)((!sourceGone) ? 1 : 2);
+					if (!sourceGone)
 					{
 						state.Position = local.Source.transform.position;
 						state.Rotation = local.Source.transform.rotation;
@@ -485,7 +485,7 @@ namespace ULTRAKILL.Bloodlink.Players
 					}
 					Send(state);
 					local.Next = Time.unscaledTime + 0.05f;
-					if (num2)
+					if (sourceGone)
 					{
 						locals.RemoveAt(num);
 					}
@@ -518,14 +518,14 @@ namespace ULTRAKILL.Bloodlink.Players
 				{
 					// The blend spans the same 0.05 s as the send interval. For example, 0.025 s
 					// after a packet arrives, the saw is halfway there.
-					float num3 = Mathf.Clamp01((Time.unscaledTime - value.Received) / 0.05f);
+					float blend = Mathf.Clamp01((Time.unscaledTime - value.Received) / 0.05f);
 					// Jumps of more than 20 units (400 squared) snap instead of sliding across the
 					// map.
 					if ((state2.Position - value.From).sqrMagnitude > 400f)
 					{
-						num3 = 1f;
+						blend = 1f;
 					}
-					value.Root.transform.SetPositionAndRotation(Vector3.Lerp(value.From, state2.Position, num3), Quaternion.Slerp(value.FromRotation, state2.Rotation, num3));
+					value.Root.transform.SetPositionAndRotation(Vector3.Lerp(value.From, state2.Position, blend), Quaternion.Slerp(value.FromRotation, state2.Rotation, blend));
 				}
 			}
 			foreach (ulong item in expired)
@@ -633,51 +633,51 @@ namespace ULTRAKILL.Bloodlink.Players
 				return null;
 			}
 			Cache<T>.NextSearch = Time.unscaledTime + 1f;
-			T[] array = Resources.FindObjectsOfTypeAll<T>();
-			for (int num = 0; num < array.Length; num++)
+			T[] found = Resources.FindObjectsOfTypeAll<T>();
+			for (int index = 0; index < found.Length; index++)
 			{
-				T val = array[num];
+				T weapon = found[index];
 				// Weapons that belong to remote player visuals are skipped so they are never
 				// cached as the local asset.
-				if (val == null || val.GetComponentInParent<RemotePlayerVisual>(true) != null)
+				if (weapon == null || weapon.GetComponentInParent<RemotePlayerVisual>(true) != null)
 				{
 					continue;
 				}
-				int num2;
-				bool flag;
-				if (val is Revolver revolver)
+				int weaponVariation;
+				bool altVersion;
+				if (weapon is Revolver revolver)
 				{
-					num2 = revolver.gunVariation;
-					flag = revolver.altVersion;
+					weaponVariation = revolver.gunVariation;
+					altVersion = revolver.altVersion;
 				}
-				else if (val is Nailgun nailgun)
+				else if (weapon is Nailgun nailgun)
 				{
-					num2 = nailgun.variation;
-					flag = nailgun.altVersion;
+					weaponVariation = nailgun.variation;
+					altVersion = nailgun.altVersion;
 				}
-				else if (val is Shotgun shotgun)
+				else if (weapon is Shotgun shotgun)
 				{
-					num2 = shotgun.variation;
-					flag = false;
+					weaponVariation = shotgun.variation;
+					altVersion = false;
 				}
-				else if (val is RocketLauncher rocketLauncher)
+				else if (weapon is RocketLauncher rocketLauncher)
 				{
-					num2 = rocketLauncher.variation;
-					flag = false;
+					weaponVariation = rocketLauncher.variation;
+					altVersion = false;
 				}
 				else
 				{
-					if (!(val is Railcannon railcannon))
+					if (!(weapon is Railcannon railcannon))
 					{
 						continue;
 					}
-					num2 = railcannon.variation;
-					flag = false;
+					weaponVariation = railcannon.variation;
+					altVersion = false;
 				}
 				// Only variations 0 to 7 are stored.
-				if (num2 >= 0 && num2 <= 7)
+				if (weaponVariation >= 0 && weaponVariation <= 7)
 				{
-					Cache<T>.Values[num2 + (flag ? 256 : 0)] = val;
+					Cache<T>.Values[weaponVariation + (altVersion ? 256 : 0)] = weapon;
 				}
 			}
 			if (!Cache<T>.Values.TryGetValue(key, out value) || !(value != null))
@@ -724,19 +724,19 @@ namespace ULTRAKILL.Bloodlink.Players
 		{
 			age += Time.deltaTime;
 			// Intensity falls linearly to zero over 0.08 s. At 0.04 s it is half the original.
-			float num = Mathf.Clamp01(1f - age / 0.08f);
+			float fade = Mathf.Clamp01(1f - age / 0.08f);
 			for (int i = 0; i < lights.Length; i++)
 			{
 				if (lights[i] != null)
 				{
-					lights[i].intensity = intensities[i] * num;
-					if (num == 0f)
+					lights[i].intensity = intensities[i] * fade;
+					if (fade == 0f)
 					{
 						lights[i].enabled = false;
 					}
 				}
 			}
-			if (num == 0f)
+			if (fade == 0f)
 			{
 				// Disabling the component stops further Update calls once the lights are out.
 				base.enabled = false;

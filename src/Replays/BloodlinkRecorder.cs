@@ -37,7 +37,7 @@ namespace ULTRAKILL.Bloodlink.Replays
     {
         internal List<float> Times { get; } = new List<float>();
         internal List<bool> Keyframes { get; } = new List<bool>();
-        private const int MaxFrameBytes = 64 * 1024 * 1024;
+        internal const int MaxFrameBytes = 64 * 1024 * 1024;
         private readonly BinaryReader reader;
         private readonly List<long> offsets = new List<long>();
 
@@ -471,7 +471,7 @@ namespace ULTRAKILL.Bloodlink.Replays
                     reader.ReadSingle();
                     if (format >= 6) reader.ReadBoolean();
                     int length = reader.ReadInt32();
-                    if (length < 1 || length > 64 * 1024 * 1024 || length > reader.BaseStream.Length - reader.BaseStream.Position)
+                    if (length < 1 || length > ReplayFileReader.MaxFrameBytes || length > reader.BaseStream.Length - reader.BaseStream.Position)
                         return false;
                     using (var stream = new GZipStream(new MemoryStream(reader.ReadBytes(length)), CompressionMode.Decompress))
                     using (var text = new StreamReader(stream))

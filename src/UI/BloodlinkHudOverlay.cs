@@ -59,8 +59,8 @@ namespace ULTRAKILL.Bloodlink.UI
             if (scene.StartsWith("Level ", StringComparison.OrdinalIgnoreCase))
             {
                 // Skips the six characters of "Level ", so "Level 4-S" gives "4-S".
-                var rank = scene[6..];
-                return rank.EndsWith("-S", StringComparison.OrdinalIgnoreCase) || rank.StartsWith("P-", StringComparison.OrdinalIgnoreCase) ? 2 : 0;
+                var level = scene[6..];
+                return level.EndsWith("-S", StringComparison.OrdinalIgnoreCase) || level.StartsWith("P-", StringComparison.OrdinalIgnoreCase) ? 2 : 0;
             }
             return scene is "Intermission1" or "Intermission2" or "EarlyAccessEnd" ? 0 : scene == "Main Menu" ? 3 : 1;
         }

@@ -8,7 +8,7 @@ internal sealed class BloodlinkLocalizedLabel : MonoBehaviour
     private TMP_Text label;
     private string source;
     private string rendered;
-    private bool language;
+    private bool renderedInPortuguese;
 
     private void Awake()
     {
@@ -35,10 +35,10 @@ internal sealed class BloodlinkLocalizedLabel : MonoBehaviour
         // source. Otherwise the stored source is rendered again only when the language flag has
         // flipped.
         bool fresh = label.text != rendered;
-        if (!fresh && language == BloodlinkLocalization.Portuguese) return;
+        if (!fresh && renderedInPortuguese == BloodlinkLocalization.Portuguese) return;
         if (fresh) source = label.text;
 
-        language = BloodlinkLocalization.Portuguese;
+        renderedInPortuguese = BloodlinkLocalization.Portuguese;
         rendered = BloodlinkLocalization.Text(source);
         if (label.text != rendered) label.text = rendered;
     }

@@ -43,7 +43,7 @@ internal sealed class VoiceSpeaker : IDisposable
         // After more than 0.5 s without audio, all state resets so the next frame starts a fresh
         // sequence.
         if (now - LastAudio > .5f) { pendingPcm.Clear(); expectedPcm = 0; rawStarted = false; missingSince = -1; pcm.Clear(); }
-        else if (pendingPcm.Count >= 16 && !pendingPcm.ContainsKey(sequence)) { uint newest = uint.MaxValue; foreach (uint id in pendingPcm.Keys) if ((int)(expectedPcm - id) > 0 || (newest == uint.MaxValue && id < newest)) newest = id; if (newest != uint.MaxValue) pendingPcm.Remove(newest); }
+        else if (pendingPcm.Count >= 16 && !pendingPcm.ContainsKey(sequence)) { uint evicted = uint.MaxValue; foreach (uint id in pendingPcm.Keys) if ((int)(expectedPcm - id) > 0 || (evicted == uint.MaxValue && id < evicted)) evicted = id; if (evicted != uint.MaxValue) pendingPcm.Remove(evicted); }
         // Once draining has begun, frames behind expectedPcm are dropped. The signed cast keeps
         // this right across uint wraparound.
         if (rawStarted && (int)(sequence - expectedPcm) < 0) return;
@@ -87,8 +87,7 @@ internal sealed class VoiceSpeaker : IDisposable
         // Smoothing does not depend on frame rate. Delta is capped at 0.1 s, so one step moves at
         // most about 78% (1 - e^-1.5); at 60 fps it moves about 22%.
         float lerp = 1 - Mathf.Exp(-15 * Mathf.Min(delta, .1f));
-        float volume = playbackVolume;
-        Source.volume = Mathf.Lerp(Source.volume, volume, lerp); Source.spatialBlend = Mathf.Lerp(Source.spatialBlend, targetSpatial, lerp);
+        Source.volume = Mathf.Lerp(Source.volume, playbackVolume, lerp); Source.spatialBlend = Mathf.Lerp(Source.spatialBlend, targetSpatial, lerp);
         low.cutoffFrequency = Mathf.Lerp(low.cutoffFrequency, targetCutoff, lerp); echo.wetMix = Mathf.Lerp(echo.wetMix, targetWet, lerp);
     }
     internal void Fallback(float volume, bool listenerWet)
