@@ -250,7 +250,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         {
             NativeFriendView row = nativeFriends[i];
             PlayerSnapshot snap = nativeFriendScratch[i];
-            bool dead = (snap.MovementFlags & MovementFlags.Dead) != 0;
+            bool dead = (snap.MovementFlags & PlayerMovementFlags.Dead) != 0;
             // Text is rewritten only when the name or death state changes, which avoids rebuilding
             // the text mesh every tick.
             if (row.LastPlayerName != snap.PlayerName || row.LastDead != dead)

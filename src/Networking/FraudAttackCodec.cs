@@ -68,7 +68,7 @@ namespace ULTRAKILL.Bloodlink.Networking
                     // only for kind 2.
                     if (node.VisualKind != 0) { writer.Write(node.R); writer.Write(node.G); writer.Write(node.B); writer.Write(node.A); }
                     if (node.VisualKind == 1) writer.Write(node.SpriteVariant);
-                    if (node.VisualKind == 2)
+                    if (node.VisualKind == FraudAttackVisualKind.KnockbackBeam)
                     {
                         writer.Write(node.Width); writer.Write(node.BeamRadius); writer.Write(node.BeamDamage);
                         // Validate guarantees Segments is a multiple of 6 floats and at most 96,
@@ -119,13 +119,13 @@ namespace ULTRAKILL.Bloodlink.Networking
                     }
                     if (node.VisualKind != 0) { node.R = reader.ReadSingle(); node.G = reader.ReadSingle(); node.B = reader.ReadSingle(); node.A = reader.ReadSingle(); }
                     if (node.VisualKind == 1) node.SpriteVariant = reader.ReadByte();
-                    if (node.VisualKind == 2)
+                    if (node.VisualKind == FraudAttackVisualKind.KnockbackBeam)
                     {
                         node.Width = reader.ReadSingle(); node.BeamRadius = reader.ReadSingle(); node.BeamDamage = reader.ReadInt32();
                         // Up to 16 segments of 6 floats each, matching the 96-float limit in
                         // Validate.
-                        int points = reader.ReadByte(); if (points > 16) throw new InvalidDataException("Fraud beam segment count.");
-                        node.Segments = new float[points * 6];
+                        int segmentCount = reader.ReadByte(); if (segmentCount > 16) throw new InvalidDataException("Fraud beam segment count.");
+                        node.Segments = new float[segmentCount * 6];
                         for (int item = 0; item < node.Segments.Length; item++) node.Segments[item] = reader.ReadSingle();
                     }
                     state.Nodes[index] = node;

@@ -97,10 +97,10 @@ namespace ULTRAKILL.Bloodlink.Networking
         private float jitterEwma;
         private string clientSessionToken;
         private bool requiresPassword;
-        private uint currentPrimaryColor = 0xCC2F3D;
-        private uint currentSecondaryColor = 0x30343B;
-        private uint currentLightColor = 0x75D9FF;
-        private byte currentGlowIntensity = 96;
+        private uint currentPrimaryColor = PlayerAppearanceColor.DefaultPrimary;
+        private uint currentSecondaryColor = PlayerAppearanceColor.DefaultSecondary;
+        private uint currentLightColor = PlayerAppearanceColor.DefaultLight;
+        private byte currentGlowIntensity = PlayerAppearanceColor.DefaultGlow;
         private bool reconnectEnabled;
         private bool clientEverWelcomed;
         private bool connectAttemptPending;
@@ -117,7 +117,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         internal const float MaximumPlayerMovementSpeed = 260f;
         private const float PlayerMovementPositionTolerance = 0.5f;
         private const float ReconnectReservationSeconds = 30f;
-        internal static string DefaultConnectionKey => "BLOODLINK-" + "PROTOCOL-" + ((byte)99);
+        internal static string DefaultConnectionKey => "BLOODLINK-" + "PROTOCOL-" + NetworkMessage.CurrentProtocolVersion;
 
         public bool IsSteamSession { get; private set; }
         public bool IsSteamTransportReady => IsSteamSession && steamTransport != null;
@@ -190,7 +190,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         public void AuthorizeWeaponUnlock(uint playerId, byte slot, byte variation)
         {
             // Slots 1–6 and variations 0–7 are accepted.
-            if (!isHost || playerId == 0 || slot == 0 || slot > 6 || variation >= 8) return;
+            if (!isHost || playerId == 0 || slot == 0 || slot > WeaponInventoryPolicy.Slots || variation >= WeaponInventoryPolicy.VariationsPerSlot) return;
             authorizedWeaponUnlocks.TryGetValue(playerId, out ulong mask);
             authorizedWeaponUnlocks[playerId] = WeaponInventoryPolicy.Add(mask, slot, variation);
         }
@@ -980,7 +980,7 @@ namespace ULTRAKILL.Bloodlink.Networking
                         PlayerName = update.PlayerId == localPlayerId
                             ? localPlayerName : "Player " + update.PlayerId,
                         Health = update.Health,
-                        MovementFlags = update.IsDead ? (byte)4 : (byte)0
+                        MovementFlags = update.IsDead ? PlayerMovementFlags.Dead : (byte)0
                     };
                 PlayerLifecycleChanged?.Invoke(update);
             }
@@ -1157,7 +1157,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         /// </summary>
         static bool HasLifecycleChange(PlayerSnapshot previous, PlayerSnapshot current) =>
             previous.Health != current.Health ||
-            ((previous.MovementFlags ^ current.MovementFlags) & 4) != 0;
+            ((previous.MovementFlags ^ current.MovementFlags) & PlayerMovementFlags.Dead) != 0;
 
         private uint NextSequence()
         {
@@ -1199,9 +1199,9 @@ namespace ULTRAKILL.Bloodlink.Networking
             {
                 var packet = Frame(type, payload);
                 // A reliable-ordered send of a combat message is sent reliable-unordered instead.
-                bool reliable = delivery == DeliveryMethod.ReliableOrdered && IsCombatMessage(type);
+                bool sendUnordered = delivery == DeliveryMethod.ReliableOrdered && IsCombatMessage(type);
                 if (steamTransport == null || !steamTransport.Send(peer.SteamPeerId, packet,
-                    reliable ? DeliveryMethod.ReliableUnordered : delivery)) return false;
+                    sendUnordered ? DeliveryMethod.ReliableUnordered : delivery)) return false;
                 CountSent(packet.Length, 1);
                 return true;
             }

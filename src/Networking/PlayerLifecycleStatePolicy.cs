@@ -9,10 +9,9 @@ namespace ULTRAKILL.Bloodlink.Networking
             if (lifecycle == null || snapshot == null) return;
             snapshot.Health = lifecycle.Health;
             // Bit 2 (value 4) of MovementFlags holds the dead state. Other bits are preserved.
-            const byte isDead = 1 << 2;
             snapshot.MovementFlags = lifecycle.IsDead
-                ? (byte)(snapshot.MovementFlags | isDead)
-                : (byte)(snapshot.MovementFlags & ~isDead);
+                ? (byte)(snapshot.MovementFlags | PlayerMovementFlags.Dead)
+                : (byte)(snapshot.MovementFlags & ~PlayerMovementFlags.Dead);
         }
     }
 }

@@ -35,10 +35,10 @@ namespace ULTRAKILL.Bloodlink.Networking
         /// <summary>
         /// Colours are 24-bit values, and Decode rejects anything above 0xFFFFFF.
         /// </summary>
-        public uint PrimaryColor = 0xCC2F3Du;
-        public uint SecondaryColor = 0x30343Bu;
-        public uint LightColor = 0x75D9FFu;
-        public byte GlowIntensity = 0x60;
+        public uint PrimaryColor = PlayerAppearanceColor.DefaultPrimary;
+        public uint SecondaryColor = PlayerAppearanceColor.DefaultSecondary;
+        public uint LightColor = PlayerAppearanceColor.DefaultLight;
+        public byte GlowIntensity = PlayerAppearanceColor.DefaultGlow;
         public int AnimatorStateHash;
         public float AnimatorNormalizedTime;
 

@@ -17,7 +17,7 @@ public sealed class SteamLobbyService : IDisposable
   /// <summary>
   /// A room matches only when mod, protocol and build all equal this client's values.
   /// </summary>
-  internal static bool Compatible(Lobby lobby)=>lobby.GetData("mod")==Product&&lobby.GetData("protocol")==((byte)99).ToString(CultureInfo.InvariantCulture)&&lobby.GetData("build")==Build;
+  internal static bool Compatible(Lobby lobby)=>lobby.GetData("mod")==Product&&lobby.GetData("protocol")==NetworkMessage.CurrentProtocolVersion.ToString(CultureInfo.InvariantCulture)&&lobby.GetData("build")==Build;
   /// <summary>
   /// This is default when there is no lobby or the owner lookup throws.
   /// </summary>
@@ -42,7 +42,7 @@ public sealed class SteamLobbyService : IDisposable
     if(lobby==null)throw new InvalidOperationException("Steam could not create a lobby.");
     // A stale lobby is left at once rather than adopted, and the caller sees a cancellation.
     if(epoch!=generation){lobby.Value.Leave();throw new OperationCanceledException();}
-    current=lobby;if(!lobby.Value.SetData("mod",Product)||!lobby.Value.SetData("protocol",((byte)99).ToString(CultureInfo.InvariantCulture))||!lobby.Value.SetData("build",Build)){Close();throw new InvalidOperationException("Steam could not publish room compatibility data.");}
+    current=lobby;if(!lobby.Value.SetData("mod",Product)||!lobby.Value.SetData("protocol",NetworkMessage.CurrentProtocolVersion.ToString(CultureInfo.InvariantCulture))||!lobby.Value.SetData("build",Build)){Close();throw new InvalidOperationException("Steam could not publish room compatibility data.");}
     await UpdateMetadataAsync(name,host,map,password);if(!(visible?lobby.Value.SetPublic():lobby.Value.SetInvisible())||!lobby.Value.SetJoinable(true)){Close();throw new InvalidOperationException("Steam could not publish the room.");}
   }
   /// <summary>

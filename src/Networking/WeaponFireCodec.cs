@@ -51,7 +51,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         public static byte[] Encode(byte weaponSlot, byte weaponVariation, byte fireKind, Quaternion aimRotation, bool weaponAlternate = false)
         {
             // Slot 0 passes this check but fails IsValidWeaponFire below.
-            if (weaponSlot > 5) { throw new ArgumentOutOfRangeException("weaponSlot"); }
+            if (weaponSlot > WeaponInventoryPolicy.GunSlots) { throw new ArgumentOutOfRangeException("weaponSlot"); }
             if (weaponVariation > 8) { throw new ArgumentOutOfRangeException("weaponVariation"); }
             if (fireKind > 9) { throw new ArgumentOutOfRangeException("fireKind"); }
             if (!IsValidWeaponFire(weaponSlot, fireKind)) { throw new ArgumentException("Fire kind does not belong to this weapon slot.", "fireKind"); }
@@ -121,7 +121,7 @@ namespace ULTRAKILL.Bloodlink.Networking
         {
             if (payload == null || payload.Length != 3 + 4 + 4 + 4 + 4 + 1) { throw new InvalidDataException("Invalid weapon-fire event length."); }
             // Byte fields are range-checked before any float is read.
-            if (payload[0] > 5 || payload[1] > 8 || payload[2] > 9 || !IsValidWeaponFire(payload[0], payload[2]))
+            if (payload[0] > WeaponInventoryPolicy.GunSlots || payload[1] > 8 || payload[2] > 9 || !IsValidWeaponFire(payload[0], payload[2]))
             {
                 throw new InvalidDataException("Invalid weapon-fire event values.");
             }
