@@ -224,8 +224,8 @@ namespace ULTRAKILL.Bloodlink.Levels
                         if (door != null) { Encounter owner;
                             if (door.locked || (owners.TryGetValue(door, out owner) && owner.ForcedClosed.Contains(door) && !door.open)) { invalidOrphan = true; break; } }
                     if (invalidOrphan) ObserveArena(arena); }
-                var locked = Core.SceneQuery.FindInActiveScene<Door>();
-                foreach (var door in locked) if (door.locked) ObserveLock(door); }
+                var doors = Core.SceneQuery.FindInActiveScene<Door>();
+                foreach (var door in doors) if (door.locked) ObserveLock(door); }
             // Walks backwards because Remove deletes at the current index.
             for (int i = encounters.Count - 1; i >= 0; i--) { var e = encounters[i];
                 if (e.Retired) { Remove(i); continue; }

@@ -207,20 +207,20 @@ internal static class LevelProgressionCoordinator
             if (!hostArenaRequestLimiter.TryAccept(senderId, plugin.Network.NetworkTimeSeconds)) return;
             if (!plugin.Network.Players.TryGetValue(senderId, out var requester) ||
                 (requester.MovementFlags & PlayerMovementFlags.Dead) != 0) return;
-            var host = SceneObjectIdentity.Resolve<ActivateArena>(
+            var arena = SceneObjectIdentity.Resolve<ActivateArena>(
                 data.SceneName, data.ObjectPath, data.ComponentIndex);
-            if (host == null || host.activated || !IsPlayerInsideArenaTrigger(host, requester.Position))
+            if (arena == null || arena.activated || !IsPlayerInsideArenaTrigger(arena, requester.Position))
                 return;
             // The arena's ArenaStatus must have reached waitForStatus. If that component is
             // missing, the request is refused.
-            if (host.waitForStatus > 0)
+            if (arena.waitForStatus > 0)
             {
-                var status = host.GetComponentInParent<ArenaStatus>();
-                if (status == null || status.currentStatus < host.waitForStatus) return;
+                var status = arena.GetComponentInParent<ArenaStatus>();
+                if (status == null || status.currentStatus < arena.waitForStatus) return;
             }
             // On the host the prefix allows this call, and the postfix broadcasts ArenaActivated
             // to everyone.
-            host.Activate();
+            arena.Activate();
             return;
         }
         if (senderId != 1) return;

@@ -267,9 +267,9 @@ internal static class CheckpointCoordinator
         pendingRequest = null;
         RecordCommit(GetStablePath(target), SceneHelper.CurrentScene);
         CheckpointActivationPatch.ApplyHostCommit(target);
-        var mediator = MonoSingleton<StatsManager>.Instance;
-        if (mediator != null)
-            mediator.currentCheckPoint = target;
+        var stats = MonoSingleton<StatsManager>.Instance;
+        if (stats != null)
+            stats.currentCheckPoint = target;
     }
 
     static void ClearPrediction()

@@ -19,12 +19,6 @@ internal static class EncounterRecovery
         internal Bounds ClosedBounds;
     }
 
-    /// <summary>
-    /// A bit tested against MovementFlags. Players with it set are never recovered and never used
-    /// as a height reference.
-    /// </summary>
-    private const byte DisabledMovementFlag = 4;
-
     private static Door[] doors = new Door[0];
     private static readonly List<Gate> gates = new();
     private static readonly HashSet<int> observedBosses = new();
@@ -214,10 +208,10 @@ internal static class EncounterRecovery
         foreach (PlayerSnapshot player in plugin.Network.Players.Values)
         {
             // The host's own player is left to VerifyLocalPlayer. Players are also skipped if they
-            // are dead, have movement disabled, have no snapshot from the last second, are heading
+            // have no health, are flagged dead, have no snapshot from the last second, are heading
             // to an exit, or are not separated from the anchor by a locked door.
             if (plugin.HasSlashTraversal(player.PlayerId) || player.PlayerId == plugin.Network.LocalPlayerId ||
-                player.Health == 0 || (player.MovementFlags & DisabledMovementFlag) != 0 ||
+                player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                 !plugin.Network.HasFreshPlayerSnapshot(player.PlayerId, 1f) ||
                 NativeTraversalAuthority.ApproachingExit(player.Position) ||
                 !CrossesLockedDoor(player.Position, anchor))
@@ -315,7 +309,7 @@ internal static class EncounterRecovery
     {
         foreach (PlayerSnapshot player in plugin.Network.Players.Values)
         {
-            if (player.Health == 0 || (player.MovementFlags & DisabledMovementFlag) != 0 ||
+            if (player.Health == 0 || (player.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
                 (player.Position - authoredPosition).sqrMagnitude > 90f * 90f)
                 continue;
             // The boss's x and z are kept, but the height comes from a nearby player. This handles
@@ -633,7 +627,7 @@ internal static class EncounterRecovery
         if (!plugin.IsHost || !plugin.Network.SceneSnapshotSyncReady ||
             SceneLoadPatch.IsTransitionInProgress || LevelExitCoordinator.IsExiting ||
             !plugin.Network.Players.TryGetValue(sender, out PlayerSnapshot playerSnapshot) || playerSnapshot.Health == 0 ||
-            (playerSnapshot.MovementFlags & DisabledMovementFlag) != 0 ||
+            (playerSnapshot.MovementFlags & PlayerMovementFlags.Dead) != 0 ||
             !plugin.Network.HasFreshPlayerSnapshot(sender, 2f))
             return;
         EncounterRecoveryState state = EncounterRecoveryCodec.Decode(payload);

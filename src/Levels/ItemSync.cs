@@ -399,10 +399,10 @@ namespace ULTRAKILL.Bloodlink.Levels
             // Example: path "A/B", player 3, third copy gives "A/B/bloodlink-copy:3:3". The key
             // ends in "|0" because copies always use component index 0, the value ValidCopyRequest
             // demands.
-            string suffix = path + "/bloodlink-copy:" + n.LocalPlayerId + ":" + ordinal;
-            SceneObjectIdentity.AssignPath(copy.transform, scene, suffix);
-            copySources[scene + "|" + suffix + "|0"] = path;
-            createdCopies.Add(scene + "|" + suffix + "|0");
+            string copyPath = path + "/bloodlink-copy:" + n.LocalPlayerId + ":" + ordinal;
+            SceneObjectIdentity.AssignPath(copy.transform, scene, copyPath);
+            copySources[scene + "|" + copyPath + "|0"] = path;
+            createdCopies.Add(scene + "|" + copyPath + "|0");
         }
         private ItemState Capture(ItemIdentifier item, ItemAction action, NetworkService n)
         {
@@ -717,8 +717,8 @@ namespace ULTRAKILL.Bloodlink.Levels
                     UnityEngine.Debug.LogWarning("Bloodlink unresolved item state: bounded baseline recovery requested or exhausted.");
                 }
             }
-            bool host = n.IsHost && now >= nextPoseAt;
-            if (host) nextPoseAt = now + .1f;
+            bool publishPoses = n.IsHost && now >= nextPoseAt;
+            if (publishPoses) nextPoseAt = now + .1f;
             workStates.Clear(); workStates.AddRange(states.Values);
             foreach (var state in workStates)
             {
@@ -728,7 +728,7 @@ namespace ULTRAKILL.Bloodlink.Levels
                 // player at the origin facing +z this is (0, 1.1, 0.7).
                 if (state.OwnerId != 0 && state.OwnerId != n.LocalPlayerId && n.Players.TryGetValue(state.OwnerId, out owner))
                     item.transform.SetPositionAndRotation(owner.Position + Vector3.up * 1.1f + owner.ViewRotation * Vector3.forward * .7f, owner.ViewRotation);
-                if (host && state.OwnerId == 0)
+                if (publishPoses && state.OwnerId == 0)
                 {
                     var pose = Copy(state, false); CapturePose(item, pose);
                     float lastSend;

@@ -47,8 +47,8 @@ internal static class LevelExitCoordinator
             || pit == null || other == null || NewMovement.Instance == null
             || other.gameObject != NewMovement.Instance.gameObject
             || NewMovement.Instance.dead || pit.fakeEnd) return true;
-        if (!SceneObjectIdentity.TryBuild(pit, out var scene, out var path, out var secondary)
-            || secondary != 0) return false;
+        if (!SceneObjectIdentity.TryBuild(pit, out var scene, out var path, out var index)
+            || index != 0) return false;
         var migratingToSecond = activePit != null && activePit.secondPit;
         // Once an exit is committed, only a move from a first pit to a second pit in the same
         // scene may replace it.
@@ -169,11 +169,11 @@ internal static class LevelExitCoordinator
                 // pit.
                 if (secondPit == null || !secondPit.secondPit || activePit == null || activePit.secondPit) return;
             }
-            // Needs a snapshot under 1 second old, nonzero health, bit 2 of the movement flags
+            // Needs a snapshot under 1 second old, nonzero health, the dead movement flag
             // clear, and a claimed position within 32 units (1024 squared) of that snapshot.
             if (!plugin.Network.HasFreshPlayerSnapshot(sender, 1f)
                 || !plugin.Network.Players.TryGetValue(sender, out var remote)
-                || remote.Health == 0 || (remote.MovementFlags & (1 << 2)) != 0
+                || remote.Health == 0 || (remote.MovementFlags & PlayerMovementFlags.Dead) != 0
                 || (message.Position - remote.Position).sqrMagnitude > 32f * 32f) return;
             var pit = SceneObjectIdentity.Resolve<FinalPit>(message.Scene, message.Path);
             if (pit == null || pit.fakeEnd || !pit.isActiveAndEnabled) return;

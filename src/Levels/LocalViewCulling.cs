@@ -14,7 +14,7 @@ static class LocalViewCulling
     static readonly Dictionary<OnCameraVisible, bool> views = new();
     static readonly Dictionary<ObjectActivator, bool> activators = new();
     static readonly Dictionary<GameObject, bool> audioRoots = new();
-    static readonly Dictionary<GameObject, bool> visualTargets = new();
+    static readonly Dictionary<GameObject, bool> audioTargets = new();
     static int sceneHandle = -1;
 
     internal static void Reset()
@@ -22,7 +22,7 @@ static class LocalViewCulling
         views.Clear();
         activators.Clear();
         audioRoots.Clear();
-        visualTargets.Clear();
+        audioTargets.Clear();
         sceneHandle = -1;
     }
 
@@ -79,7 +79,7 @@ static class LocalViewCulling
     /// <summary>
     /// Null entries and the owner are skipped, so a view that lists its own object still passes.
     /// </summary>
-    static bool VisualTargets(GameObject[] array, GameObject owner)
+    static bool AllAudioOnly(GameObject[] array, GameObject owner)
     {
         if (array == null) return true;
         foreach (var target in array) if (target != null && target != owner && !AudioOnly(target)) return false;
@@ -114,8 +114,8 @@ static class LocalViewCulling
         bool result = evt != null && owner.GetComponent<Renderer>() != null
             && ViewCalls(evt.onActivate, owner, ref selfRetirement)
             && ViewCalls(evt.onDisActivate, owner, ref selfRetirement)
-            && VisualTargets(evt.toActivateObjects, owner.gameObject)
-            && VisualTargets(evt.toDisActivateObjects, owner.gameObject)
+            && AllAudioOnly(evt.toActivateObjects, owner.gameObject)
+            && AllAudioOnly(evt.toDisActivateObjects, owner.gameObject)
             && (selfRetirement || Contains(evt.toDisActivateObjects, owner.gameObject));
         // Only local views register their audio-only targets. OwnsObject finds such a target only
         // after its view has been checked in this scene.
@@ -145,7 +145,7 @@ static class LocalViewCulling
 
     static void MarkTarget(GameObject target)
     {
-        if (target != null && AudioOnly(target)) visualTargets[target] = true;
+        if (target != null && AudioOnly(target)) audioTargets[target] = true;
     }
 
     static bool Contains(GameObject[] array, GameObject item)
@@ -176,7 +176,7 @@ static class LocalViewCulling
         if (activators.TryGetValue(source, out var cached)) return cached;
         // An activator that only plays audio or music stays shared: it must toggle at least one
         // local view. A null owner means every non-null target must be audio-only.
-        bool controlsView = false, result = source.events is { } evt && ActivatorCalls(evt.onActivate, ref controlsView) && ActivatorCalls(evt.onDisActivate, ref controlsView) && VisualTargets(evt.toActivateObjects, null) && VisualTargets(evt.toDisActivateObjects, null) && controlsView;
+        bool controlsView = false, result = source.events is { } evt && ActivatorCalls(evt.onActivate, ref controlsView) && ActivatorCalls(evt.onDisActivate, ref controlsView) && AllAudioOnly(evt.toActivateObjects, null) && AllAudioOnly(evt.toDisActivateObjects, null) && controlsView;
         return activators[source] = result;
     }
 
@@ -194,6 +194,6 @@ static class LocalViewCulling
         if (target == null) return false;
         if (target.GetComponent<ULTRAKILL.Portal.Portal>() != null) return true;
         if (IsLocalView(target.GetComponent<OnCameraVisible>())) return true;
-        return visualTargets.TryGetValue(target, out bool owns) && owns;
+        return audioTargets.TryGetValue(target, out bool owns) && owns;
     }
 }

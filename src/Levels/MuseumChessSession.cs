@@ -178,7 +178,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         {
             // Moves are rejected while the board is rebuilding, after the game ends, or once there
             // are 1024 plies. The sender is then sent the authoritative snapshot so it can resync.
-            if (rebuilding || manager.gameLocked || history.Count >= 1024 || !ChessTurnPolicy.CanMove(sender, white, black, manager.isWhiteTurn, history.Count, ply))
+            if (rebuilding || manager.gameLocked || history.Count >= ChessSessionCodec.MaximumMoves || !ChessTurnPolicy.CanMove(sender, white, black, manager.isWhiteTurn, history.Count, ply))
             { SendCurrent(plugin, sender); return; }
             if (!Apply(command, manager)) { SendCurrent(plugin, sender); return; }
             history.Add(command); appliedPly = history.Count; Broadcast(plugin);

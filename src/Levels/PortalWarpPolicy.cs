@@ -23,10 +23,10 @@ namespace ULTRAKILL.Bloodlink.Levels
             for (int enter = 0; enter <= (entryFlips ? 1 : 0); enter++)
             for (int exit = 0; exit <= (exitFlips ? 1 : 0); exit++)
             {
-                // A flip negates x and z. esx applies to the start point and esy to the end point.
-                float esx = enter == 0 ? 1f : -1f;
-                float esy = exit == 0 ? 1f : -1f;
-                if (Crosses(ax * esx, ay, az * esx, bx * esy, by, bz * esy,
+                // A flip negates x and z. entrySign applies to the start point and exitSign to the end point.
+                float entrySign = enter == 0 ? 1f : -1f;
+                float exitSign = exit == 0 ? 1f : -1f;
+                if (Crosses(ax * entrySign, ay, az * entrySign, bx * exitSign, by, bz * exitSign,
                     width, height, budget)) return true;
             }
             return false;

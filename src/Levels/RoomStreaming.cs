@@ -175,7 +175,7 @@ internal static class RoomStreaming {
             bounds.Expand(6f);
             r.Bounds = bounds; r.BoundsMatrix = r.Room.transform.localToWorldMatrix; r.HasBounds = true;
         }
-        if (!Network.IsHost && MonoSingleton<NewMovement>.TryGetInstance(out var local2) && local2 != null && !local2.dead && r.Bounds.Contains(local2.transform.position)) return true;
+        if (!Network.IsHost && MonoSingleton<NewMovement>.TryGetInstance(out var movement) && movement != null && !movement.dead && r.Bounds.Contains(movement.transform.position)) return true;
         // While any joining player without a fresh snapshot holds a live reservation, every room
         // counts as occupied, so nothing unloads under a player whose position is still unknown.
         foreach (var reservation in joiningReservations) if (Time.unscaledTime < reservation.Value && Network.Players.ContainsKey(reservation.Key) && !Network.HasFreshPlayerSnapshot(reservation.Key)) return true;

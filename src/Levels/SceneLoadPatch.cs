@@ -130,17 +130,16 @@ namespace ULTRAKILL.Bloodlink.Levels {
             // returns below. It can never leak into a later, unrelated load.
             bool reloadAccepted = forceNextReload;
             forceNextReload = false;
-            var plugin2 = ULTRAKILL.Bloodlink.Core.BloodlinkPlugin.Instance;
             // Offline play and sessions that are not connected use the vanilla load unchanged.
-            if (plugin2 == null || !plugin2.IsConnected) return true;
+            if (plugin == null || !plugin.IsConnected) return true;
             // One-shot bypass for loads this class starts itself. Callers also clear it in
             // finally, so a throwing load cannot leave it open.
             if (allowSceneLoad) { allowSceneLoad = false; return true; }
             // A client cannot change level on its own. Its levels come only from host PREPARE and
             // START messages.
-            if (!plugin2.IsHost) {
+            if (!plugin.IsHost) {
                 __result = null;
-                plugin2.LogRejectedClientTransition(sceneName);
+                plugin.LogRejectedClientTransition(sceneName);
                 return false;
             }
             // Once a barrier has STARTed, the host may begin a new transition. Until then, or
@@ -148,8 +147,8 @@ namespace ULTRAKILL.Bloodlink.Levels {
             if ((hostTransitionActive && !readiness.IsStarted)
                 || !string.IsNullOrEmpty(SceneHelper.PendingScene)) {
                 __result = null;
-                plugin2.SetLevelTransitionStatus("Another level transition is still in progress.");
-                plugin2.LogLevelTransition("Ignored overlapping host scene request for " + sceneName + ".");
+                plugin.SetLevelTransitionStatus("Another level transition is still in progress.");
+                plugin.LogLevelTransition("Ignored overlapping host scene request for " + sceneName + ".");
                 return false;
             }
             // Zero means "no transition" elsewhere, for example in BroadcastReadinessProgress, so
@@ -169,19 +168,19 @@ namespace ULTRAKILL.Bloodlink.Levels {
             snapshotRecoveryScene = null;
             // Player snapshots pause from PREPARE until START, so positions from two different
             // levels never mix.
-            plugin2.SetSceneSnapshotSyncReady(false);
-            readiness.Begin(activeTransitionId, sceneName, plugin2.Network.Players.Keys,
-                plugin2.Network.LocalPlayerId);
-            plugin2.Network.BroadcastReliable(MessageType.LevelTransition,
+            plugin.SetSceneSnapshotSyncReady(false);
+            readiness.Begin(activeTransitionId, sceneName, plugin.Network.Players.Keys,
+                plugin.Network.LocalPlayerId);
+            plugin.Network.BroadcastReliable(MessageType.LevelTransition,
                 LevelTransitionCodec.Encode(activeTransitionId,
                     LevelTransitionStage.Prepare, sceneName, activeForceReload,
                     ReadyPlayerCount(), TotalPlayerCount(), readiness.GetReadyPlayerIds(),
-                    (byte)plugin2.SessionDifficulty));
+                    (byte)plugin.SessionDifficulty));
             // Publish the upcoming level before any participant enters the
             // barrier. Late joiners then cannot receive an older checkpoint after
             // the host has moved the official peer list to the new level.
-            plugin2.PublishNextDestination(sceneName);
-            plugin2.LogLevelTransition("Preparing level " + activeTransitionId + ": " + sceneName);
+            plugin.PublishNextDestination(sceneName);
+            plugin.LogLevelTransition("Preparing level " + activeTransitionId + ": " + sceneName);
             // Lets the vanilla load run. Postfix then captures its coroutine because
             // hostTransitionActive is now set.
             return true;

@@ -1193,10 +1193,9 @@ namespace ULTRAKILL.Bloodlink.Levels
                 case SceneObjectOperation.Pose:
                     if (target.GetComponentInParent<Train.Tram>(true) is not null) break;
                     // Bodies owned by item sync are not posed here.
-                    var localBody = target.GetComponent<Rigidbody>();
-                    if (localBody != null && BloodlinkPlugin.Instance != null
-                        && BloodlinkPlugin.Instance.ItemSync.OwnsBody(localBody)) break;
                     var body = target.GetComponent<Rigidbody>();
+                    if (body != null && BloodlinkPlugin.Instance != null
+                        && BloodlinkPlugin.Instance.ItemSync.OwnsBody(body)) break;
                     if (body != null) LearnPhysicsState(body, state);
                     // A host-physics pose within 8 units is blended. For example, a 4-unit gap
                     // closes by 2.6 and leaves 1.4; a larger gap, or a pose without host physics,

@@ -124,7 +124,7 @@ namespace ULTRAKILL.Bloodlink.Levels
         private static byte Flags(SecretMissionPit pit)
         {
             // halfUnlock is bit 1 and primeMission is bit 2, so a pit with both gives 3.
-            return (byte)((pit.halfUnlock ? 1 : 0) | (pit.primeMission ? 2 : 0));
+            return (byte)((pit.halfUnlock ? SecretMissionLocation.HalfUnlock : 0) | (pit.primeMission ? SecretMissionLocation.PrimeMission : 0));
         }
 
         internal static bool Enter(SecretMissionPit pit, Collider other)

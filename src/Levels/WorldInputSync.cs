@@ -264,8 +264,7 @@ internal static class WorldPointerEventsPatch
             {
                 // The copy keeps the original's labels. The UnityEvent is already on the stack,
                 // ldarg_0 adds the pointer, and PointerEvent(evt, pointer) replaces Invoke.
-                var replacement = new HarmonyLib.CodeInstruction(instruction) { opcode = System.Reflection.Emit.OpCodes.Ldarg_0, operand = null };
-                yield return replacement;
+                yield return new HarmonyLib.CodeInstruction(instruction) { opcode = System.Reflection.Emit.OpCodes.Ldarg_0, operand = null };
                 yield return new HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Call, route);
             }
             else yield return instruction;
