@@ -144,13 +144,13 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     /// <summary>
     /// Each default fits in the low 24 bits, so the top byte is zero.
     /// </summary>
-    private uint localPrimaryColor = 0xCC2F3Du;
-    private uint localSecondaryColor = 0x30343Bu;
-    private uint localLightColor = 0x75D9FFu;
+    private uint localPrimaryColor = PlayerAppearanceColor.DefaultPrimary;
+    private uint localSecondaryColor = PlayerAppearanceColor.DefaultSecondary;
+    private uint localLightColor = PlayerAppearanceColor.DefaultLight;
     /// <summary>
     /// A byte, so the intensity always stays within 0 to 255.
     /// </summary>
-    private byte localGlowIntensity = 96;
+    private byte localGlowIntensity = PlayerAppearanceColor.DefaultGlow;
     private readonly List<DiscoveredLobby> steamRooms = new List<DiscoveredLobby>();
     /// <summary>
     /// A concurrent queue lets invites be added and taken from different threads without a lock.
@@ -340,7 +340,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     private int inputRestoreFrame = -1;
     private int bloodlinkEscapeConsumedFrame = -1;
     private float terminalOpacity = 0.5f;
-    private float nativeCanvasDistance = 4f;
+    private float nativeCanvasDistance = NativeCanvasFallbackDistance;
     private int nativeHudLayer = -1;
     private float nativeUnitScale = 1f;
     /// <summary>

@@ -57,7 +57,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         // A NaN distance or one under 0.5 (behind or almost at the camera) falls back to 4.
         // Anything else is capped at 90% of the far clip so the canvas is never clipped away.
         // Example: distance 200 with far clip 100 gives 90.
-        nativeCanvasDistance = float.IsNaN(distance) || distance < 0.5f ? 4f : Mathf.Clamp(distance, 0.5f, Mathf.Max(0.5f, farClip * 0.9f));
+        nativeCanvasDistance = float.IsNaN(distance) || distance < 0.5f ? NativeCanvasFallbackDistance : Mathf.Clamp(distance, 0.5f, Mathf.Max(0.5f, farClip * 0.9f));
         nativeHudLayer = nativeHealthTemplate.gameObject.layer;
         nativeInfoFont = nativeHealthTemplate.hpText ? nativeHealthTemplate.hpText.font : terminalFont;
 

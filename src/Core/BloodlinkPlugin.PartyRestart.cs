@@ -42,7 +42,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     /// local config.
     /// </summary>
     internal int SelectedGameMode => network.IsConnected && !network.IsHost ? remoteGameMode : gameModeConfig.Value;
-    internal bool IsNormalCoop => SelectedGameMode == 0;
+    internal bool IsNormalCoop => SelectedGameMode == CoopDeathPolicy.Normal;
     private void InitializeModPreferences()
     {
         gameModeConfig = Config.Bind("Multiplayer", "GameMode", 0,
@@ -65,7 +65,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     {
         // Leaving chess mode or the museum scene, or disconnecting, clears all chess placement
         // state.
-        if (!IsConnected || SelectedGameMode != 1 || SceneHelper.CurrentScene != "CreditsMuseum2")
+        if (!IsConnected || SelectedGameMode != CoopDeathPolicy.Chess || SceneHelper.CurrentScene != "CreditsMuseum2")
         {
             positionedChessBoard = null;
             chessPlayerPositioned = false;
@@ -213,7 +213,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     }
     private void ReceiveChessArrival(uint senderId, byte[] payload)
     {
-        if (SelectedGameMode != 1 || SceneHelper.CurrentScene != "CreditsMuseum2" ||
+        if (SelectedGameMode != CoopDeathPolicy.Chess || SceneHelper.CurrentScene != "CreditsMuseum2" ||
             positionedChessBoard == null || !chessSceneInitialized ||
             SceneLoadPatch.IsGameLoading || !network.SceneSnapshotSyncReady)
         {
@@ -543,8 +543,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         cc.gravityVec = Physics.gravity.normalized;
         cc.rotationOffset = Quaternion.identity;
         cc.transitionRotationZ = cc.transitionRotationZSmooth = 0f;
-        CameraController verticalState = cc;
-        verticalState.tiltRotationZ = verticalState.tiltRotationZSmooth = 0f;
+        cc.tiltRotationZ = cc.tiltRotationZSmooth = 0f;
         float yaw = checkpoint.transform.eulerAngles.y + 0.01f + checkpoint.additionalSpawnRotation;
         // On a parent tagged Moving, the parent's yaw is subtracted so the camera yaw is relative
         // to that parent.

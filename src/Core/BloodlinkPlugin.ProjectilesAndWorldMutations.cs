@@ -408,8 +408,8 @@ namespace ULTRAKILL.Bloodlink.Core
             // reported, within a window of 15. Requests too old for that window are dropped.
             if (!network.TryGetPlayerSnapshotAtTick(senderId, request.SnapshotTick, 15, out vantage) ||
                 vantage == null) return;
-            bool currentFinished = (currentSender.MovementFlags & PlayerMovementFlags.Dead) != 0;
-            bool vantageFinished = (vantage.MovementFlags & PlayerMovementFlags.Dead) != 0;
+            bool currentDead = (currentSender.MovementFlags & PlayerMovementFlags.Dead) != 0;
+            bool vantageDead = (vantage.MovementFlags & PlayerMovementFlags.Dead) != 0;
             // Respawn needs the finished flag (bit 4) set both now and at the reported tick.
             // Damage and heal need it clear in both.
             if (request.Action == PlayerVitalsAction.Respawn)
@@ -418,14 +418,14 @@ namespace ULTRAKILL.Bloodlink.Core
                     partyRestartInProgress || partyReloadFromStart) return;
                 // The rate limiter and sequence check come last. A respawn refused by the flag
                 // checks therefore uses up neither.
-                if (!currentFinished || !vantageFinished ||
+                if (!currentDead || !vantageDead ||
                     !playerVitalsRateLimiter.TryAccept(senderId, Time.unscaledTime) ||
                     !playerVitalsRequestSequences.TryAccept(senderId, request.Sequence)) return;
                 network.SetAuthoritativePlayerVitals(senderId, network.MaximumPlayerHealth, false);
                 Logger.LogInfo("Authorized spectator respawn for player " + senderId + ".");
                 return;
             }
-            if (currentFinished || vantageFinished ||
+            if (currentDead || vantageDead ||
                 (request.Action == PlayerVitalsAction.Heal &&
                     vantage.Health >= network.MaximumPlayerHealth)) return;
             // A request turned away here still counts against the rate limit and marks its

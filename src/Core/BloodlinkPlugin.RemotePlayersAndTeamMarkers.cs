@@ -541,13 +541,13 @@ namespace ULTRAKILL.Bloodlink.Core
                 }
 
                 Vector3 marker = remote.Position + Vector3.up * 1.5f;
-                Vector3 worldPoint = cam.WorldToScreenPoint(marker);
-                Vector2 screenPoint = new Vector2(worldPoint.x, Screen.height - worldPoint.y);
+                Vector3 projected = cam.WorldToScreenPoint(marker);
+                Vector2 screenPoint = new Vector2(projected.x, Screen.height - projected.y);
 
                 // Keep targets behind the camera pointed away continuously. Without
                 // this projection, off-screen teammates vanish exactly when a path
                 // takes the player through an unexpected room.
-                bool behind = worldPoint.z < 0f;
+                bool behind = projected.z < 0f;
                 if (behind)
                 {
                     // A point behind the camera projects inverted, so it is mirrored through the
@@ -780,15 +780,15 @@ namespace ULTRAKILL.Bloodlink.Core
             {
                 PlayerSnapshot owner;
                 string ownerName = network.Players.TryGetValue(marker.OwnerPlayerId, out owner) && owner != null ? owner.PlayerName : "PLAYER";
-                Vector3 worldPoint = cam.WorldToScreenPoint(marker.Position);
-                Vector2 screenPoint = new Vector2(worldPoint.x, Screen.height - worldPoint.y);
-                bool offScreen = worldPoint.z <= 0f || screenPoint.x < 16f || screenPoint.x > Screen.width - 16f || screenPoint.y < 16f || screenPoint.y > Screen.height - 16f;
+                Vector3 projected = cam.WorldToScreenPoint(marker.Position);
+                Vector2 screenPoint = new Vector2(projected.x, Screen.height - projected.y);
+                bool offScreen = projected.z <= 0f || screenPoint.x < 16f || screenPoint.x > Screen.width - 16f || screenPoint.y < 16f || screenPoint.y > Screen.height - 16f;
                 if (offScreen)
                 {
                     Vector2 direction = screenPoint - center;
                     // Behind the camera the direction is mirrored, as for teammate markers. A
                     // depth of exactly 0 counts as off-screen but is not mirrored.
-                    if (worldPoint.z < 0f) direction = center * 2f - screenPoint - center;
+                    if (projected.z < 0f) direction = center * 2f - screenPoint - center;
                     if (direction.sqrMagnitude < 0.001f) direction = Vector2.up;
                     direction.Normalize();
                     // Same edge placement as teammate labels, with 92/24 px insets and a 20 px

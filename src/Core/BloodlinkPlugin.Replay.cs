@@ -254,7 +254,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 return;
             }
             const int maxParticles = 4096;
-            const int maxSystems = 512;
+            const int maxParticlesPerSystem = 512;
             var groups = new List<ReplayParticles>();
             int total = 0;
             foreach (var system in replayCaptureParticles)
@@ -265,7 +265,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 int count = system.GetParticles(replayParticleBuffer);
                 // Each system is capped at 512 particles, and all systems together at 4096. For
                 // example, with 3900 already taken, the next system contributes at most 196.
-                count = Math.Min(count, Math.Min(maxSystems, maxParticles - total));
+                count = Math.Min(count, Math.Min(maxParticlesPerSystem, maxParticles - total));
                 if (count == 0) continue;
                 total += count;
                 var main = system.main;

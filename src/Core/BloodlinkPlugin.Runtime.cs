@@ -122,7 +122,7 @@ namespace ULTRAKILL.Bloodlink.Core
             ulong mask = 0UL;
             // At most 6 slots of 8 variants are recorded. Slots are passed 1-based and variants
             // 0-based, and null or missing entries leave their bit clear.
-            int slotCount = Math.Min(6, localGun.slots.Count);
+            int slotCount = Math.Min(WeaponInventoryPolicy.Slots, localGun.slots.Count);
             for (int zeroSlot = 0; zeroSlot < slotCount; zeroSlot++)
             {
                 List<GameObject> variants = localGun.slots[zeroSlot];
@@ -131,7 +131,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     continue;
                 }
 
-                int variantCount = Math.Min(8, variants.Count);
+                int variantCount = Math.Min(WeaponInventoryPolicy.VariationsPerSlot, variants.Count);
                 for (int variant = 0; variant < variantCount; variant++)
                 {
                     if (variants[variant] != null)
@@ -170,12 +170,12 @@ namespace ULTRAKILL.Bloodlink.Core
             // Each reconcile replaces the pending correction instead of adding to it, so only the
             // newest server offset is chased.
             Vector3 queued = correction;
-            float maximum = 64.0f;
+            float maximumSquared = 64.0f;
             // The limit is on the squared length, so 64 means 8 units. A NaN length fails every
             // comparison, which is why it is tested explicitly; such a correction clears the
             // queue.
             if (float.IsNaN(queued.sqrMagnitude) || float.IsInfinity(queued.sqrMagnitude) ||
-                queued.sqrMagnitude > maximum)
+                queued.sqrMagnitude > maximumSquared)
             {
                 pendingLocalPositionCorrection = Vector3.zero;
                 return;
@@ -210,7 +210,7 @@ namespace ULTRAKILL.Bloodlink.Core
 
             Vector3 step = pendingLocalPositionCorrection;
             // 8 × 8 = 64 squared, the same 8-unit bound used when queuing.
-            float maximum = 8.0f;
+            float maximum = NetworkService.MaximumLocalPositionCorrection;
             if (float.IsNaN(step.sqrMagnitude) || float.IsInfinity(step.sqrMagnitude) ||
                 step.sqrMagnitude > maximum * maximum)
             {
@@ -503,12 +503,12 @@ namespace ULTRAKILL.Bloodlink.Core
                 return;
             }
 
-            Vector3 drop = position - lastSafePlayerPosition;
+            Vector3 displacement = position - lastSafePlayerPosition;
             // A fall counts once the player is 24 units below the last safe point. A move of more
             // than 150 units in any direction counts as a jump out of the room.
             bool verticalDrop = position.y < lastSafePlayerPosition.y - 24.0f;
-            bool horizontalJump = drop.sqrMagnitude > 150.0f * 150.0f;
-            if (!verticalDrop && !horizontalJump)
+            bool farJump = displacement.sqrMagnitude > 150.0f * 150.0f;
+            if (!verticalDrop && !farJump)
             {
                 fallRecoveryStartedAt = -1.0f;
                 return;
@@ -537,7 +537,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // at once.
             bool keepingSeparation = localPlayer.rb == null ||
                                      localPlayer.rb.velocity.y < -3.0f;
-            if (!horizontalJump && (!keepingSeparation ||
+            if (!farJump && (!keepingSeparation ||
                                     Time.unscaledTime - fallRecoveryStartedAt < 0.18f))
             {
                 return;
@@ -783,11 +783,11 @@ namespace ULTRAKILL.Bloodlink.Core
                 // This is the capsule centre: half the height plus 0.08 units of clearance above
                 // the hit. With height 2.5 and radius 0.4, the test capsule's ends sit 0.85 above
                 // and below it with radius 0.36, so its bottom clears the floor by 0.12.
-                Vector3 feet = hit.point + Vector3.up * (height * 0.5f + 0.08f);
+                Vector3 capsuleCenter = hit.point + Vector3.up * (height * 0.5f + 0.08f);
                 float span = Mathf.Max(0.0f, height * 0.5f - radius);
                 bool occupied = false;
                 foreach (Collider candidate in Physics.OverlapCapsule(
-                             feet - Vector3.up * span, feet + Vector3.up * span,
+                             capsuleCenter - Vector3.up * span, capsuleCenter + Vector3.up * span,
                              radius * 0.9f, -5,
                              QueryTriggerInteraction.Ignore))
                 {
@@ -811,7 +811,7 @@ namespace ULTRAKILL.Bloodlink.Core
                     Vector3 localOffset = collider != null
                         ? collider.transform.TransformVector(collider.center)
                         : Vector3.zero;
-                    destination = feet - localOffset;
+                    destination = capsuleCenter - localOffset;
                     return true;
                 }
             }

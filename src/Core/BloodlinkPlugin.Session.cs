@@ -147,7 +147,7 @@ namespace ULTRAKILL.Bloodlink.Core
             missions.AddRange(SecretMissionCatalog.Missions);
             for (int number = 100; number <= 109; number++) missions.Add(number);
             missions.Add(666); missions.Add(667); missions.Add(668);
-            missions.Add(200); missions.Add(201);
+            missions.Add(SecretMissionCatalog.Sandbox); missions.Add(SecretMissionCatalog.CyberGrind);
             missions.RemoveAll(mission => string.IsNullOrEmpty(SecretMissionCatalog.SceneName(mission)));
             return missions.ToArray();
         }
@@ -164,7 +164,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 return;
             }
             // Game mode 1 always loads CreditsMuseum2, whatever mission is selected.
-            string destination = SelectedGameMode == 1
+            string destination = SelectedGameMode == CoopDeathPolicy.Chess
                 ? "CreditsMuseum2" : SecretMissionCatalog.SceneName(startMissionNumber);
             if (string.IsNullOrEmpty(destination))
             {
@@ -260,9 +260,9 @@ namespace ULTRAKILL.Bloodlink.Core
             glowIntensityConfig.Value = Mathf.Clamp(glowIntensityConfig.Value, 0, 255);
             // A config string that fails to parse falls back to the built-in color instead of
             // failing.
-            localPrimaryColor = ParseAppearanceColor(primaryColorConfig.Value, 0xCC2F3Du);
-            localSecondaryColor = ParseAppearanceColor(secondaryColorConfig.Value, 0x30343Bu);
-            localLightColor = ParseAppearanceColor(lightColorConfig.Value, 0x75D9FFu);
+            localPrimaryColor = ParseAppearanceColor(primaryColorConfig.Value, PlayerAppearanceColor.DefaultPrimary);
+            localSecondaryColor = ParseAppearanceColor(secondaryColorConfig.Value, PlayerAppearanceColor.DefaultSecondary);
+            localLightColor = ParseAppearanceColor(lightColorConfig.Value, PlayerAppearanceColor.DefaultLight);
             localGlowIntensity = (byte)glowIntensityConfig.Value;
         }
 

@@ -231,7 +231,7 @@ namespace ULTRAKILL.Bloodlink.Core
             // player name change, and never while a publish is still pending.
             if(network.IsSteamSession && network.IsHost && network.IsConnected && !steamMetadataPending && Time.unscaledTime >= nextSteamMetadata) {
                 nextSteamMetadata = Time.unscaledTime + 3f;
-                string map = SceneHelper.CurrentScene ?? (SelectedGameMode == 1 ? "CreditsMuseum2" : SecretMissionCatalog.SceneName(startMissionNumber));
+                string map = SceneHelper.CurrentScene ?? (SelectedGameMode == CoopDeathPolicy.Chess ? "CreditsMuseum2" : SecretMissionCatalog.SceneName(startMissionNumber));
                 string signature = lobbyName + "|" + map + "|" + playerName;
                 if (steamMetadataSignature != signature) PublishSteamMetadata(signature, map);
             }
@@ -279,7 +279,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 // Abandons the attempt if the generation moved on during sign-in.
                 if(operation != steamOperationGeneration) return;
                 pendingHostScreenAfterJoin=false;
-                network.LobbyName=lobbyName; network.LobbyMapName=SelectedGameMode==1 ? "MUSEUM / CHESS" : SecretMissionCatalog.SceneName(startMissionNumber);
+                network.LobbyName=lobbyName; network.LobbyMapName=SelectedGameMode==CoopDeathPolicy.Chess ? "MUSEUM / CHESS" : SecretMissionCatalog.SceneName(startMissionNumber);
                 // Difficulty is clamped to 0..4 and cooperative mode to 0..2.
                 SessionDifficulty=Mathf.Clamp(sessionDifficultyConfig.Value,0,4); CooperativeMode=Mathf.Clamp(cooperativeModeConfig.Value,0,2);
                 ULTRAKILL.Bloodlink.Levels.SceneLoadPatch.ResetSession();
@@ -396,10 +396,10 @@ namespace ULTRAKILL.Bloodlink.Core
         /// known Steam id is kept when the current lookup returns 0.
         /// </summary>
         ReplayIdentity[] CaptureReplayIdentities() {
-            foreach(PlayerSnapshot of in network.Players.Values) {
-                ulong steam=network.SteamUserId(of.PlayerId);
-                if(steam==0 && replayIdentityParticipants.TryGetValue(of.PlayerId, out ReplayIdentity known)) steam=known.steamId;
-                replayIdentityParticipants[of.PlayerId]=new ReplayIdentity { player=of.PlayerId,name=of.PlayerName,steamId=steam };
+            foreach(PlayerSnapshot player in network.Players.Values) {
+                ulong steam=network.SteamUserId(player.PlayerId);
+                if(steam==0 && replayIdentityParticipants.TryGetValue(player.PlayerId, out ReplayIdentity known)) steam=known.steamId;
+                replayIdentityParticipants[player.PlayerId]=new ReplayIdentity { player=player.PlayerId,name=player.PlayerName,steamId=steam };
             }
             return replayIdentityParticipants.Values.OrderBy(p => p.player).ToArray();
         }

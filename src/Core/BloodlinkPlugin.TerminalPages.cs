@@ -17,7 +17,7 @@ namespace ULTRAKILL.Bloodlink.Core
             void updateMission() {
                 // Chess mode has no map preview. The colour is cleared together with the sprite,
                 // because a Unity Image with no sprite draws a plain white rectangle.
-                if (SelectedGameMode == 1) { terminalMission.text = "MUSEUM / CHESS"; terminalMapImage.sprite = null; terminalMapImage.color = Color.clear; return; }
+                if (SelectedGameMode == CoopDeathPolicy.Chess) { terminalMission.text = "MUSEUM / CHESS"; terminalMapImage.sprite = null; terminalMapImage.color = Color.clear; return; }
                 terminalMissionNumbers.TryGetValue(startMissionNumber, out string n);
                 terminalMissionNames.TryGetValue(startMissionNumber, out string nm);
                 // Missions that are missing from the lookups fall back to "?" and an unavailable
@@ -47,18 +47,18 @@ namespace ULTRAKILL.Bloodlink.Core
             BindTerminal(delegate { SetTerminalButtonText(leave, network.IsHost ? "FECHAR SALA" : "SAIR DA SALA"); });
             RectTransform card = TerminalCard(terminalPage.transform, "C O N F I G U R A Ç Õ E S", TerminalLayout.Settings);
             RectTransform content = TerminalScroll(card, 12f, 52f, 496f, 404f, 752f);
-            TerminalChoice(content, "DESTINATION", 0f, () => SelectedGameMode == 1 ? "MUSEUM / CHESS" : SecretMissionCatalog.IsActivity(startMissionNumber) ? SecretMissionCatalog.NumberLabel(startMissionNumber) : "CAMPAIGN", new[] { "CAMPAIGN", "SANDBOX", "CYBER GRIND" }, delegate (int choice)
+            TerminalChoice(content, "DESTINATION", 0f, () => SelectedGameMode == CoopDeathPolicy.Chess ? "MUSEUM / CHESS" : SecretMissionCatalog.IsActivity(startMissionNumber) ? SecretMissionCatalog.NumberLabel(startMissionNumber) : "CAMPAIGN", new[] { "CAMPAIGN", "SANDBOX", "CYBER GRIND" }, delegate (int choice)
             {
                 // Connected clients cannot change session rules. The click is ignored without any
                 // message.
                 if (network.IsRunning && !network.IsHost) return;
                 // In chess mode, picking a destination switches the game mode back to 0 (NORMAL).
                 // The destination label only shows the mission while the mode is not 1.
-                if (SelectedGameMode == 1) gameModeConfig.Value = 0;
+                if (SelectedGameMode == CoopDeathPolicy.Chess) gameModeConfig.Value = CoopDeathPolicy.Normal;
                 // Choice 1 (SANDBOX) selects 200 and choice 2 (CYBER GRIND) selects 201. CAMPAIGN
                 // keeps the current campaign mission and only resets to 1 when an activity was
                 // selected.
-                if (choice == 1) startMissionNumber = 200; else if (choice == 2) startMissionNumber = 201; else if (SecretMissionCatalog.IsActivity(startMissionNumber)) startMissionNumber = 1;
+                if (choice == 1) startMissionNumber = SecretMissionCatalog.Sandbox; else if (choice == 2) startMissionNumber = SecretMissionCatalog.CyberGrind; else if (SecretMissionCatalog.IsActivity(startMissionNumber)) startMissionNumber = 1;
                 PublishTerminalSessionRules();
                 updateMission();
             });
@@ -66,7 +66,7 @@ namespace ULTRAKILL.Bloodlink.Core
             TerminalFieldRow(content, "NOME DA SALA", 104f, lobbyName, 40, value => lobbyName = value);
             TerminalSetting(content, "VISIBILIDADE", 156f, () => isPublic ? "PÚBLICA" : "PRIVADA", () => isPublic = !isPublic);
             TerminalFieldRow(content, "PASSWORD", 208f, password, 32, value => password = value, true);
-            TerminalChoice(content, "GAME MODE", 260f, () => SelectedGameMode == 1 ? "CHESS" : SelectedGameMode == 2 ? "CHAOS" : "NORMAL", new[] { "NORMAL", "CHESS", "CHAOS" }, delegate (int choice)
+            TerminalChoice(content, "GAME MODE", 260f, () => SelectedGameMode == CoopDeathPolicy.Chess ? "CHESS" : SelectedGameMode == CoopDeathPolicy.Chaos ? "CHAOS" : "NORMAL", new[] { "NORMAL", "CHESS", "CHAOS" }, delegate (int choice)
             {
                 if (network.IsRunning && !network.IsHost) return;
                 gameModeConfig.Value = choice;

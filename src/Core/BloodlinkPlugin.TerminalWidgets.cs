@@ -118,11 +118,11 @@ namespace ULTRAKILL.Bloodlink.Core
         {
             // The clone starts under terminalBank and is reparented without keeping its world
             // position, and its scale is reset to one.
-            var source = NativeMenuButtonFactory.Clone(terminalTemplate, terminalBank.transform, label, label, clicked);
-            var rect = source.transform as RectTransform; rect.SetParent(parent, false);
+            var clone = NativeMenuButtonFactory.Clone(terminalTemplate, terminalBank.transform, label, label, clicked);
+            var rect = clone.transform as RectTransform; rect.SetParent(parent, false);
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f); rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = new Vector2(x, -y); rect.sizeDelta = new Vector2(width, height); rect.localScale = Vector3.one;
-            foreach (var text in source.GetComponentsInChildren<TMP_Text>(true))
+            foreach (var text in clone.GetComponentsInChildren<TMP_Text>(true))
             {
                 // Every button label is translated; add the tag where the
                 // cloned template lacks it.
@@ -137,7 +137,7 @@ namespace ULTRAKILL.Bloodlink.Core
                 text.margin = new Vector4(10f, 0f, 10f, 0f);
                 text.overflowMode = TextOverflowModes.Ellipsis;
             }
-            var effect = source.GetComponent<HudOpenEffect>();
+            var effect = clone.GetComponent<HudOpenEffect>();
             if (effect != null)
             {
                 // Reset the cloned open animation to full size and a fixed speed.
@@ -147,28 +147,28 @@ namespace ULTRAKILL.Bloodlink.Core
                 effect.enabled = true;
             }
             // The button is activated only after its labels and open effect are configured.
-            source.SetActive(true);
-            var sourceButton = source.GetComponent<Button>();
-            var cloneImage = source.GetComponent<Image>();
+            clone.SetActive(true);
+            var cloneButton = clone.GetComponent<Button>();
+            var cloneImage = clone.GetComponent<Image>();
             // Colour tint is set up only when the clone has an Image; otherwise the cloned
             // transition is kept.
             if (cloneImage != null)
             {
                 cloneImage.color = Color.white;
-                sourceButton.targetGraphic = cloneImage;
-                sourceButton.transition = Selectable.Transition.ColorTint;
-                var terminalColors = sourceButton.colors;
+                cloneButton.targetGraphic = cloneImage;
+                cloneButton.transition = Selectable.Transition.ColorTint;
+                var terminalColors = cloneButton.colors;
                 terminalColors.normalColor = terminalColors.selectedColor = Color.white;
                 terminalColors.highlightedColor = Color.white;
                 terminalColors.pressedColor = new Color(0.8f, 0.8f, 0.8f, 1f);
                 terminalColors.disabledColor = new Color(0.7f, 0.7f, 0.7f, 0.35f);
                 terminalColors.colorMultiplier = 1f;
                 terminalColors.fadeDuration = 0.12f;
-                sourceButton.colors = terminalColors;
-                source.AddComponent<NativeButtonOpacity>().Initialize(
-                    cloneImage, sourceButton, terminalTemplate.colors);
+                cloneButton.colors = terminalColors;
+                clone.AddComponent<NativeButtonOpacity>().Initialize(
+                    cloneImage, cloneButton, terminalTemplate.colors);
             }
-            return sourceButton;
+            return cloneButton;
         }
 
         private static void SetTerminalButtonText(Button button, string text)
@@ -316,7 +316,7 @@ namespace ULTRAKILL.Bloodlink.Core
             if (!spectator.ShowHud || !network.IsConnected || localPlayer == null ||
                 !localPlayer.dead || showPanel || loadingOverlayInputActive || SceneLoadPatch.ShowReadinessUi) return;
 
-            bool normalMode = SelectedGameMode == 0;
+            bool normalMode = SelectedGameMode == CoopDeathPolicy.Normal;
             // Scale follows screen height, clamped to 0.7–1.5: 720 pixels gives 0.67, raised to
             // 0.7; 2160 gives 2, lowered to 1.5.
             float scale = Mathf.Clamp(Screen.height / 1080f, 0.7f, 1.5f);
@@ -452,6 +452,6 @@ namespace ULTRAKILL.Bloodlink.Core
         /// PublishNextDestination.
         /// </summary>
         private static bool DestinationFresh(float receivedAt) =>
-            Time.unscaledTime - receivedAt <= 6f;
+            Time.unscaledTime - receivedAt <= NextDestinationFreshness;
     }
 }

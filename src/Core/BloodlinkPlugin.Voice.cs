@@ -368,12 +368,12 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
             // 11025–48000. Capture and decompression then run at 24000 Hz. Later calls only
             // reapply 24000 if something changed it.
             previousVoiceRate = rate >= 11025u && rate <= 48000u ? rate : 48000u;
-            SteamUser.SampleRate = 24000u;
+            SteamUser.SampleRate = (uint)VoiceSampleRate;
             voiceOwnsRate = true;
             return;
         }
-        if (rate != 24000u)
-            SteamUser.SampleRate = 24000u;
+        if (rate != (uint)VoiceSampleRate)
+            SteamUser.SampleRate = (uint)VoiceSampleRate;
     }
 
     private void UpdateVoice()
@@ -691,7 +691,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
 
     private void SendVoice(byte[] bytes, int count, bool adpcm = false, bool pcm = false)
     {
-        if (bytes == null || count <= 0 || count > 16384)
+        if (bytes == null || count <= 0 || count > VoiceCodec.MaxCompressed)
             return;
         // Zero is skipped because receivers treat sequence 0 as meaning nothing has been assembled
         // or played yet.
@@ -700,15 +700,15 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         // Payloads are cut into 960-byte parts, rounded up: 2000 bytes gives 3 parts of 960, 960
         // and 80. The 16384 cap keeps this at 18 or fewer, so Parts fits a byte and the receiver's
         // 32-bit seen mask, and Total fits a ushort.
-        int parts = (count + 960 - 1) / 960;
+        int parts = (count + VoiceCodec.Chunk - 1) / VoiceCodec.Chunk;
         // Bit 1 marks the sender as underwater, bit 4 marks raw PCM and bit 2 marks ADPCM. With
         // neither format bit set, the data is Steam-compressed voice. PCM wins if both are
         // requested.
         byte flags = (byte)((LocalVoiceUnderwater() ? 1 : 0) | (pcm ? 4 : adpcm ? 2 : 0));
         for (int part = 0; part < parts; part++)
         {
-            byte[] data = new byte[Math.Min(960, count - part * 960)];
-            Buffer.BlockCopy(bytes, part * 960, data, 0, data.Length);
+            byte[] data = new byte[Math.Min(VoiceCodec.Chunk, count - part * VoiceCodec.Chunk)];
+            Buffer.BlockCopy(bytes, part * VoiceCodec.Chunk, data, 0, data.Length);
             byte[] payload = VoiceCodec.Encode(new VoiceFragment
             {
                 Player = network.LocalPlayerId,
@@ -743,7 +743,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
             int length = SteamUser.ReadVoiceData(voiceCapture);
             if (length <= 0)
                 break;
-            if (length > 16384)
+            if (length > VoiceCodec.MaxCompressed)
                 Logger.LogWarning("Voice: Steam voice chunk exceeded the protocol limit (" + length + " bytes); drained and discarded.");
             else
                 SendVoice(voiceCapture.GetBuffer(), length, false, false);
@@ -754,7 +754,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
     {
         // The size check runs before the rate limiter, so oversized payloads are not counted
         // against the sender.
-        if (!network.IsConnected || payload == null || payload.Length > 973 || !voiceRate.TryAccept(sender, Time.unscaledTime))
+        if (!network.IsConnected || payload == null || payload.Length > 13 + VoiceCodec.Chunk || !voiceRate.TryAccept(sender, Time.unscaledTime))
             return;
         VoiceFragment fragment;
         try
@@ -831,7 +831,7 @@ public sealed partial class BloodlinkPlugin : BaseUnityPlugin
         uint bit = 1u << fragment.Part;
         if ((assembly.Seen & bit) != 0u)
             return;
-        Buffer.BlockCopy(fragment.Data, 0, assembly.Data, fragment.Part * 960, fragment.Data.Length);
+        Buffer.BlockCopy(fragment.Data, 0, assembly.Data, fragment.Part * VoiceCodec.Chunk, fragment.Data.Length);
         assembly.Seen |= bit;
         // The frame is complete when one bit per part is set; for 3 parts that is 0b111, or 7.
         if ((int)assembly.Seen != (1 << assembly.Parts) - 1)

@@ -15,9 +15,9 @@ namespace ULTRAKILL.Bloodlink.Core
         /// These arrays are indexed by (int)PerformanceStage. Record drops any stage outside 0..12,
         /// so the size must grow with the enum.
         /// </summary>
-        private static readonly long[] maxima = new long[13];
-        private static readonly long[] totals = new long[13];
-        private static readonly int[] samples = new int[13];
+        private static readonly long[] maxima = new long[(int)PerformanceStage.Count];
+        private static readonly long[] totals = new long[(int)PerformanceStage.Count];
+        private static readonly int[] samples = new int[(int)PerformanceStage.Count];
         private static bool enabled;
         private static int frames, hitches;
         /// <summary>

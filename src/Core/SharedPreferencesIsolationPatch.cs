@@ -102,7 +102,7 @@ internal static class SharedPreferencesIsolationPatch
     private static string ClaimProfilePath(string normalPath)
     {
         string pathHash = HashPath(normalPath);
-        string pointersInTheGame = Path.Combine(
+        string instancesFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ULTRAKILL", "BloodlinkInstances", pathHash);
 
@@ -114,14 +114,14 @@ internal static class SharedPreferencesIsolationPatch
                 if (mutex.WaitOne(0))
                 {
                     profileMutex = mutex;
-                    return Path.Combine(pointersInTheGame, "Instance-" + gameInstance);
+                    return Path.Combine(instancesFolder, "Instance-" + gameInstance);
                 }
             }
             catch (AbandonedMutexException)
             {
                 // The prior owner exited uncleanly. This process now owns that numbered slot.
                 profileMutex = mutex;
-                return Path.Combine(pointersInTheGame, "Instance-" + gameInstance);
+                return Path.Combine(instancesFolder, "Instance-" + gameInstance);
             }
             catch (Exception)
             {
@@ -130,7 +130,7 @@ internal static class SharedPreferencesIsolationPatch
         }
 
         // Overflow case: all numbered slots are taken, so fall back to a per-process profile.
-        return Path.Combine(pointersInTheGame,
+        return Path.Combine(instancesFolder,
             "Process-" + Process.GetCurrentProcess().Id);
     }
 
