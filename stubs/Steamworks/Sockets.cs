@@ -272,13 +272,14 @@ namespace Steamworks
 
         internal Result AcceptConnection()
         {
-            if (IsAccepted || !Send(Accept, Array.Empty<byte>()))
+            if (IsAccepted)
             {
                 return Result.Fail;
             }
+            // Accepted, with the connected event queued, before the frame goes out: the other side may answer at once.
             IsAccepted = true;
             Accepted?.Invoke();
-            return Result.OK;
+            return Send(Accept, Array.Empty<byte>()) ? Result.OK : Result.Fail;
         }
 
         internal bool Send(byte kind, byte[] payload)
