@@ -107,6 +107,8 @@ namespace Bloodlink.Tests
                 fixture.Press(KeyCode.Return);
             }
             string chat = fixture.Screen().Single(text => text.Contains("hello room"));
+            // A line of an earlier room may still show above this room's lines.
+            chat = chat.Substring(chat.IndexOf("hello room"));
             Assert.Contains("/heal | /killall", chat);
             Assert.Equal(2, chat.Split('\n').Length);
             fixture.Press(KeyCode.F7);
