@@ -107,7 +107,8 @@ namespace Bloodlink.Tests
         public void AConnectedRoomLogsAPerformanceReportEveryFiveSeconds()
         {
             fixture.HostRoom();
-            string log = PluginFixture.Logged(() => fixture.Frames(330));
+            // Eleven seconds hold a whole five-second window: the first report may come on the schedule of a room before.
+            string log = PluginFixture.Logged(() => fixture.Frames(660));
             int[] counted = Regex.Matches(log, @"perf: frames=(\d+), over50ms=").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             Assert.Contains(counted, frames => frames >= 280 && frames <= 330);
             fixture.CloseRoom();
