@@ -63,15 +63,19 @@ namespace Bloodlink.Tests
             string code = screen[screen.IndexOf("ROOM CODE") + 1];
             Assert.True(ulong.TryParse(code, out _), code);
 
-            RunGuest("Intruder", code, "wrong", out var refused);
-            Assert.DoesNotContain("Intruder", refused);
-            string joined = RunGuest("Guest", code, "secret", out var seen);
-            Assert.Contains("Guest", seen);
-            Assert.Contains("[Host] " + fixture.Plugin.Network.Players[1].PlayerName, joined);
-
-            Assert.True(fixture.Click("CLOSE ROOM"));
-            Assert.False(fixture.Plugin.Network.IsRunning);
-            fixture.Press(KeyCode.Escape);
+            // The room is closed even when a step fails, so the tests after this one start without it.
+            try
+            {
+                string intruder = RunGuest("Intruder", code, "wrong", out var refused);
+                Assert.DoesNotContain("Intruder", refused);
+                string joined = RunGuest("Guest", code, "secret", out var seen);
+                Assert.True(seen.Contains("Guest"), "The guest did not join. Intruder:\n" + intruder + "\nGuest:\n" + joined);
+                Assert.Contains("[Host] " + fixture.Plugin.Network.Players[1].PlayerName, joined);
+            }
+            finally
+            {
+                fixture.CloseRoom();
+            }
         }
 
         [Fact]
